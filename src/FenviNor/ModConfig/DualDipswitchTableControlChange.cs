@@ -1,0 +1,19 @@
+using Newtonsoft.Json;
+
+namespace FenviNor.ModConfig
+{
+    /// <summary>
+    /// One table row: a two-switch setting and its current.
+    /// </summary>
+    class DualDipswitchTableControlChange
+    {
+        [JsonProperty("sw1", Required = Required.Always)]
+        public uint Sw1 { get; set; }
+
+        [JsonProperty("sw2", Required = Required.Always)]
+        public uint Sw2 { get; set; }
+
+        [JsonProperty("current", Required = Required.Always)]
+        public uint Current { get; set; }
+    }
+}

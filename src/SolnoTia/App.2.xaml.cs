@@ -1,0 +1,128 @@
+using System;
+using System.IO;
+using System.IO.Ports;
+using System.Windows;
+using DaliLibrary;
+using System.Runtime.InteropServices;
+using System.IO.Compression;
+using System.IO.Pipes;
+
+namespace SolnoTia
+{
+    /// <summary>
+    /// Interaction logic for App.xaml
+    /// </summary>
+    public partial class App : Application
+    {
+        public AppModel Model { get; set; }
+
+
+        public App()
+        {
+            Util.Language = "en";
+
+            // Relative paths resolve against the working directory, so a launch from another
+            // folder fails these checks.
+            if (!File.Exists("devices.json"))
+            {
+                Console.WriteLine("File not found: devices.json");
+                // Shutdown only queues the exit, so return is needed to skip building the model;
+                // Model then stays null.
+                Application.Current.Shutdown();
+                return;
+            }
+
+            // Checked here because the JSON library must load before AppModel touches it.
+            if (!File.Exists("Newtonsoft.Json.dll"))
+            {
+                Console.WriteLine("File not found: Newtonsoft.Json.dll");
+                Application.Current.Shutdown();
+                return;
+            }
+
+            if (!File.Exists("languages.json"))
+            {
+                Console.WriteLine("File not found: languages.json");
+                Application.Current.Shutdown();
+                return;
+            }
+
+            Model = new AppModel();
+        }
+
+
+        [DllImport("Kernel32.dll")]
+        private static extern bool AllocConsole();
+
+        [DllImport("Kernel32.dll")]
+        public static extern bool AttachConsole(int processID);
+
+        ~App()
+        {
+        }
+
+        protected override void OnStartup(StartupEventArgs e)
+        {
+            // Any argument switches to command-line mode; no window is closed explicitly, so this
+            // relies on shutdown preceding its display.
+            if (e.Args.Length > 0)
+            {
+                // -1 attaches to the parent process's console so output reaches the launching
+                // shell; a GUI process has none by default.
+                AttachConsole(-1);
+                // Model is null if a startup file check failed, making this throw.
+                int status = Model.CommandLine(e.Args);
+
+                switch (status)
+                {
+                    case 0:
+                        Console.WriteLine("SUCCESS!");
+                        break;
+                    case 10:
+                        Console.WriteLine("Error: Dali bus empty!");
+                        break;
+                    case 9:
+                        Console.WriteLine("Error: Unknown error!");
+                        break;
+                    case 8:
+                        Console.WriteLine("Error: Verify failed!");
+                        break;
+                    case 7:
+                        Console.WriteLine("Error: Port not available!");
+                        break;
+                    case 6:
+                        Console.WriteLine("Error: Device not compatible!");
+                        break;
+                    case 5:
+                        Console.WriteLine("Error: No response!");
+                        break;
+                    case 4:
+                        Console.WriteLine("Error: Multiple response!");
+                        break;
+                    case 1:
+                        Console.WriteLine("Error: Illegal argument!");
+                        break;
+                    case 3:
+                        Console.WriteLine("Error: Illegal configuration file!");
+                        break;
+                    case 2:
+                        Console.WriteLine("Error: File not found!");
+                        break;
+                    default:
+                        Console.WriteLine("Error: UNKNOWN ERROR CODE");
+                        break;
+                }
+                // The status from CommandLine becomes the process exit code for scripts.
+                Application.Current.Shutdown(status);
+                return;
+            }
+        }
+
+        protected override void OnExit(ExitEventArgs e)
+        {
+            base.OnExit(e);
+            // Guarded because startup may have shut down before the model was created.
+            if (Model != null) Model.Finish();
+        }
+    }
+}

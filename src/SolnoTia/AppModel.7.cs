@@ -1,0 +1,149 @@
+using Microsoft.Win32;
+using System;
+using System.Collections.Generic;
+using System.Dynamic;
+using System.IO;
+using System.Windows;
+using System.Runtime.CompilerServices;
+using Newtonsoft.Json;
+
+namespace SolnoTia
+{
+    public partial class AppModel : System.ComponentModel.INotifyPropertyChanged
+    {
+        public void SaveButtonPressed()
+        {
+            if (StatusBusy()) return;
+
+            // Let us display a filebrowser
+            var fileDialog = new Microsoft.Win32.SaveFileDialog();
+            fileDialog.Filter = "json files | *.json";
+
+            if (fileDialog.ShowDialog() == true)
+            {
+                Status(Lang.SAVING_CONFIGURATION);
+
+                // Prepare the parameters  
+                dynamic p = new ExpandoObject();
+                p.gtin = ProductCode;
+                p.configuratorVersion = Version;
+                p.swVersion = SwVersion;
+                p.parameters = new ExpandoObject();
+
+                // Prepare parameters
+                var parameters = p.parameters as IDictionary<string, object>;
+
+                // Insert all non system items into the parameters dict
+                foreach (var kv in _dynamicVariables)
+                {
+                    // Keys starting with "_" are system items and stay out of the file. An empty
+                    // key would make Substring throw.
+                    if (!kv.Key.Substring(0,1).Equals("_")) parameters.Add(kv.Key, kv.Value);                    
+                }
+
+                // Indented output makes the saved file readable and easy to edit by hand.
+                string json = JsonConvert.SerializeObject(p, Formatting.Indented);
+                File.WriteAllText(fileDialog.FileName, json);
+            }
+
+            // This also runs when the dialog is cancelled, clearing the busy state set earlier.
+            StatusReady();
+        }
+
+        public void LoadButtonPressed()
+        {
+            if (StatusBusy()) return;
+
+            // Let us display a filebrowser
+            var fileDialog = new Microsoft.Win32.OpenFileDialog();
+
+            if (fileDialog.ShowDialog() == true)
+            {
+                Status(Lang.LOADING_CONFIGURATION);
+
+                // We need to do this deferred or the status window will nove be modal
+                Util.Invoke(() =>
+                {
+                    // The result code is discarded here, so a failed load shows no message to the
+                    // user.
+                    LoadConfiguration(fileDialog.FileName);
+                });
+            }
+
+            StatusReady();
+        }
+
+
+        /// <summary>
+        /// Returns 0 on success, 2 if the file cannot be read, 3 if it is not valid JSON, and 6 if
+        /// the product code matches no known device description.
+        /// </summary>
+        public int LoadConfiguration(string filename)
+        {
+            string str = null;
+
+            // Load file content into variable
+            try
+            {
+                str = File.ReadAllText(filename);
+            }
+            catch
+            {
+                return 2;
+            }
+
+            if (str == null) return 2;
+
+            dynamic obj = null;
+
+            try
+            {
+                // Parse json
+                obj = JsonConvert.DeserializeObject(str);
+            }
+            catch
+            {
+                return 3;
+            }
+
+            if (obj == null)
+            {
+                return 3;
+            }
+
+            // Is the configuration of this model?
+            if (!ReadDeviceDescriptionByGTIN(obj.gtin.Value))
+            {
+                return 6;
+            }
+
+            IEnumerable<dynamic> parameters = obj.parameters;
+
+            foreach (var parameter in parameters)
+            {
+                // parameter.Value is a JSON token, so .Value gives the raw value that the saved
+                // file held.
+                SetValue(parameter.Name, parameter.Value.Value);
+            }
+
+            // Groups are rebuilt only after every loaded value is in place.
+            CreateParameterGroups();
+            HasConfiguration = true;
+
+            return 0;
+        }
+
+        #region Dynamic variable maintenance section     
+
+
+        public void ListParameters()
+        {
+            foreach (var item in _dynamicVariables)
+            {
+                DEBUG(String.Format("{0}: {1}",item.Key,item.Value));
+            }
+        }
+
+        #endregion
+    }
+}
