@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.IO.Ports;
 using System.Windows;
-using DaliLibrary;
 using System.Runtime.InteropServices;
 using System.IO.Compression;
 using System.IO.Pipes;

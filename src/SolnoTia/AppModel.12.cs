@@ -9,7 +9,6 @@ using Microsoft.Win32;
 
 using Newtonsoft.Json;
 
-using SolnoTia.Daliwin;
 
 namespace SolnoTia
 {

@@ -1,6 +1,3 @@
-using DaliLibrary;
-using DaliLibrary.Dn;
-using DaliLibrary.Dt8;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using System;
@@ -41,7 +38,7 @@ namespace SolnoTia
             {
                 return "BROADCAST";
             }
-            return $"{DaliLibrary.DaliLibrary.DeviceAddressToShortAddress(deviceAddress)}";
+            return $"{DaliLibrary.DeviceAddressToShortAddress(deviceAddress)}";
         }
 
         /// <summary>

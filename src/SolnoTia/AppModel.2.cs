@@ -5,11 +5,8 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Threading;
 using System.Runtime;
-using SolnoTia.UI;
-using SolnoTia.UI.Inputs;
 using System.Management;
 using System.Printing;
-using DaliCommands;
 using Newtonsoft.Json;
 using System.Timers;
 

@@ -18,7 +18,7 @@ namespace SolnoTia
         {
             if (_deviceDescriptionFile.devices[$"{gtin}"] != null)
             {
-                return _deviceDescriptionFile.devices[$"{gtin}"].Value.name;
+                return _deviceDescriptionFile.devices[$"{gtin}"].name.Value;
             }
             else
             {

@@ -112,7 +112,7 @@ namespace SolnoTia
             }
 
             // Is the configuration of this model?
-            if (!ReadDeviceDescriptionByGTIN(obj.gtin.Value))
+            if (!ReadDeviceDescriptionByGTIN((string)obj.gtin))
             {
                 return 6;
             }

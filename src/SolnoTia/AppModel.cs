@@ -57,9 +57,16 @@ namespace SolnoTia
         private dynamic _languages;
         private dynamic _currentDevice;
         private string _automaticUploadColour;
-
-        [field: NonSerialized]
-        public event PropertyChangedEventHandler PropertyChanged;
+        private string bj, bm, bn, bo, bp, bq;
+        private bool bk, bs, bt, bu, bv, bw, bx, bz, ca, cb, cc, ce;
+        private dynamic bl;
+        private byte cd;
+        private ObservableCollection<StatusInfo> br;
+        private ObservableCollection<ParameterGroupModel> cf;
+        private ObservableCollection<ParameterInfo> cg;
+        private ObservableCollection<string> ch;
+        private ObservableCollection<AppModel.DaliBusItem> ci;
+        private PropertyChangedEventHandler cj;
 
         public void RemoveKey(string key)
         {
