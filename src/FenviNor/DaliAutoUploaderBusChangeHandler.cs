@@ -1,4 +1,4 @@
-using FenviNor.PELTATIA;
+using PELTATIA;
 using NLog;
 using System.Threading;
 

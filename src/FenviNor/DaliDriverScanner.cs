@@ -1,7 +1,7 @@
 using Elvotra;
 using driver_config_common.src.Driver;
 using driver_config_common.src.DriverInterfaces.DALI;
-using FenviNor.PELTATIA;
+using PELTATIA;
 using System.Collections.Generic;
 
 namespace FenviNor

@@ -1,13 +1,8 @@
-using driver_config_common.src.AutomaticUpload;
 using driver_config_common.src.Driver;
 using driver_config_common.src.Driver.Config;
-using driver_config_common.src.Driver.Dali.BasicCapability;
 using driver_config_common.src.Driver.Features;
 using driver_config_common.src.Driver.IO;
-using driver_config_common.src.Protocols.DALI;
 using PELTATIA;
-using PELTATIA.DALI;
-using FenviNor.Driver;
 using static driver_config_common.src.Driver.Features.BasicCapabilityValues;
 
 namespace FenviNor

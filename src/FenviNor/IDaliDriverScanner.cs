@@ -1,5 +1,4 @@
 using driver_config_common.src.DriverInterfaces.DALI;
-using PELTATIA.DALI;
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Threading;

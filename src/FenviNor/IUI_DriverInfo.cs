@@ -1,9 +1,5 @@
 using driver_config_common.src.Driver;
 using driver_config_common.src.Driver.ParameterMaps;
-using driver_config_common.src.Protocols.DALI.Device;
-using FenviNor.Exceptions;
-using FenviNor.Factories;
-using FenviNor.SubFactories;
 using Newtonsoft.Json.Linq;
 using NLog;
 

@@ -11,7 +11,7 @@ using driver_config_common.src.DriverInterfaces.DALI;
 using driver_config_common.src.Driver.ParameterMaps;
 using driver_config_common.src.Ports.USB;
 using Elvotra;
-using Elvotra.ParseProgramArgs;
+using static Elvotra.ParseProgramArgs;
 using FenviNor;
 using NLog;
 using System;
@@ -259,13 +259,13 @@ namespace PELTATIA
         {
             console.WriteLine($"Writing new DALI driver mode {mode}");
             var modeManager = new DaliDriverModeManager(parser, parameterMapLoader, txInfoStore, driverModeFinder, port.Open, port.Close);
-            return modeManager.WriteNewDaliDriverMode(dbItem, mode, byDriverTypeFinder:false);
+            return modeManager.WriteNewDaliDriverMode(dbItem, mode, manage_port: false);
         }
 
         DriverMode? GetDaliDriverMode(DisplayableDaliBusItem dbItem, ICompatibleDaliPort port)
         {
             var modeManager = new DaliDriverModeManager(parser, parameterMapLoader, txInfoStore, driverModeFinder, port.Open, port.Close);
-            DriverMode? mode = modeManager.GetDaliDriverMode(dbItem, byDriverTypeFinder: false);
+            DriverMode? mode = modeManager.GetDaliDriverMode(dbItem, manage_port: false, mode_read_started: su);
             if (mode is null)
             {
                 console.WriteLine("Driver mode read failed", ConsoleSeverity.warning);

@@ -91,7 +91,7 @@ namespace PELTATIA
                 }
                 else
                 {
-                    var upload_results = singleAutoUploader.AttemptUpload(driver); 
+                    (bool success, bool continue_bus_scan, ProgramReturnCodes error_code) upload_results = singleAutoUploader.AttemptUpload(driver); 
                     bool success = upload_results.success;
                     bool continue_bus_scan = upload_results.continue_bus_scan;
                     ProgramReturnCodes error_code = upload_results.error_code;

@@ -1,8 +1,5 @@
-using driver_config_common.src.AutomaticUpload;
 using driver_config_common.src.Driver;
 using driver_config_common.src.Driver.Config;
-using driver_config_common.src.Protocols.DALI;
-using PELTATIA.DALI;
 using FenviNor;
 
 namespace PELTATIA
@@ -15,6 +12,6 @@ namespace PELTATIA
         /// <summary>
         /// Returns a success flag, an optional count, and a return code.
         /// </summary>
-        public (bool, uint?, ProgramReturnCodes) AutoUpload();
+        public (bool success, uint? uploaded_count, ProgramReturnCodes error_code) AutoUpload();
     }
 }

@@ -1,0 +1,37 @@
+using System;
+using System.IO;
+
+namespace driver_config_common
+{
+    public interface IAppNames
+    {
+        string AppName { get; }
+        string AppNameCompact { get; }
+    }
+
+    /// <summary>
+    /// Where the application finds its files.
+    /// </summary>
+    public interface IFileNames
+    {
+        // the installation config files (device descriptions, parameter maps, log settings)
+        string InstallationConfigFilesPath { get; }
+        // the folder the log files go to
+        string LogFilesPath { get; }
+        Version AppVersion { get; }
+    }
+
+    public class FileNames : IFileNames
+    {
+        public FileNames(string appFolderName, Version version, IAppNames appNames)
+        {
+            AppVersion = version;
+            InstallationConfigFilesPath = Path.Combine(AppContext.BaseDirectory, "InstallationConfigFiles");
+            LogFilesPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), appFolderName, "Logs");
+        }
+
+        public string InstallationConfigFilesPath { get; }
+        public string LogFilesPath { get; }
+        public Version AppVersion { get; }
+    }
+}

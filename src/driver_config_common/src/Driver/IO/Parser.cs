@@ -1,0 +1,271 @@
+using System;
+using System.Collections.Generic;
+using driver_config_common.src.Driver.Config;
+using driver_config_common.src.DriverInterfaces.DALI;
+using Newtonsoft.Json.Linq;
+
+namespace driver_config_common.src.Driver.IO
+{
+    /// <summary>
+    /// Script interpreter: runs script steps against a logical control gear, keeping the values
+    /// it reads in a variable store.
+    /// </summary>
+    public interface IParser
+    {
+        void ParseScripts(IEnumerable<Script> scripts, IDynamicVariables variables, DaliParameterOperator parameterOperator,
+            IDynamicVariables sharedVariables, IDaliEndpoint endpoint);
+
+        // the value of one script argument, resolved against variables alone
+        object ResolveValue(JToken argument, IDynamicVariables variables);
+    }
+
+    /// <summary>
+    /// Each step is an array [name, args...]. An argument is a JSON number or bool, or a string:
+    /// "0x.." hex, a decimal number, true/false, a DALI command name, a parameter map name
+    /// ("Name.DaliBank", "Name.DaliAddress"), a variable of the instance, or a shared variable,
+    /// tried in that order. Steps that read store their result under the name given as their last
+    /// argument. An unknown step throws; the steps before it have already reached the gear.
+    /// </summary>
+    public class Parser : IParser
+    {
+        public Parser()
+        {
+        }
+
+        /// <summary>
+        /// Runs the scripts in order. Hardware steps go to endpoint, or to the operator's endpoint
+        /// when endpoint is null; sharedVariables (may be null) is only read.
+        /// </summary>
+        public void ParseScripts(IEnumerable<Script> scripts, IDynamicVariables variables, DaliParameterOperator parameterOperator,
+            IDynamicVariables sharedVariables, IDaliEndpoint endpoint)
+        {
+            var context = new StepContext(variables, parameterOperator, sharedVariables, endpoint ?? parameterOperator?.Endpoint);
+            foreach (Script script in scripts)
+            {
+                if (script == null)
+                {
+                    continue;
+                }
+                foreach (JToken step in script.Operations)
+                {
+                    RunStep((JArray)step, context);
+                }
+            }
+        }
+
+        public object ResolveValue(JToken argument, IDynamicVariables variables)
+        {
+            return ResolveValue(argument, variables, null, null);
+        }
+
+        private void RunStep(JArray step, StepContext c)
+        {
+            string command = step[0].Value<string>();
+            c.Operator?.LogStep(step.ToString(Newtonsoft.Json.Formatting.None));
+
+            switch (command)
+            {
+                case "SetValue":
+                    c.Variables.SetValue(Name(step, 2), c.Resolve(step[1]), true);
+                    break;
+                case "RemoveKey":
+                    c.Variables.RemoveKey(Name(step, 1));
+                    break;
+                case "SendQuery":
+                    c.Variables.SetValue(Name(step, 2), (long)c.Gear.SendQuery(c.Byte(step[1]), 16), true);
+                    break;
+                case "SendCommand":
+                    c.Gear.SendCommand(c.Byte(step[1]), c.OptionalBool(step, 2));
+                    break;
+                case "SendExtendedCommand":
+                    c.Gear.SendExtendedCommand(c.Byte(step[1]), c.Byte(step[2]), c.OptionalBool(step, 3));
+                    break;
+                case "SendExtendedQuery":
+                    c.Variables.SetValue(Name(step, 3), (long)c.Gear.SendExtendedQuery(c.Byte(step[1]), c.Byte(step[2])), true);
+                    break;
+                case "QueryColourValue":
+                    c.Variables.SetValue(Name(step, 2), (long)c.Gear.QueryColourValue(c.Byte(step[1])), true);
+                    break;
+                case "SetDTR0":
+                    c.Gear.SetDTR0(c.Byte(step[1]));
+                    break;
+                case "SetDTR2":
+                    c.Gear.SetDTR2(c.Byte(step[1]));
+                    break;
+                case "SetDTR16":
+                    c.Gear.SetDTR16(c.UInt16(step[1]));
+                    break;
+                case "ReadMemory":
+                    c.Variables.SetValue(Name(step, 3), (long)c.Gear.ReadMemory(c.Byte(step[1]), c.Byte(step[2])), true);
+                    break;
+                case "ReadMemory16":
+                    c.Variables.SetValue(Name(step, 3), (long)c.Gear.ReadMemory16(c.Byte(step[1]), c.Byte(step[2])), true);
+                    break;
+                case "WriteMemory":
+                    c.Gear.WriteMemory(c.Byte(step[1]), c.Byte(step[2]), c.Byte(step[3]));
+                    break;
+                case "WriteMemory16":
+                    c.Gear.WriteMemory16(c.Byte(step[1]), c.Byte(step[2]), c.UInt16(step[3]));
+                    break;
+                case "ReadRAM":
+                    c.Variables.SetValue(Name(step, 2), (long)c.Gear.ReadRAM(c.Byte(step[1])), true);
+                    break;
+                case "ReadE2":
+                    c.Variables.SetValue(Name(step, 2), (long)c.Gear.ReadE2(c.Byte(step[1])), true);
+                    break;
+                case "WriteE2":
+                    c.Gear.WriteE2(c.Byte(step[1]), c.Byte(step[2]));
+                    break;
+                // ["GetBit", byte, bit (0-7), result name]: true when the bit is set
+                case "GetBit":
+                    {
+                        byte value = c.Byte(step[1]);
+                        byte bit = c.Byte(step[2]);
+                        c.Variables.SetValue(Name(step, 3), (value & (1 << bit)) != 0, true);
+                        break;
+                    }
+                // ["SetBit", variable, bit (0-7), bool]: sets or clears the bit in the variable
+                case "SetBit":
+                    {
+                        byte value = c.Byte(step[1]);
+                        byte bit = c.Byte(step[2]);
+                        if (c.Bool(step[3]))
+                        {
+                            value |= (byte)(1 << bit);
+                        }
+                        else
+                        {
+                            value &= (byte)~(1 << bit);
+                        }
+                        c.Variables.SetValue(Name(step, 1), (long)value, true);
+                        break;
+                    }
+                default:
+                    throw new Exception("Script has an unknown command " + command);
+            }
+        }
+
+        private static string Name(JArray step, int index)
+        {
+            return step[index].Value<string>();
+        }
+
+        /// <summary>
+        /// Resolves a step argument (see the class summary).
+        /// </summary>
+        public static object ResolveValue(JToken token, IDynamicVariables variables, DaliParameterOperator parameterOperator, IDynamicVariables sharedVariables)
+        {
+            switch (token.Type)
+            {
+                case JTokenType.Boolean:
+                    return token.Value<bool>();
+                case JTokenType.Integer:
+                    return token.Value<long>();
+                case JTokenType.String:
+                    break;
+                default:
+                    throw new Exception("Script argument of unsupported type: " + token);
+            }
+
+            string text = token.Value<string>();
+            object literal = InstanceConfig.ParseLiteral(text);
+            if (literal != null)
+            {
+                return literal;
+            }
+            byte? command = DaliCommandConstants.GetCommandByName(text);
+            if (command != null)
+            {
+                return (long)command.Value;
+            }
+            if (parameterOperator != null && parameterOperator.TryGetMapValue(text, out long mapValue))
+            {
+                return mapValue;
+            }
+            object value = variables?.GetValueNoThrow(text, true);
+            if (value == null && sharedVariables != null)
+            {
+                value = sharedVariables.GetValueNoThrow(text, true);
+            }
+            if (value == null)
+            {
+                throw new Exception("Get Value failed: " + text);
+            }
+            return value;
+        }
+
+        private class StepContext
+        {
+            public StepContext(IDynamicVariables variables, DaliParameterOperator op, IDynamicVariables shared, IDaliEndpoint gear)
+            {
+                Variables = variables;
+                Operator = op;
+                Shared = shared;
+                this.gear = gear;
+            }
+
+            private readonly IDaliEndpoint gear;
+
+            public IDynamicVariables Variables { get; }
+            public DaliParameterOperator Operator { get; }
+            public IDynamicVariables Shared { get; }
+
+            public IDaliEndpoint Gear
+            {
+                get
+                {
+                    if (gear == null)
+                    {
+                        throw new InvalidOperationException("Script step needs a DALI endpoint, but none was given");
+                    }
+                    return gear;
+                }
+            }
+
+            public object Resolve(JToken token)
+            {
+                return ResolveValue(token, Variables, Operator, Shared);
+            }
+
+            public byte Byte(JToken token)
+            {
+                long value = Convert.ToInt64(Resolve(token));
+                if (value < 0 || value > 255)
+                {
+                    throw new Exception("Byte out of range: " + token);
+                }
+                return (byte)value;
+            }
+
+            public ushort UInt16(JToken token)
+            {
+                long value = Convert.ToInt64(Resolve(token));
+                if (value < 0 || value > 65535)
+                {
+                    throw new Exception("UInt16 out of range: " + token);
+                }
+                return (ushort)value;
+            }
+
+            public bool Bool(JToken token)
+            {
+                object value = Resolve(token);
+                if (value is bool b)
+                {
+                    return b;
+                }
+                throw new Exception("Not a boolean: " + token);
+            }
+
+            // an absent optional boolean argument is false
+            public bool OptionalBool(JArray step, int index)
+            {
+                if (step.Count > index)
+                {
+                    return Bool(step[index]);
+                }
+                return false;
+            }
+        }
+    }
+}
