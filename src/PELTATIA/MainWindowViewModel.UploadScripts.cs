@@ -11,7 +11,7 @@ namespace PELTATIA
         /// </summary>
         public static IEnumerable<ScriptGroup> GetUploadScriptsFor(IFeaturegroupTransactionInfoStore txInfoStore, IEnumerable<string> groupIds, bool includeAllGroupTypes)
         {
-            return FeaturegroupTransactionInfoStore.GetUploadScriptsFor(txInfoStore, groupIds, includeAllGroupTypes);
+            return txInfoStore.GetUploadScripts(groupIds, includeAllGroupTypes);
         }
     }
 }

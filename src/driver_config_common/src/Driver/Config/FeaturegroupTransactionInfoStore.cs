@@ -76,13 +76,5 @@ namespace driver_config_common.src.Driver.Config
             }
             return result;
         }
-
-        /// <summary>
-        /// What PELTATIA's MainWindowViewModel.GetUploadScriptsFor does.
-        /// </summary>
-        public static IEnumerable<ScriptGroup> GetUploadScriptsFor(IFeaturegroupTransactionInfoStore txInfoStore, IEnumerable<string> groupIds, bool includeAllGroupTypes)
-        {
-            return txInfoStore.GetUploadScripts(groupIds, includeAllGroupTypes);
-        }
     }
 }
