@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+using System.Reflection;
 using DaliBusSimulator;
 using SolnoTia;
 using Xunit;
@@ -35,6 +37,7 @@ namespace Tests
             Assert.Equal(false, bench.Value("ntcEnabled"));
             Assert.Equal(false, bench.Value("switchControlEnabled"));
             Assert.Equal(350, bench.Value("outputCurrent"));
+            Assert.Equal(false, bench.Value("linearDimmingCurve"));
             Assert.Equal(200, bench.Value("powerOnLevel"));
             Assert.Equal(100, bench.Value("systemFailureLevel"));
             Assert.Equal(8, bench.Value("_defaultConnectorMode"));
@@ -52,6 +55,8 @@ namespace Tests
             Assert.Equal(true, bench.Value("oneAddressMode"));
             Assert.Equal(true, bench.Value("ntcEnabled"));
             Assert.Equal(true, bench.Value("switchControlEnabled"));
+            // Bank 5 byte 6 bit 0: the dimming curve the light level percentage reads.
+            Assert.Equal(true, bench.Value("linearDimmingCurve"));
             Assert.Equal(254, bench.Value("powerOnLevel"));
         }
 
@@ -74,6 +79,13 @@ namespace Tests
             Assert.Equal(370, bench.Value("ch2Tc"));
             Assert.Equal(250, bench.Value("powerOnColourTc"));
             Assert.Equal(250, bench.Dali.QueryColourValue(SolnoTiaBench.DeviceAddress(6), 2));
+
+            // Every control of its groups has the tooltip text the group view binds (ControlModel.ToolTip).
+            bench.FillGroups();
+            var lang = (IDictionary<string, object>)bench.Model.Lang;
+            foreach (ParameterGroupModel group in bench.Model.ParametersByGroup)
+                foreach (dynamic control in ((dynamic)typeof(ParameterGroupModel).GetField("_json", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(group)).controls)
+                    Assert.True(control.tooltip != null && lang.ContainsKey((string)control.tooltip), (string)control.id);
         }
 
         [Fact]

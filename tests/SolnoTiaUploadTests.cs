@@ -19,6 +19,7 @@ namespace Tests
             bench.Model.SetValue("isetBySw", true);
             bench.Model.SetValue("switchControlEnabled", true);
             bench.Model.SetValue("outputCurrent", 700);
+            bench.Model.SetValue("linearDimmingCurve", true);
             bench.Model.SetValue("powerOnLevel", 100);
             bench.Model.SetValue("systemFailureLevel", 0);
 
@@ -30,6 +31,7 @@ namespace Tests
             // Switch control sets bit 5 and keeps the other bits of 0x03.
             Assert.Equal(0x29, bank5[3]);
             Assert.Equal(700, bank5[4] | (bank5[5] << 8));
+            Assert.Equal(0x01, bank5[6]);
             // The bank is locked again at the end.
             Assert.Equal(0xFE, bank5[2]);
             Assert.Equal(100, gear.Levels.PowerOn);
@@ -54,6 +56,7 @@ namespace Tests
             bench.Model.SetValue("oneAddressMode", false);
             bench.Model.SetValue("ntcEnabled", true);
             bench.Model.SetValue("switchControlEnabled", false);
+            bench.Model.SetValue("linearDimmingCurve", false);
             bench.Model.SetValue("powerOnLevel", 50);
             bench.Model.SetValue("systemFailureLevel", 255);
 

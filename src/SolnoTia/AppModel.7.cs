@@ -112,7 +112,7 @@ namespace SolnoTia
             }
 
             // Is the configuration of this model?
-            if (!ReadDeviceDescriptionByGTIN((string)obj.gtin))
+            if (!ReadDeviceDescriptionByGTIN(obj.gtin.Value))
             {
                 return 6;
             }

@@ -44,7 +44,7 @@ namespace SolnoTia
         private ObservableCollection<ParameterInfo> _parameters;
         private ObservableCollection<string> _adapters;
         private string _port;
-        private int _adapterSelectedIndex;
+        private int _adapterSelectedIndex = -1;
         private ObservableCollection<AppModel.DaliBusItem> _busItems;
         private int _addressSelectedIndex;
         private byte _lightLevel;
