@@ -6,6 +6,8 @@ using driver_config_common;
 using driver_config_common.src.CommandLine;
 using driver_config_common.src.Driver.IO;
 using driver_config_common.src.Driver.ParameterMaps;
+using driver_config_common.src.DriverInterfaces.NFC;
+using driver_config_common.src.DriverInterfaces.NFC.Bootstrappers;
 using driver_config_common.src.Ports.USB;
 using Elvotra;
 using FenviNor;
@@ -24,6 +26,8 @@ namespace Tests
         readonly string folder;
         public string PortPath { get; }
         public string StatePath { get; }
+        // a second connection to the same bus, for the DALI logger
+        public string LoggerPortPath { get; }
 
         public SimulatorProcess(string busFile)
         {
@@ -31,6 +35,7 @@ namespace Tests
             Directory.CreateDirectory(folder);
             PortPath = Path.Combine(folder, "COM_SIM");
             StatePath = Path.Combine(folder, "state.json");
+            LoggerPortPath = Path.Combine(folder, "COM_LOG");
             var start = new ProcessStartInfo("dotnet")
             {
                 RedirectStandardOutput = true,
@@ -38,7 +43,7 @@ namespace Tests
                 UseShellExecute = false,
             };
             foreach (var a in new[] { Path.Combine(AppContext.BaseDirectory, "DaliBusSimulator.dll"), "--bus",
-                Path.Combine(AppContext.BaseDirectory, "data", busFile), "--port", PortPath, "--save", StatePath })
+                Path.Combine(AppContext.BaseDirectory, "data", busFile), "--port", PortPath, "--port", LoggerPortPath, "--save", StatePath })
             {
                 start.ArgumentList.Add(a);
             }
@@ -93,7 +98,9 @@ namespace Tests
             var fileNames = new FileNames("PELTATIA", new Version(1, 0), new PELTATIANames());
             var parameterMapLoader = new ParameterMapLoader(fileNames.InstallationConfigFilesPath);
             var uploadType = assembly.GetType("PELTATIA.CommandLineUpload");
-            object upload = Activator.CreateInstance(uploadType, new PortWatcher(new USBWatcher()), new Parser(),
+            // App's watcher: USB DALI adapters and NFC readers
+            var tagFactory = new ElvotraTagFactory(new STBootstrapperFactory(new BootstrapParameterLoaderFactory(parameterMapLoader)));
+            object upload = Activator.CreateInstance(uploadType, new PortWatcher(new USBWatcher(), tagFactory), new Parser(),
                 new FileObjectStore(fileNames), new FileObjectDependentFactory(parameterMapLoader), parameterMapLoader, console);
             return (ProgramReturnCodes)uploadType.GetMethod("CommandLineApp").Invoke(upload, new[] { parsed });
         }

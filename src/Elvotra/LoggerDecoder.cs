@@ -1,4 +1,4 @@
-using Elvotra.PELTATIA;
+using PELTATIA;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -148,7 +148,7 @@ namespace Elvotra
 					}
 					else
 					{
-						int percentage = DirectControlValueCalculator.DimValueToPercentage(opcode, false);
+						int percentage = (int)DirectControlValueCalculator.DimValueToPercentage(opcode, false);
 						return String.Format("" + commandTo + ": level = {0} ({1} %)", opcode, percentage);
 					}
 				}

@@ -33,5 +33,8 @@ namespace driver_config_common
         public string InstallationConfigFilesPath { get; }
         public string LogFilesPath { get; }
         public Version AppVersion { get; }
+
+        // the tag files of the NFC reader stand-in that --enable-file-nfc selects
+        public static string NFCFileDoubleFolder { get; } = Path.Combine(AppContext.BaseDirectory, "NFCFileDouble");
     }
 }

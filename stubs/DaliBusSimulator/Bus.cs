@@ -74,6 +74,7 @@ namespace DaliBusSimulator
                     }
                 }
 
+                LogFrames(payload, answers);
                 if (query)
                 {
                     replies.Add(BackwardFrame(answers));

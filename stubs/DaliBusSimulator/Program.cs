@@ -1,28 +1,33 @@
 // Stand-in for the DALI bus adapter and its control gear (a device), not the product's code.
-// Serves the adapter wire protocol ([length][payload] both ways) on a serial port path.
+// Serves the adapter wire protocol ([length][payload] both ways) on one or more serial port paths.
 using System;
 using System.IO;
+using System.Collections.Generic;
 using System.Runtime.InteropServices;
+using System.Threading;
 
 namespace DaliBusSimulator
 {
     public static class Program
     {
-        static IPortChannel _channel;
+        static readonly List<IPortChannel> _channels = new List<IPortChannel>();
+        static readonly object _saveLock = new object();
         static PosixSignalRegistration _sigterm;
         static PosixSignalRegistration _sigint;
+        static Bus _bus;
+        static string _savePath;
+        static string _saved;
 
         static int Usage()
         {
-            Console.Error.WriteLine("usage: DaliBusSimulator --bus <bus.json> --port <path> [--save <state.json>]");
+            Console.Error.WriteLine("usage: DaliBusSimulator --bus <bus.json> --port <path> [--port <path> ...] [--save <state.json>]");
             return 1;
         }
 
         public static int Main(string[] args)
         {
             string busPath = null;
-            string portPath = null;
-            string savePath = null;
+            var portPaths = new List<string>();
             for (int i = 0; i < args.Length; i++)
             {
                 if (i + 1 >= args.Length)
@@ -35,44 +40,70 @@ namespace DaliBusSimulator
                         busPath = args[++i];
                         break;
                     case "--port":
-                        portPath = args[++i];
+                        portPaths.Add(args[++i]);
                         break;
                     case "--save":
-                        savePath = args[++i];
+                        _savePath = args[++i];
                         break;
                     default:
                         return Usage();
                 }
             }
-            if (busPath == null || portPath == null)
+            if (busPath == null || portPaths.Count == 0)
             {
                 return Usage();
             }
 
-            Bus bus = Bus.Load(busPath);
-            string saved = null;
-            if (savePath != null)
+            _bus = Bus.Load(busPath);
+            if (_savePath != null)
             {
-                saved = bus.ToJson();
-                bus.Save(savePath);
+                _saved = _bus.ToJson();
+                _bus.Save(_savePath);
             }
 
-            if (OperatingSystem.IsWindows())
+            foreach (string portPath in portPaths)
             {
-                _channel = new SerialChannel(portPath);
+                _channels.Add(OperatingSystem.IsWindows() ? new SerialChannel(portPath) : new PseudoTerminal(portPath));
             }
-            else
+            if (!OperatingSystem.IsWindows())
             {
-                _channel = new PseudoTerminal(portPath);
                 _sigterm = PosixSignalRegistration.Create(PosixSignal.SIGTERM, OnSignal);
                 _sigint = PosixSignalRegistration.Create(PosixSignal.SIGINT, OnSignal);
             }
-            Console.Out.WriteLine("READY " + portPath);
+            Console.Out.WriteLine("READY " + string.Join(" ", portPaths));
             Console.Out.Flush();
 
+            // One connection per port, all on the same bus
+            var threads = new List<Thread>();
+            foreach (IPortChannel channel in _channels)
+            {
+                var thread = new Thread(() => Serve(channel));
+                thread.Start();
+                threads.Add(thread);
+            }
+            foreach (Thread thread in threads)
+            {
+                thread.Join();
+            }
+            return 0;
+        }
+
+        static void Serve(IPortChannel channel)
+        {
+            var writeLock = new object();
+            bool logging = false;
+            // Frames of every connection go to this one while its logging is on
+            Action<byte[]> report = packet =>
+            {
+                if (logging)
+                {
+                    Write(channel, packet, writeLock);
+                }
+            };
+            _bus.FrameLogged += report;
             while (true)
             {
-                int length = _channel.ReadByte();
+                int length = channel.ReadByte();
                 if (length < 0)
                 {
                     break;
@@ -85,7 +116,7 @@ namespace DaliBusSimulator
                 bool complete = true;
                 for (int i = 0; i < length; i++)
                 {
-                    int b = _channel.ReadByte();
+                    int b = channel.ReadByte();
                     if (b < 0)
                     {
                         complete = false;
@@ -97,34 +128,55 @@ namespace DaliBusSimulator
                 {
                     break;
                 }
-                foreach (var reply in bus.Process(payload))
+                if (Bus.IsLoggingSwitch(payload))
                 {
-                    var wire = new byte[reply.Length + 1];
-                    wire[0] = (byte)reply.Length;
-                    Array.Copy(reply, 0, wire, 1, reply.Length);
-                    _channel.Write(wire);
+                    logging = payload[2] == 1;
                 }
-                if (savePath != null)
+                foreach (var reply in _bus.Process(payload))
                 {
-                    // Written only when the gear's stored state changed.
-                    string json = bus.ToJson();
-                    if (json != saved)
-                    {
-                        bus.Save(savePath);
-                        saved = json;
-                    }
+                    Write(channel, reply, writeLock);
+                }
+                Save();
+            }
+            _bus.FrameLogged -= report;
+            channel.Dispose();
+        }
+
+        static void Write(IPortChannel channel, byte[] payload, object writeLock)
+        {
+            var wire = new byte[payload.Length + 1];
+            wire[0] = (byte)payload.Length;
+            Array.Copy(payload, 0, wire, 1, payload.Length);
+            lock (writeLock)
+            {
+                channel.Write(wire);
+            }
+        }
+
+        static void Save()
+        {
+            if (_savePath == null)
+            {
+                return;
+            }
+            lock (_saveLock)
+            {
+                // Written only when the gear's stored state changed.
+                string json = _bus.ToJson();
+                if (json != _saved)
+                {
+                    _bus.Save(_savePath);
+                    _saved = json;
                 }
             }
-            _channel.Dispose();
-            return 0;
         }
 
         static void OnSignal(PosixSignalContext context)
         {
-            // Removes the link; the default handling then ends the process.
-            if (_channel != null)
+            // Removes the links; the default handling then ends the process.
+            foreach (IPortChannel channel in _channels)
             {
-                _channel.Dispose();
+                channel.Dispose();
             }
         }
     }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO.Ports;
 using NLog;
 
@@ -6,17 +7,22 @@ namespace driver_config_common.Ports
 {
     /// <summary>
     /// DALI adapter on a serial port (COMx, or any serial device path). 19200 baud with the
-    /// port's default line settings, 1 s read and write timeouts.
+    /// port's default line settings, 1 s read and write timeouts. Bus logging packets that come
+    /// while a reply is read are set aside for the poller.
     /// </summary>
-    public class PortSerial : ICompatibleDaliPort, IDaliFramePort
+    public class PortSerial : ICompatibleDaliPort, IDaliFramePort, IDaliActivityPort
     {
         private static readonly Logger logger = LogManager.GetCurrentClassLogger();
 
         const int BAUD_RATE = 19200;
         const int TIMEOUT_MS = 1000;
+        const byte LOG_PACKET = 0x83;
 
         private readonly string portName;
         private SerialPort serialPort;
+        private readonly object readLock = new object();
+        private readonly Queue<byte[]> activity = new Queue<byte[]>();
+        private readonly Queue<byte[]> replies = new Queue<byte[]>();
 
         public PortSerial(string portName)
         {
@@ -91,7 +97,52 @@ namespace driver_config_common.Ports
             serialPort.Write(buffer, 0, buffer.Length);
         }
 
+        void IDaliActivityPort.SetLogging(bool on)
+        {
+            Send(new byte[] { 0x82, 0x02, (byte)(on ? 0x01 : 0x00) });
+            Recv();
+        }
+
+        /// <summary>
+        /// A packet set aside, else one that has arrived; a reply read here waits for Recv.
+        /// </summary>
+        byte[] IDaliActivityPort.RecvActivity()
+        {
+            lock (readLock)
+            {
+                if (activity.Count == 0 && serialPort.BytesToRead > 0)
+                {
+                    byte[] packet = ReadPacket();
+                    (IsActivity(packet) ? activity : replies).Enqueue(packet);
+                }
+                return activity.Count > 0 ? activity.Dequeue() : null;
+            }
+        }
+
+        private static bool IsActivity(byte[] packet)
+        {
+            return packet != null && packet[0] == LOG_PACKET;
+        }
+
         private byte[] Recv()
+        {
+            lock (readLock)
+            {
+                if (replies.Count > 0)
+                {
+                    return replies.Dequeue();
+                }
+                byte[] packet = ReadPacket();
+                while (IsActivity(packet))
+                {
+                    activity.Enqueue(packet);
+                    packet = ReadPacket();
+                }
+                return packet;
+            }
+        }
+
+        private byte[] ReadPacket()
         {
             // The first byte is the reply length; a timeout on any byte throws TimeoutException
             int length = serialPort.ReadByte();

@@ -28,7 +28,9 @@ namespace driver_config_common.src.Driver.Config
             {
                 FeatureGroupScripts dali = group.Value.DaliScripts;
                 var daliScripts = new GroupHWInterfaceScripts(new Script(dali?.Read), new Script(dali?.Write));
-                scriptGroups[group.Key] = new ScriptGroup(daliScripts, null, group.Value.ParameterLinks);
+                FeatureGroupScripts nfc = group.Value.NfcScripts;
+                var nfcScripts = new GroupHWInterfaceScripts(new Script(nfc?.Read), new Script(nfc?.Write));
+                scriptGroups[group.Key] = new ScriptGroup(daliScripts, nfcScripts, group.Value.ParameterLinks);
                 groupTypes[group.Key] = group.Value.Type;
             }
         }

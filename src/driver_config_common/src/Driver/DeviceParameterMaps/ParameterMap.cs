@@ -9,6 +9,8 @@ namespace driver_config_common.src.Driver.DeviceParameterMaps
     public class ParameterMap
     {
         public List<ParameterMapEntry> Parameters { get; set; } = new List<ParameterMapEntry>();
+        // where a driver's identity lies on its NFC tag
+        public List<BootstrapEntry> Bootstrap { get; set; } = new List<BootstrapEntry>();
     }
 
     public class ParameterMapEntry

@@ -27,6 +27,8 @@ namespace driver_config_common.src.Driver.Features
         public TestConfigurations TestConfigurations { get; set; }
         public GroupDescription Description { get; set; }
         public FeatureGroupScripts DaliScripts { get; set; }
+        // the same step forms, their memory steps acting on the tag's memory
+        public FeatureGroupScripts NfcScripts { get; set; }
         public ParameterLinks ParameterLinks { get; set; }
     }
 

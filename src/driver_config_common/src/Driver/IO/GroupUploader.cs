@@ -5,7 +5,8 @@ using driver_config_common.src.DriverInterfaces.DALI;
 namespace driver_config_common.src.Driver.IO
 {
     /// <summary>
-    /// Writes feature groups to one logical control gear by running their DALI write scripts.
+    /// Writes feature groups to one logical control gear by running their DALI write scripts,
+    /// or to its tag memory by running their NFC write scripts.
     /// </summary>
     public class GroupUploader
     {
@@ -25,7 +26,7 @@ namespace driver_config_common.src.Driver.IO
             foreach (ScriptGroup group in groups)
             {
                 var scratch = new InstanceConfig(new Dictionary<string, dynamic>(config.AsDictionary));
-                parser.ParseScripts(new[] { group.dali_scripts.write }, scratch, parameterOperator, null, endpoint);
+                parser.ParseScripts(new[] { group.GetScripts(parameterOperator).write }, scratch, parameterOperator, null, endpoint);
             }
         }
     }

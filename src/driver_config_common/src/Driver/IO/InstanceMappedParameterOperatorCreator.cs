@@ -4,6 +4,7 @@ using System.Linq;
 using driver_config_common.src.Driver.DeviceParameterMaps;
 using driver_config_common.src.DriverInterfaces;
 using driver_config_common.src.DriverInterfaces.DALI;
+using driver_config_common.src.DriverInterfaces.NFC;
 using NLog;
 
 namespace driver_config_common.src.Driver.IO
@@ -20,9 +21,10 @@ namespace driver_config_common.src.Driver.IO
         private readonly Dictionary<string, ParameterMapEntry> entries;
         private readonly bool logSteps;
 
-        public DaliParameterOperator(IDaliEndpoint endpoint, ParameterMap map, bool logSteps)
+        public DaliParameterOperator(IDaliEndpoint endpoint, ParameterMap map, bool logSteps, NFCBuffer nfcBuffer = null)
         {
             Endpoint = endpoint;
+            NfcBuffer = nfcBuffer;
             this.logSteps = logSteps;
             entries = new Dictionary<string, ParameterMapEntry>();
             foreach (ParameterMapEntry entry in map?.Parameters ?? new List<ParameterMapEntry>())
@@ -32,6 +34,8 @@ namespace driver_config_common.src.Driver.IO
         }
 
         public IDaliEndpoint Endpoint { get; }
+        // the tag memory the NFC scripts act on; null on DALI
+        public NFCBuffer NfcBuffer { get; }
 
         /// <summary>
         /// Resolves "Name.DaliBank" or "Name.DaliAddress" of a map entry.
@@ -74,11 +78,17 @@ namespace driver_config_common.src.Driver.IO
     public static class InstanceMappedParameterOperatorCreator
     {
         /// <summary>
-        /// The operator for instance: its logical control gear's endpoint and the part of map
-        /// that belongs to it. Throws KeyNotFoundException when the instance has no endpoint.
+        /// The operator for instance: its logical control gear's endpoint, or the device's tag,
+        /// and the part of map that belongs to it. Throws KeyNotFoundException when the instance
+        /// has neither.
         /// </summary>
         public static (DaliParameterOperator, IDaliEndpoint) Create(HardwareInterfaces interfaces, ParameterMap map, bool logSteps, GroupInstance instance)
         {
+            if (interfaces.NfcTag != null)
+            {
+                ParameterMap tagMap = new ParameterMapFilter().GetMapForGroupInstance(instance, map ?? new ParameterMap());
+                return (new DaliParameterOperator(null, tagMap, logSteps, interfaces.NfcBuffer), null);
+            }
             IDaliEndpoint endpoint = FindEndpoint(interfaces, instance);
             if (endpoint == null)
             {
@@ -113,6 +123,14 @@ namespace driver_config_common.src.Driver.IO
                 return first;
             }
             return endpoints.Values.First();
+        }
+
+        /// <summary>
+        /// Whether the hardware reaches instance: through the device's tag, or a DALI endpoint.
+        /// </summary>
+        public static bool Reaches(HardwareInterfaces interfaces, GroupInstance instance)
+        {
+            return interfaces.NfcTag != null || FindEndpoint(interfaces, instance) != null;
         }
 
         public static bool IsChannel(GroupInstance instance)

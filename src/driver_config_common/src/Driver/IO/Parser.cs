@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using driver_config_common.src.Driver.Config;
+using driver_config_common.src.DriverInterfaces;
 using driver_config_common.src.DriverInterfaces.DALI;
 using Newtonsoft.Json.Linq;
 
@@ -34,7 +35,8 @@ namespace driver_config_common.src.Driver.IO
 
         /// <summary>
         /// Runs the scripts in order. Hardware steps go to endpoint, or to the operator's endpoint
-        /// when endpoint is null; sharedVariables (may be null) is only read.
+        /// when endpoint is null; memory steps go to the operator's tag memory when it has one.
+        /// sharedVariables (may be null) is only read.
         /// </summary>
         public void ParseScripts(IEnumerable<Script> scripts, IDynamicVariables variables, DaliParameterOperator parameterOperator,
             IDynamicVariables sharedVariables, IDaliEndpoint endpoint)
@@ -96,16 +98,16 @@ namespace driver_config_common.src.Driver.IO
                     c.Gear.SetDTR16(c.UInt16(step[1]));
                     break;
                 case "ReadMemory":
-                    c.Variables.SetValue(Name(step, 3), (long)c.Gear.ReadMemory(c.Byte(step[1]), c.Byte(step[2])), true);
+                    c.Variables.SetValue(Name(step, 3), (long)c.Memory.ReadMemory(c.Byte(step[1]), c.Byte(step[2])), true);
                     break;
                 case "ReadMemory16":
-                    c.Variables.SetValue(Name(step, 3), (long)c.Gear.ReadMemory16(c.Byte(step[1]), c.Byte(step[2])), true);
+                    c.Variables.SetValue(Name(step, 3), (long)c.Memory.ReadMemory16(c.Byte(step[1]), c.Byte(step[2])), true);
                     break;
                 case "WriteMemory":
-                    c.Gear.WriteMemory(c.Byte(step[1]), c.Byte(step[2]), c.Byte(step[3]));
+                    c.Memory.WriteMemory(c.Byte(step[1]), c.Byte(step[2]), c.Byte(step[3]));
                     break;
                 case "WriteMemory16":
-                    c.Gear.WriteMemory16(c.Byte(step[1]), c.Byte(step[2]), c.UInt16(step[3]));
+                    c.Memory.WriteMemory16(c.Byte(step[1]), c.Byte(step[2]), c.UInt16(step[3]));
                     break;
                 case "ReadRAM":
                     c.Variables.SetValue(Name(step, 2), (long)c.Gear.ReadRAM(c.Byte(step[1])), true);
@@ -209,6 +211,9 @@ namespace driver_config_common.src.Driver.IO
             public IDynamicVariables Variables { get; }
             public DaliParameterOperator Operator { get; }
             public IDynamicVariables Shared { get; }
+
+            // the tag memory when the scripts run on a tag, else the gear's memory banks
+            public IMemoryBanks Memory => (IMemoryBanks)Operator?.NfcBuffer ?? Gear;
 
             public IDaliEndpoint Gear
             {

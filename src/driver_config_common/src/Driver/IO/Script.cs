@@ -46,6 +46,12 @@ namespace driver_config_common.src.Driver.IO
 
         public GroupHWInterfaceScripts dali_scripts { get; }
         public GroupHWInterfaceScripts nfc_scripts { get; }
+
+        // the NFC scripts when the operator acts on a tag, else the DALI scripts
+        public GroupHWInterfaceScripts GetScripts(DaliParameterOperator parameterOperator)
+        {
+            return parameterOperator?.NfcBuffer != null ? nfc_scripts : dali_scripts;
+        }
         public ParameterLinks links { get; }
     }
 

@@ -64,7 +64,7 @@ namespace driver_config_common.src.Driver.IO
                 var instances = new Dictionary<GroupInstance, IInstanceConfig>();
                 foreach (var instance in description.ModeDescriptions[mode])
                 {
-                    if (InstanceMappedParameterOperatorCreator.FindEndpoint(hw, instance.Key) == null)
+                    if (!InstanceMappedParameterOperatorCreator.Reaches(hw, instance.Key))
                     {
                         logger.Info($"Instance {instance.Key} of mode {mode} has no control gear (access {access}), not read");
                         continue;

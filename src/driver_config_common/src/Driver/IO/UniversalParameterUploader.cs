@@ -67,8 +67,7 @@ namespace driver_config_common.src.Driver.IO
                         continue;
                     }
 
-                    IDaliEndpoint endpoint = InstanceMappedParameterOperatorCreator.FindEndpoint(hw, instance.Key);
-                    if (endpoint == null)
+                    if (!InstanceMappedParameterOperatorCreator.Reaches(hw, instance.Key))
                     {
                         if (access == ParameterAccessibility.OneChannelOnly)
                         {

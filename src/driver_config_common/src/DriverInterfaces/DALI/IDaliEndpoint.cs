@@ -9,7 +9,7 @@ namespace driver_config_common.src.DriverInterfaces.DALI
     /// answer throws DaliPortHelper.NoResponseException, several answers throw
     /// DaliPortHelper.MultipleResponseException (except where a member says otherwise).
     /// </summary>
-    public interface IDaliEndpoint
+    public interface IDaliEndpoint : IMemoryBanks
     {
         /// <summary>
         /// Address byte form: 2s+1 for DALI short address s, 0xFF broadcast, 0xFD gear without
@@ -27,12 +27,6 @@ namespace driver_config_common.src.DriverInterfaces.DALI
         void SetDTR2(byte value);
         // Low byte to DTR0, high byte to DTR1
         void SetDTR16(ushort value);
-
-        byte ReadMemory(byte bank, byte location);
-        // LSB at location, MSB at location + 1
-        ushort ReadMemory16(byte bank, byte location);
-        void WriteMemory(byte bank, byte location, byte data);
-        void WriteMemory16(byte bank, byte location, ushort data);
 
         byte ReadE2(byte location);
         byte ReadRAM(byte location);

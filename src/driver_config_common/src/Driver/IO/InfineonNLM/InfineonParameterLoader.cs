@@ -14,14 +14,15 @@ namespace driver_config_common.src.Driver.IO.InfineonNLM
         }
 
         /// <summary>
-        /// Runs the DALI read script of each group in order into one new instance configuration.
+        /// Runs the DALI read script (on a tag the NFC one) of each group in order into one new
+        /// instance configuration.
         /// </summary>
         public IInstanceConfig LoadInstance(IParser parser, IEnumerable<ScriptGroup> groups, DaliParameterOperator parameterOperator, IDaliEndpoint endpoint)
         {
             var config = new InstanceConfig();
             foreach (ScriptGroup group in groups)
             {
-                parser.ParseScripts(new[] { group.dali_scripts.read }, config, parameterOperator, null, endpoint);
+                parser.ParseScripts(new[] { group.GetScripts(parameterOperator).read }, config, parameterOperator, null, endpoint);
             }
             return config;
         }
