@@ -1,5 +1,5 @@
 using driver_config_common.src.DriverInterfaces.DALI;
-using FenviNor.PELTATIA;
+using PELTATIA;
 using NLog;
 using System;
 

@@ -1,10 +1,6 @@
-using driver_config_common.src.Device;
 using driver_config_common.src.Driver;
 using driver_config_common.src.DriverInterfaces.DALI;
 using PELTATIA;
-using PELTATIA.DALI;
-using PELTATIA.View.Util;
-using FenviNor.Except;
 using NLog;
 using System;
 using System.Windows;

@@ -48,6 +48,8 @@ namespace DaliBusSimulator
         public Levels Levels { get; set; } = new Levels();
         // Only for device type 8
         public Colour Colour { get; set; }
+        // Device type 6 answers; a gear of another type that has it answers them too.
+        public Led Led { get; set; }
 
         // Volatile state, not part of the bus file
         [JsonIgnore] public byte Dtr0;
@@ -257,6 +259,10 @@ namespace DaliBusSimulator
             EndWriteAccess();
             if (data >= 0xE0)
             {
+                if (enabledType == 6 && (DeviceType == 6 || Led != null))
+                {
+                    return ExtendedLed(frame, Led ?? new Led());
+                }
                 return enabledType == DeviceType ? Extended(frame) : NoAnswer;
             }
             return Command(frame);
@@ -520,6 +526,21 @@ namespace DaliBusSimulator
             return value;
         }
 
+        // Device type 6 queries; they reach here only right after ENABLE DEVICE TYPE 6.
+        static int ExtendedLed(Frame frame, Led led)
+        {
+            switch (frame.Data)
+            {
+                case 0xEE: // QUERY DIMMING CURVE
+                    return led.DimmingCurve;
+                case 0xF1: // QUERY FAILURE STATUS
+                    return led.FailureStatus;
+                case 0xFF: // QUERY EXTENDED VERSION NUMBER
+                    return led.ExtendedVersion;
+            }
+            return NoAnswer;
+        }
+
         // Device type 8 commands; they reach here only right after ENABLE DEVICE TYPE 8.
         int Extended(Frame frame)
         {
@@ -535,16 +556,16 @@ namespace DaliBusSimulator
                 case 0xE7: // SET TEMPORARY COLOUR TEMPERATURE
                     TemporaryTcMirek = (Dtr1 << 8) | Dtr0;
                     return NoAnswer;
-                case 0xF7: // QUERY GEAR FEATURES: automatic activation
-                    return 0x01;
+                case 0xF7: // QUERY GEAR FEATURES/STATUS
+                    return Colour.GearFeatures;
                 case 0xF8: // QUERY COLOUR STATUS: colour temperature active
                     return 0x20;
-                case 0xF9: // QUERY COLOUR TYPE FEATURES: colour temperature capable
-                    return 0x02;
+                case 0xF9: // QUERY COLOUR TYPE FEATURES
+                    return Colour.TypeFeatures;
                 case 0xFA: // QUERY COLOUR VALUE
                     return QueryColourValue();
                 case 0xFF: // QUERY EXTENDED VERSION NUMBER
-                    return 0x02;
+                    return Colour.ExtendedVersion;
             }
             return NoAnswer;
         }

@@ -1,6 +1,5 @@
 using driver_config_common.src.Driver;
 using driver_config_common.src.Driver.Features;
-using FenviNor.ViewModels.Controls;
 using System;
 using System.Globalization;
 

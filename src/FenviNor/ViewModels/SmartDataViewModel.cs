@@ -90,8 +90,8 @@ namespace FenviNor.ViewModels
         {
             internal_smartDataList = new List<(SmartDataEntryCell, Action, string)>()
             {
-                (new SmartDataEntryCell(new SmartDataEntry(DriverMode.Absolute, "Channel 1", "Parameter 1", "A", 12345.6.ToString(), false), null), null, null),
-                (new SmartDataEntryCell(new SmartDataEntry(DriverMode.Absolute, "Channel 1", "Parameter 1", "x", 55d, false), null), null, null),
+                (new SmartDataEntryCell(new SmartDataEntry(DriverMode.Absolute, "Channel 1", "Parameter 1", "A", 12345.6.ToString(), false, null), null), null, null),
+                (new SmartDataEntryCell(new SmartDataEntry(DriverMode.Absolute, "Channel 1", "Parameter 1", "x", 55d, false, null), null), null, null),
             };
             DaliAutomaticSmartDataUpdateCheckboxEnabled = true;
         }

@@ -1,0 +1,59 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using driver_config_common.src.Driver.AutoParameters;
+using driver_config_common.src.Driver.DeviceParameterMaps;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// ConfigToHistogramMapper and HistogramRenderer hand out WPF images, so these tests stop at
+    /// the plot their generator builds from the counters.
+    /// </summary>
+    public class PeltatiaHistogramTests
+    {
+        static List<ScottPlot.Plottable.Bar> Bars(string method, params object[] args)
+        {
+            var plot = (ScottPlot.Plot)ReadDriver.Call(ReadDriver.New("FenviNor.Visualization.Histograms.DriverHistogramPlotGenerator"), method, args);
+            return plot.GetPlottables().Single().Bars;
+        }
+
+        [Fact]
+        public void StatisticsCounters_BecomeBinsOverflowsAndExtraBin_BelowWpf()
+        {
+            using var driver = new ReadDriver();
+
+            var statistics = driver.AutoBuilder.BuildStatisticsParams(ReadDriver.Instance, driver.Map).Single();
+            double Value(string id) => Convert.ToDouble(driver.Channel.GetValue(id, true));
+            var bars = Bars("GenerateWithOverflowsAndExtraBin", statistics.Edges, statistics.CountIds.Select(Value).ToArray(),
+                statistics.ExtraBin.Label, Value(statistics.ExtraBin.Id), statistics.XLabel);
+
+            Assert.Equal(new double[] { 120, 600, 5, 30, 7 }, bars.Select(b => b.Value));
+            Assert.Equal(new double[] { 30, 50, 10, 70, 104 }, bars.Select(b => b.Position));
+            Assert.All(bars, b => Assert.Equal(20, b.Thickness));
+        }
+
+        [Fact]
+        public void DefinedEdges_GiveOneBarPerBinAcrossIt()
+        {
+            var bars = Bars("GenerateWithDefinedEdges", new double[] { 0, 10, 30 }, new double[] { 4, 6 }, "x");
+
+            Assert.Equal(new[] { (4d, 5d, 10d), (6d, 20d, 20d) }, bars.Select(b => (b.Value, b.Position, b.Thickness)));
+        }
+
+        [Theory]
+        [InlineData("a,b,x", true)]
+        [InlineData("a,b", false)]
+        [InlineData("a,x", false)]
+        public void Statistics_SelectedOnlyWhenMapNamesEveryCounterAndTheExtraBin(string mapNames, bool selected)
+        {
+            var statistics = new StatisticsParameter { CountIds = new[] { "a", "b" }, ExtraBin = new StatisticsExtraBin { Id = "x" } };
+
+            var result = new AutoParameterSelector(new List<IBasedOnParameterIds> { statistics })
+                .Select(mapNames.Split(',').Select(n => new ParameterMapEntry { Name = n }).ToList(), true);
+
+            Assert.Equal(selected, result.Contains(statistics));
+        }
+    }
+}
