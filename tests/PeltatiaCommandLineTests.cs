@@ -110,6 +110,8 @@ namespace Tests
             Assert.Equal(20, (int)gear["levels"]["min"]);
             Assert.Equal(700, SimulatorProcess.Byte(gear, 5, 3) | SimulatorProcess.Byte(gear, 5, 4) << 8);
             Assert.Equal(1, SimulatorProcess.Byte(gear, 5, 6) & 3);
+            Assert.Equal(200, SimulatorProcess.Byte(gear, 5, 7));
+            Assert.Equal(1050, SimulatorProcess.Byte(gear, 5, 14) | SimulatorProcess.Byte(gear, 5, 15) << 8);
         }
 
         [Fact]
@@ -121,6 +123,7 @@ namespace Tests
             Assert.Equal(150, (int)sim.Gear(200001, 5)["levels"]["systemFailure"]);
             Assert.Equal(100, (int)sim.Gear(200001, 6)["levels"]["powerOn"]);
             Assert.Equal(0, SimulatorProcess.Byte(sim.Gear(200001, 5), 1, 7));
+            Assert.Equal(800, SimulatorProcess.Byte(sim.Gear(200001, 5), 7, 17) | SimulatorProcess.Byte(sim.Gear(200001, 5), 7, 18) << 8);
 
             Assert.Equal(ProgramReturnCodes.SUCCESS, Run(Example("two-channel-one-address.json"), "-p", sim.PortPath, "-a", "5,6"));
             Assert.Equal(1, SimulatorProcess.Byte(sim.Gear(200001, 5), 1, 7));

@@ -1,6 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
-using FenviNor.Views.ExpanderHeaderUtils;
+using static FenviNor.Views.ExpanderHeaderUtils;
 
 namespace Elvotra;
 

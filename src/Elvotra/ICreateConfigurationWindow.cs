@@ -1,6 +1,5 @@
 using driver_config_common.src.Driver;
 using driver_config_common.src.DriverInterfaces.DALI;
-using FenviNor.Driver;
 using FenviNor.Views;
 using System;
 

@@ -1,9 +1,6 @@
 using Elvotra;
-using FenviNor.SubFactories;
-using FenviNor.DaliDriverFiles;
 using FenviNor.Views;
 using System.Collections.Generic;
-using FenviNor.Factories;
 
 namespace Elvotra
 {

@@ -1,6 +1,5 @@
 using driver_config_common.src.Driver;
 using driver_config_common.src.Driver.Config;
-using driver_config_common.src.Driver.Properties;
 using System;
 
 namespace FenviNor

@@ -6,7 +6,7 @@ using driver_config_common.src.Driver;
 using driver_config_common.src.Driver.Config;
 using driver_config_common.src.Driver.IO;
 using driver_config_common.src.Driver.Parameters;
-using FenviNor.PELTATIA;
+using PELTATIA;
 using NLog;
 
 namespace FenviNor
@@ -70,7 +70,7 @@ namespace FenviNor
 						if (entry.clamp_info.OverrideValue != current)
 						{
 							//can't call dependent_instanceconfig.SetValueWithVariableModRecursive, because this loop also modifies displayedConfig - would cause "Collection was modified" exception
-							long newValue = entry.clamp_info.createClamper().Clamp(current).Value;
+							long newValue = entry.clamp_info.createClamper().Clamp((long?)current).Value;
 
 							changed_vars.Add((dependent_instanceconfig, entry.parameter_id, newValue));
 						}

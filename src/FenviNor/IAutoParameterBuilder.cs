@@ -3,7 +3,6 @@ using driver_config_common.src.Driver.AutoParameters;
 using driver_config_common.src.Driver.Config;
 using driver_config_common.src.Driver.DeviceParameterMaps;
 using driver_config_common.src.Driver.Features;
-using driver_config_common.src.Driver.UI_Parameters;
 using System.Collections.Generic;
 
 namespace FenviNor

@@ -3,13 +3,7 @@ using driver_config_common.src.Driver.AutoParameters;
 using driver_config_common.src.Driver.Config;
 using driver_config_common.src.Driver.DeviceParameterMaps;
 using driver_config_common.src.Driver.Features;
-using driver_config_common.src.Driver.Features.Reports;
-using driver_config_common.src.Driver.Features.Scripted;
 using driver_config_common.src.Driver.IO;
-using driver_config_common.src.Driver.IO.InitializationReads;
-using driver_config_common.src.Driver.IO.Validations;
-using driver_config_common.src.Driver.IO.Writes;
-using driver_config_common.src.Protocols.DALI.Bus;
 using System.Net.NetworkInformation;
 
 namespace FenviNor

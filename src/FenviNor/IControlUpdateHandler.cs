@@ -1,8 +1,6 @@
 using driver_config_common.src.Driver;
-using driver_config_common.src.Driver.Features.Scripted;
 using driver_config_common.src.Driver.IO;
 using PELTATIA;
-using FenviNor.Exceptions;
 using FenviNor.ViewModels.Controls;
 using NLog;
 

@@ -1,12 +1,6 @@
 using driver_config_common.src.Driver;
-using driver_config_common.src.Driver.Availability;
 using driver_config_common.src.Driver.Features;
-using driver_config_common.src.Driver.UI_Parameters;
 using PELTATIA;
-using FenviNor.Driver;
-using FenviNor.Except;
-using FenviNor.Factories;
-using FenviNor.Util;
 using FenviNor.ViewModels.Controls;
 using NLog;
 using System;
@@ -33,7 +27,7 @@ namespace FenviNor
             DriverMode currentDriverMode,
             Dictionary<DriverMode, Dictionary<GroupInstance, driver_config_common.src.Driver.Config.IInstanceConfig>>? main_config,
             Action<DriverMode, GroupInstance, IControlModel, string, object> handleControlModelUpdated,
-            Action<(string, string)> groupInfoButtonPressed
+            Action<(string groupName, string tooltip)> groupInfoButtonPressed
             );
     }
 }

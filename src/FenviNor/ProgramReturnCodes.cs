@@ -24,6 +24,8 @@ namespace FenviNor
         ERROR_COULD_NOT_APPLY_CHANGE = 16,
         ERROR_WRITE_TO_FILE = 17,
         ERROR_MISSING_MODE_INFORMATION = 18,
+        // returned by ModConfig when a modified configuration fails the controls' validation
+        ERROR_RESULTING_MODIFIED_CONFIGURATION_NOT_VALID = 19,
         ERROR_QUERY_UPDATE_INFO = 200,
         INFO_UPDATE_AVAILABLE = 201,
     }

@@ -1,7 +1,6 @@
 using driver_config_common.src.Driver;
 using PELTATIA;
 using FenviNor.ViewModels.Controls;
-using FenviNor.ViewModels.Groups;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Windows;

@@ -30,7 +30,7 @@ namespace PELTATIA
             // The range is held in model units, so the view value is converted down first, clamped
             // there, and converted back up for display.
             long ModelClamped = converter.VMToModel(to_clamp);
-            return converter.ModelToVM(Convert.ToInt64(clamper.Clamp(ModelClamped)));
+            return converter.ModelToVM(Convert.ToInt64(clamper.Clamp((long?)ModelClamped)));
         }
     }
 
@@ -54,7 +54,7 @@ namespace PELTATIA
             // The clamp happens on the whole-number model value, so the returned double is
             // whatever the converter maps that model value back to.
             long ModelClamped = converter.VMToModelLong(to_clamp);
-            return converter.ModelToVMDouble(Convert.ToInt64(clamper.Clamp(ModelClamped)));
+            return converter.ModelToVMDouble(Convert.ToInt64(clamper.Clamp((long?)ModelClamped)));
         }
     }
 }

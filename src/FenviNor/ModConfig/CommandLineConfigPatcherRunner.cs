@@ -117,7 +117,7 @@ namespace FenviNor.ModConfig
                                 instance,
                                 cm,
                                 param_id,
-                                new_value)).ToArray();
+                                new_value), null).ToArray();
             logger.Debug("UI control tree successfully initialized");
             return entries;
         }

@@ -73,7 +73,7 @@ namespace FenviNor.UIConverters
             // stands for "no value".
             bool allows_null_value = parameter.Mask != null;
 
-            IIntegerNullableParameterClamper clamper2 = new ConvertingIntegerClamper(clamper, converter);
+            I_IntegerClamper clamper2 = new ConvertingIntegerClamper(clamper, converter);
 
             // converter == null is passed as is_passthrough, so the converter is never used in the
             // passthrough callback.

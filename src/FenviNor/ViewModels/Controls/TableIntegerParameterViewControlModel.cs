@@ -6,6 +6,7 @@ namespace FenviNor.ViewModels.Controls
 		/// Is the control enabled or greyed out
 		/// </summary>
 		bool IsEnabled { get; }
+		DipSwCurrentViewModel DipSwCurrentTableViewModel { get; }
 	}
 
 	/// <summary>

@@ -1,0 +1,9 @@
+using FenviNor.ViewModels.Controls;
+
+namespace FenviNor.ModConfig
+{
+    internal interface IFloatSetter
+    {
+        void SetFloat(ModConfigAction action, IControlModel control);
+    }
+}

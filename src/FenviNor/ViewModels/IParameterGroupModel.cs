@@ -1,0 +1,7 @@
+namespace FenviNor.ViewModels
+{
+    public interface IParameterGroupModel
+    {
+        string Name { get; }
+    }
+}

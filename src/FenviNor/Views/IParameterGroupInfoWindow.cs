@@ -1,0 +1,7 @@
+namespace FenviNor.Views
+{
+    public interface IParameterGroupInfoWindow
+    {
+        void Show();
+    }
+}
