@@ -109,8 +109,9 @@ namespace Tests
             Dictionary<uint, byte[]> blocks = new BufferWriteOptimizer(4).CalculateBlocksToWrite(hw.NfcBuffer);
 
             Assert.True(ok);
-            // bank 5 starts at byte 46: current, soft start (block 12) and three levels (block 13)
-            Assert.Equal(new uint[] { 12, 13 }, blocks.Keys.OrderBy(k => k));
+            // bank 5 starts at byte 46: current, soft start (block 12), levels (13, 14), derating level,
+            // dimming curve and dip-switch currents (14 to 16)
+            Assert.Equal(new uint[] { 12, 13, 14, 15, 16 }, blocks.Keys.OrderBy(k => k));
             Assert.True(tag.WriteFullBuffer(blocks));
             var (_, _, readBack) = Read(reader.GetElvotraTags().Single());
             var (matching, _) = new ConfigurationVerifier(product.ModeDescriptions).DoVerifyOf(config, modes, readBack, DriverMode.Single__INVALID, null);
@@ -131,7 +132,7 @@ namespace Tests
         [Theory]
         [InlineData(6, 0)]
         [InlineData(2, 1)]
-        [InlineData(5, 16)]
+        [InlineData(5, 32)]
         public void TagMemory_RefusesLocationsOutsideItsBanks(byte bank, byte location)
         {
             NFCBuffer buffer = Reader(TagFile("nfc-tag-300001.json")).GetElvotraTags().Single().GetFullBuffer();
