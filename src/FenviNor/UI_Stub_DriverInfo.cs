@@ -1,15 +1,8 @@
 using driver_config_common.src.Driver;
 using driver_config_common.src.Driver.Features;
 using driver_config_common.src.Driver.ParameterMaps;
-using FenviNor.Misc;
-using FenviNor.Services;
-using FenviNor.Services.HistoryCache.DataTypes;
 using FenviNor.ViewModels.Controls;
-using FenviNor.ViewModels.Pages;
 using FenviNor.Visualization.Histograms;
-using FenviNor.Visualization.Histograms.DataTypes;
-using FenviNor.Visualization.Statistics;
-using FenviNor.Visualization.Statistics.DataTypes;
 using Newtonsoft.Json;
 using NLog;
 using System.IO.Compression;

@@ -1,6 +1,7 @@
 using common_wpf;
 using driver_config_common;
 using driver_config_common.src;
+using driver_config_common.src.CommandLine;
 using driver_config_common.src.Driver;
 using driver_config_common.src.Driver.IO;
 using driver_config_common.src.Driver.ParameterMaps;
@@ -12,6 +13,7 @@ using driver_config_common.src.Updating;
 using PELTATIA;
 using Elvotra;
 using FenviNor;
+using FenviNor.ModConfig;
 using FenviNor.Visualization.Histograms;
 using NLog;
 using System;
@@ -107,6 +109,37 @@ namespace PELTATIA
             DriverModeFinder driverModeFinder = new DriverModeFinder();
             AvailableModeCalculator availableModeCalculator = new AvailableModeCalculator();
             PELTATIAFileObjectDependentFactory peltatiaFileObjectDependentFactory = new PELTATIAFileObjectDependentFactory();
+
+            // Any argument other than --enable-file-nfc runs the command line with these objects;
+            // no window opens and the program ends with the job's return code.
+            string[] commandLineArgs = e.Args.Where(arg => arg != "--enable-file-nfc").ToArray();
+            if (commandLineArgs.Length > 0)
+            {
+                bool selfAllocatedConsole = OpenConsole();
+                ColoredConsole console = new ColoredConsole();
+                ParseProgramArgs.ParseArgResult parsedArgs = new ParseProgramArgs(console).ParseArg(commandLineArgs);
+                ProgramReturnCodes result = parsedArgs.errorCode;
+                if (result == ProgramReturnCodes.SUCCESS && parsedArgs.checkForUpdates)
+                {
+                    result = (ProgramReturnCodes)updater.CheckForUpdates();
+                }
+                else if (result == ProgramReturnCodes.SUCCESS && parsedArgs.modifyConfigWithFileName != null)
+                {
+                    var controlChanger = new AllControlChanger(new DropdownChanger(), new TableIntegerChanger(), new FloatSetter(), new IntegerSetter(), new CheckboxClicker());
+                    result = new CommandLineConfigPatcherRunner(console,
+                        new ConfigPatcher(console, controlChanger, new PatchingTargetGenerator()),
+                        driverModeFinder,
+                        new FileLoader(parsedArgs.fileName, parsedArgs.modifyConfigWithFileName, fileObjectStore, fileObjectDependentFactory, peltatiaFileObjectDependentFactory, ioParser, console),
+                        new ConfigurationFileWriter(OutputConfigFileNamer.GetName(parsedArgs.modifyConfigOutputFileName, parsedArgs.fileName, parsedArgs.modifyConfigWithFileName), console)
+                    ).ProcessConfig();
+                }
+                else if (result == ProgramReturnCodes.SUCCESS)
+                {
+                    result = new CommandLineUpload(portWatcher, ioParser, fileObjectStore, fileObjectDependentFactory, parameterMapLoader, console).CommandLineApp(parsedArgs);
+                }
+                ShutdownConsole(selfAllocatedConsole, result);
+                return;
+            }
 
             // The about window is built and shown through the dispatcher rather than on the thread
             // that invokes this action.

@@ -2,23 +2,15 @@ namespace PELTATIA
 {
     using Elvotra;
     using driver_config_common;
-    using driver_config_common.Adapters;
     using driver_config_common.src.Driver;
     using driver_config_common.src.Driver.Config;
     using driver_config_common.src.Driver.DeviceParameterMaps;
-    using driver_config_common.src.Driver.ErrorHandler;
     using driver_config_common.src.Driver.Features;
-    using driver_config_common.src.Driver.Filters;
-    using driver_config_common.src.Driver.IO.Variables;
-    using driver_config_common.src.Driver.SmartData;
     using driver_config_common.src.DriverInterfaces;
     using driver_config_common.src.DriverInterfaces.DALI;
     using driver_config_common.src.DriverInterfaces.NFC;
     using driver_config_common.src.MVVM;
-    using driver_config_common.src.AdapterInterfaces;
     using driver_config_common.Ports;
-    using driver_config_common.src.update_system;
-    using driver_config_common.ViewModels;
     using FenviNor;
     using FenviNor.ViewModels;
     using Microsoft.Win32;
@@ -339,7 +331,7 @@ namespace PELTATIA
         {
             // Currently a failure to handle navigation away is only possible in smart data area.
 
-            return HandleNavigateAwayFromSmartDataTab(false);
+            return HandleNavigateAwayFromSmartDataTab(false, false);
         }
         #endregion
 

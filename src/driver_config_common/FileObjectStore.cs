@@ -1,7 +1,9 @@
 using System.Collections.Generic;
 using System.Collections.Immutable;
 using System.IO;
+using System.Linq;
 using driver_config_common.src.Driver;
+using driver_config_common.src.Driver.AutoParameters;
 using driver_config_common.src.Driver.Features;
 using Newtonsoft.Json;
 
@@ -17,18 +19,21 @@ namespace driver_config_common
     }
 
     /// <summary>
-    /// The feature groups (features.json) and products (products.json) the application knows.
+    /// The feature groups (features.json), products (products.json) and auto parameters
+    /// (AutoParameters.json) the application knows.
     /// </summary>
     public class DeviceDescriptions
     {
-        public DeviceDescriptions(ImmutableDictionary<string, FeatureGroup> featureGroups, IEnumerable<ProductDescription> products)
+        public DeviceDescriptions(ImmutableDictionary<string, FeatureGroup> featureGroups, IEnumerable<ProductDescription> products, List<IBasedOnParameterIds> autoParameters)
         {
             this.featureGroups = featureGroups;
             this.products = ImmutableList.CreateRange(products);
+            this.autoParameters = autoParameters;
         }
 
         public ImmutableDictionary<string, FeatureGroup> featureGroups { get; }
         public ImmutableList<ProductDescription> products { get; }
+        public List<IBasedOnParameterIds> autoParameters { get; }
     }
 
     public class FileObjectStore : IFileObjectStore
@@ -43,9 +48,10 @@ namespace driver_config_common
         public DeviceDescriptions deviceDescriptions { get; private set; }
 
         /// <summary>
-        /// Reads features.json ({ "FeatureGroups": { id: group } }) and products.json
-        /// ({ "Products": [ product ] }) from the installation config folder. Throws when either
-        /// is missing or malformed.
+        /// Reads features.json ({ "FeatureGroups": { id: group } }), products.json
+        /// ({ "Products": [ product ] }) and AutoParameters.json ({ "SmartData": [ ... ],
+        /// "Statistics": [ ... ] }) from the installation config folder. Throws when one is
+        /// missing or malformed.
         /// </summary>
         public void LoadFiles()
         {
@@ -56,7 +62,9 @@ namespace driver_config_common
             {
                 throw new InvalidDataException("Installation config files in " + folder + " lack their feature groups or products");
             }
-            deviceDescriptions = new DeviceDescriptions(features.FeatureGroups.ToImmutableDictionary(), products.Products);
+            var auto = JsonConvert.DeserializeObject<AutoParametersFile>(File.ReadAllText(Path.Combine(folder, "AutoParameters.json")));
+            deviceDescriptions = new DeviceDescriptions(features.FeatureGroups.ToImmutableDictionary(), products.Products,
+                auto.SmartData.Cast<IBasedOnParameterIds>().Concat(auto.Statistics).ToList());
         }
 
         private class FeaturesFile
@@ -67,6 +75,12 @@ namespace driver_config_common
         private class ProductsFile
         {
             public List<ProductDescription> Products { get; set; }
+        }
+
+        private class AutoParametersFile
+        {
+            public List<AutoSmartDataParameter> SmartData { get; set; }
+            public List<StatisticsParameter> Statistics { get; set; }
         }
     }
 }

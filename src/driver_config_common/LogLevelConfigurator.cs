@@ -32,5 +32,21 @@ namespace driver_config_common
             configuration.Variables["appVersion"] = fileNames.AppVersion?.ToString() ?? "";
             LogManager.Configuration = configuration;
         }
+
+        /// <summary>
+        /// Lets every logging rule write from the Trace level on.
+        /// </summary>
+        public void EnableDetailedLogging()
+        {
+            if (LogManager.Configuration == null)
+            {
+                return;
+            }
+            foreach (LoggingRule rule in LogManager.Configuration.LoggingRules)
+            {
+                rule.SetLoggingLevels(LogLevel.Trace, LogLevel.Fatal);
+            }
+            LogManager.ReconfigExistingLoggers();
+        }
     }
 }

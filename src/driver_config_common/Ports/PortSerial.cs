@@ -34,6 +34,12 @@ namespace driver_config_common.Ports
             return portName;
         }
 
+        // The adapter box shows the port by its name
+        public override string ToString()
+        {
+            return GetName();
+        }
+
         /// <summary>
         /// Opens the port and switches the adapter's bus logging off. An open port stays as it
         /// is. Any failure (no such port, no answer to the logging command) closes the port again

@@ -76,6 +76,11 @@ namespace driver_config_common.src.DriverInterfaces.DALI
             helper.SendCommand(CommandAddress, command, twice, bits);
         }
 
+        public void SetArcPower(byte level)
+        {
+            helper.SendCommand((byte)(deviceAddress & 0xFE), level);
+        }
+
         public byte SendQuery(byte command, byte bits = 16)
         {
             return helper.SendQuery(CommandAddress, command, bits);

@@ -18,6 +18,8 @@ namespace driver_config_common.src.DriverInterfaces.DALI
         byte DeviceAddress { get; }
 
         void SendCommand(byte command, bool twice = false, byte bits = 16);
+        // Direct arc power: the level goes with bit 0 of the address byte clear
+        void SetArcPower(byte level);
         byte SendQuery(byte command, byte bits = 16);
         void SendExtendedCommand(byte deviceType, byte command, bool twice = false);
         byte SendExtendedQuery(byte deviceType, byte command);

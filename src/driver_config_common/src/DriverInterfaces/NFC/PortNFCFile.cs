@@ -29,6 +29,12 @@ namespace driver_config_common.src.DriverInterfaces.NFC
             return "NFC file double";
         }
 
+        // The adapter box shows the port by its name
+        public override string ToString()
+        {
+            return GetName();
+        }
+
         public void Open()
         {
             Directory.CreateDirectory(folder);

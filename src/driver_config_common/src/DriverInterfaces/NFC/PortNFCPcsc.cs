@@ -90,6 +90,12 @@ namespace driver_config_common.src.DriverInterfaces.NFC
             return readerName;
         }
 
+        // The adapter box shows the port by its name
+        public override string ToString()
+        {
+            return GetName();
+        }
+
         public void Open()
         {
             if (context == IntPtr.Zero)
