@@ -22,6 +22,8 @@ namespace Tests
     /// Tags through the reader stand-in that --enable-file-nfc selects, read and written with the
     /// objects App builds (the window's handlers join in a later step).
     /// </summary>
+    // Both classes use the one tag folder of the file reader.
+    [Collection("NFC tag folder")]
     public class PeltatiaNfcTests
     {
         readonly FileObjectStore files;

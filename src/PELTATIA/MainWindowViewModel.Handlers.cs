@@ -589,18 +589,20 @@ namespace PELTATIA
         }
 
         /// <summary>
-        /// Every mode and instance of the product with the default values of its groups.
+        /// Every mode and instance of the product with the default values of its parameters and of
+        /// its input and test groups.
         /// </summary>
         private Dictionary<DriverMode, InstanceConfigs> CreateDefaultConfiguration(ProductDescription product)
         {
-            var config = new Dictionary<DriverMode, InstanceConfigs>();
+            var empty = product.ModeDescriptions.ToDictionary(mode => mode.Key,
+                mode => mode.Value.ToDictionary(instance => instance.Key, instance => (IInstanceConfig)new InstanceConfig()));
+            var config = new MainConfigLoader(txInfoStore, ioParser, fileObjects.deviceDescriptions.featureGroups)
+                .LoadConfigFromFile(new Configuration(product.Gtin, null, empty), product.ModeDescriptions, true);
             var defaults = new DefaultConfigurationLoader(fileObjects.deviceDescriptions.featureGroups);
             foreach (var (mode, instances) in product.ModeDescriptions)
             {
-                config[mode] = new InstanceConfigs();
                 foreach (var (instance, description) in instances)
                 {
-                    config[mode][instance] = new InstanceConfig();
                     defaults.Load(description.Groups, config[mode][instance]);
                 }
             }
