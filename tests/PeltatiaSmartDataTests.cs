@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
@@ -20,7 +19,6 @@ using Elvotra;
 using FenviNor;
 using FenviNor.Models;
 using FenviNor.ViewModels;
-using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Tests
@@ -59,10 +57,7 @@ namespace Tests
             Descriptions = files.deviceDescriptions;
             Product = new ProductDescriptionProvider(Descriptions.products).GetDeviceInfo(Endpoint.ReadGTIN(), Endpoint.ReadSwVersion(_ => false));
             Map = new ParameterMapLoader(fileNames.InstallationConfigFilesPath).GetParameterMap(Endpoint.ReadMemoryMapVersions());
-            var auto = JObject.Parse(File.ReadAllText(Path.Combine(fileNames.InstallationConfigFilesPath, "AutoParameters.json")));
-            var autoParams = auto["SmartData"].ToObject<List<AutoSmartDataParameter>>().Cast<IBasedOnParameterIds>()
-                .Concat(auto["Statistics"].ToObject<List<StatisticsParameter>>()).ToList();
-            AutoBuilder = (IAutoParameterBuilder)New("FenviNor.AutoParameterBuilder", new AutoParameterSelector(autoParams), new ParameterMapFilter());
+            AutoBuilder = (IAutoParameterBuilder)New("FenviNor.AutoParameterBuilder", new AutoParameterSelector(Descriptions.autoParameters), new ParameterMapFilter());
             scriptBuilder = (IAutoSmartParameterScriptGroupBuilder)New("FenviNor.AutoSmartParameterScriptGroupBuilder", AutoBuilder);
             store = new FeaturegroupTransactionInfoStore(Descriptions.featureGroups);
             Read();
