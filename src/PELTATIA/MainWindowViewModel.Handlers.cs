@@ -140,7 +140,7 @@ namespace PELTATIA
         public bool Connected { get; set; }
         public bool AutomaticModeOn { get; set; }
         public bool AssignShortAddresses { get; set; }
-        public bool UploadAllGroupTypes { get; set; }
+        public bool UploadAllModes { get; set; }
 
         public bool DaliAdapterSelected => SelectedPort is ICompatibleDaliPort;
         public bool NFCAdapterSelected => SelectedPort is IPortNFC;
@@ -304,7 +304,7 @@ namespace PELTATIA
         private UniversalParameterUploader Uploader()
         {
             return new UniversalParameterUploader(availableModeCalculator, new GroupUploader(ioParser),
-                groups => GetUploadScriptsFor(txInfoStore, groups, UploadAllGroupTypes), driverModeFinder);
+                groups => GetUploadScriptsFor(txInfoStore, groups, false), driverModeFinder);
         }
 
         private DriverMode DisplayedMode => driverModeFinder.GetDriverMode(displayedProductDescription.MultiModeBootstrapInfo, displayedConfig);
@@ -743,7 +743,7 @@ namespace PELTATIA
             var hw = new HardwareInterfaces(item.EndpointsDictionary, null);
             ParameterMap map = parameterMapLoader.GetParameterMap(item.MemMapVersions);
             ParameterAccessibility access = AccessibilityOf(item);
-            var (ok, modes) = Uploader().UploadTo(displayedProductDescription, displayedConfig, hw, access, map, text => Status(text, White), false);
+            var (ok, modes) = Uploader().UploadTo(displayedProductDescription, displayedConfig, hw, access, map, text => Status(text, White), UploadAllModes);
             return ok && Verify(hw, map, access, modes);
         }
 
@@ -757,7 +757,7 @@ namespace PELTATIA
             Status("Uploading...", White);
             var hw = new HardwareInterfaces(null, tag);
             ParameterMap map = parameterMapLoader.GetParameterMap(tag.Identity.MemMapVersions);
-            var (ok, modes) = Uploader().UploadTo(displayedProductDescription, displayedConfig, hw, ParameterAccessibility.Normal, map, null, false);
+            var (ok, modes) = Uploader().UploadTo(displayedProductDescription, displayedConfig, hw, ParameterAccessibility.Normal, map, null, UploadAllModes);
             Dictionary<uint, byte[]> blocks = bufferWriteOptimizer.CalculateBlocksToWrite(hw.NfcBuffer);
             Status($"Writing {blocks.Count} changed block(s)", White);
             if (!ok || !tag.WriteFullBuffer(blocks))
