@@ -49,7 +49,6 @@ namespace PELTATIA
 
         private readonly IDispatcher dispatcher;
         private readonly IFileObjectStore fileObjects;
-        private readonly IPortWatcher portWatcher;
         private readonly IParser ioParser;
         private readonly IWindowFactory windowFactory;
         private readonly IHDCFileObjectDependentFactory peltatiaFileObjectDependentFactory;
@@ -97,7 +96,6 @@ namespace PELTATIA
         {
             this.dispatcher = dispatcher;
             fileObjects = fileObjectStore;
-            this.portWatcher = portWatcher;
             this.ioParser = ioParser;
             this.windowFactory = windowFactory;
             this.peltatiaFileObjectDependentFactory = peltatiaFileObjectDependentFactory;
@@ -609,17 +607,27 @@ namespace PELTATIA
             return config;
         }
 
-        private void LoadButtonPressed()
+        /// <summary>
+        /// The configuration file the user picks in the dialog, or null when cancelled.
+        /// </summary>
+        private string AskForFile(Func<FileDialog> createDialog)
         {
             string file = null;
             dispatcher.Dispatch(() =>
             {
-                var dialog = new OpenFileDialog { Filter = "json files | *.json" };
+                FileDialog dialog = createDialog();
+                dialog.Filter = "json files | *.json";
                 if (dialog.ShowDialog() == true)
                 {
                     file = dialog.FileName;
                 }
             });
+            return file;
+        }
+
+        private void LoadButtonPressed()
+        {
+            string file = AskForFile(() => new OpenFileDialog());
             var loaded = file == null ? null : LoadConfiguration(file);
             if (loaded != null)
             {
@@ -657,15 +665,7 @@ namespace PELTATIA
 
         private void SaveButtonPressed()
         {
-            string file = null;
-            dispatcher.Dispatch(() =>
-            {
-                var dialog = new SaveFileDialog { Filter = "json files | *.json" };
-                if (dialog.ShowDialog() == true)
-                {
-                    file = dialog.FileName;
-                }
-            });
+            string file = AskForFile(() => new SaveFileDialog());
             if (file != null)
             {
                 SaveConfiguration(file);
