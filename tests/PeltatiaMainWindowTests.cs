@@ -243,6 +243,23 @@ namespace Tests
         }
 
         [Fact]
+        public void AutomaticMode_ReadsModeOfTwoChannelDriver_ThenWritesIt()
+        {
+            using var sim = new SimulatorProcess("peltatia-two-channel.json");
+            var window = new Window(new PortSerial(sim.PortPath));
+            window.Show(Example("two-channel-independent.json"));
+
+            var running = Task.Run(() => window.Call("AutomaticModeButtonPressed"));
+            Assert.True(SpinWait.SpinUntil(() => window.Log.Contains("Verify ok!") || running.IsCompleted,
+                TimeSpan.FromSeconds(30)), string.Join("\n", window.Log));
+            window.Property("AutomaticModeOn", false);
+            running.Wait(TimeSpan.FromSeconds(10));
+
+            Assert.True(running.IsCompletedSuccessfully);
+            Assert.Equal(100, (int)sim.Gear(200001, 6)["levels"]["powerOn"]);
+        }
+
+        [Fact]
         public void NfcTag_ReadBelowWpfAndUploadWritesItsChangedBlocks()
         {
             var fileNames = new FileNames("PELTATIA", new Version(1, 0), new PELTATIANames());

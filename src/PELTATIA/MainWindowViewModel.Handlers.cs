@@ -71,7 +71,9 @@ namespace PELTATIA
         private bool elvotraMode;
         private SmartDataPoller smartDataPoller;
         private bool _smartDataTabOpenValue;
+        private bool commandOngoing;
         private LoggerDecoderViewModel loggerDecoderVM;
+        private List<(DriverMode, GroupInstance, AutoSmartDataParameter)> readAutoSmartParams;
         private common_wpf.ViewModels.TopBarViewModel cached_TopBarVM;
 
         public MainWindowViewModel(
@@ -134,11 +136,10 @@ namespace PELTATIA
         public List<IParameterGroupModel> ParameterGroups { get; private set; }
         public List<ImageSource> Histograms { get; private set; }
         public bool SmartDataPollActive { get; set; }
-        public bool OperationOngoing { get; set; }
+        public bool OperationOngoing { get => commandOngoing || SmartDataPollActive; set => commandOngoing = value; }
         public bool Connected { get; set; }
         public bool AutomaticModeOn { get; set; }
         public bool AssignShortAddresses { get; set; }
-        public bool UploadAllModes { get; set; }
 
         public bool DaliAdapterSelected => SelectedPort is ICompatibleDaliPort;
         public bool NFCAdapterSelected => SelectedPort is IPortNFC;
@@ -453,6 +454,7 @@ namespace PELTATIA
             CurrentInfo = info;
             displayedProductDescription = product;
             displayedConfig = config;
+            readAutoSmartParams = autoSmartParams;
             dispatcher.Dispatch(RefreshParameterGroups);
             ActiveSmartDataViewModel = null;
             if (autoSmartParams != null)
@@ -466,29 +468,27 @@ namespace PELTATIA
         private void RefreshParameterGroups()
         {
             parameterEntries = parameterUIBuilder.GetParameterGroupsFromCurrentStatus(displayedProductDescription, elvotraMode, DisplayedMode,
-                displayedConfig, HandleControlModelUpdated, info => windowFactory.ProduceGroupInfoWindow(info.Item1, info.Item2).Show());
+                displayedConfig, HandleControlModelUpdated, info => dispatcher.Dispatch(() => windowFactory.ProduceGroupInfoWindow(info.Item1, info.Item2).Show()));
             ParameterGroups = parameterEntries.Select(e => e.group_model).Distinct().ToList();
             OnPropertyChanged(nameof(NoParameterValidationErrors));
         }
 
         /// <summary>
-        /// A control's new value goes into the configuration; a new driver mode shows that mode's
-        /// groups.
+        /// A control's new value goes into the configuration, or the old one back when the
+        /// configuration has no data for the driver mode it selects; the groups are built again.
         /// </summary>
         private void HandleControlModelUpdated(DriverMode mode, GroupInstance instance, IControlModel cm, string id, object value)
         {
-            DriverMode before = DisplayedMode;
-            var (ok, newMode) = new ControlUpdateHandler(displayedProductDescription, txInfoStore, displayedConfig,
-                parameterEntries.ToArray(), driverModeFinder).HandleUpdate(mode, instance, cm, id, value);
+            object old = displayedConfig[mode][instance].GetValue(id);
+            var handler = new ControlUpdateHandler(displayedProductDescription, txInfoStore, displayedConfig,
+                parameterEntries.ToArray(), driverModeFinder);
+            var (ok, newMode) = handler.HandleUpdate(mode, instance, cm, id, value);
             if (!ok)
             {
                 Status($"The configuration has no data for mode {newMode}", Red);
+                handler.HandleUpdate(mode, instance, cm, id, old);
             }
-            else if (newMode != before)
-            {
-                dispatcher.Dispatch(RefreshParameterGroups);
-            }
-            OnPropertyChanged(nameof(NoParameterValidationErrors));
+            dispatcher.Dispatch(RefreshParameterGroups);
         }
 
         /// <summary>
@@ -506,12 +506,12 @@ namespace PELTATIA
                     continue;
                 }
                 RealTimeControlSettings settings = read.Value;
-                var header = new HeaderViewModel(gear, address);
+                var header = new HeaderViewModel(gear + 1, address);
                 var intensity = new IntensityViewModel(settings.LightLevel, settings.NoLightOutputFailureMessage, settings.SelectedDeviceMinLevel,
                     settings.SelectedDeviceMaxLevel, level => SendToGear(() => endpoint.SetArcPower(level)),
                     level => DirectControlValueCalculator.GetPercentageAndIfValid(level, settings.LinearDimmingCurve).value);
-                var shortAddress = new ShortAddressViewModel(address,
-                    newAddress => SendToGear(() => SetShortAddress(endpoint, (byte)(newAddress << 1 | 1))),
+                var shortAddress = new ShortAddressViewModel((byte)(address + 1),
+                    newAddress => SendToGear(() => SetShortAddress(endpoint, (byte)((newAddress - 1) << 1 | 1))),
                     () => SendToGear(() => SetShortAddress(endpoint, 0xFF)));
                 if (settings.ColourTemperatureEnabled)
                 {
@@ -743,7 +743,7 @@ namespace PELTATIA
             var hw = new HardwareInterfaces(item.EndpointsDictionary, null);
             ParameterMap map = parameterMapLoader.GetParameterMap(item.MemMapVersions);
             ParameterAccessibility access = AccessibilityOf(item);
-            var (ok, modes) = Uploader().UploadTo(displayedProductDescription, displayedConfig, hw, access, map, text => Status(text, White), UploadAllModes);
+            var (ok, modes) = Uploader().UploadTo(displayedProductDescription, displayedConfig, hw, access, map, text => Status(text, White), false);
             return ok && Verify(hw, map, access, modes);
         }
 
@@ -757,7 +757,7 @@ namespace PELTATIA
             Status("Uploading...", White);
             var hw = new HardwareInterfaces(null, tag);
             ParameterMap map = parameterMapLoader.GetParameterMap(tag.Identity.MemMapVersions);
-            var (ok, modes) = Uploader().UploadTo(displayedProductDescription, displayedConfig, hw, ParameterAccessibility.Normal, map, null, UploadAllModes);
+            var (ok, modes) = Uploader().UploadTo(displayedProductDescription, displayedConfig, hw, ParameterAccessibility.Normal, map, null, false);
             Dictionary<uint, byte[]> blocks = bufferWriteOptimizer.CalculateBlocksToWrite(hw.NfcBuffer);
             Status($"Writing {blocks.Count} changed block(s)", White);
             if (!ok || !tag.WriteFullBuffer(blocks))
@@ -810,7 +810,7 @@ namespace PELTATIA
                 var console = new UIConsole(Status);
                 var modeManager = new DaliDriverModeManager(ioParser, parameterMapLoader, txInfoStore, driverModeFinder, port.Open, port.Close);
                 var singleUploader = new DaliAutomaticSingleUploader(console, Uploader(), parameterMapLoader,
-                    item => modeManager.GetDaliDriverMode(item, false, null),
+                    item => modeManager.GetDaliDriverMode(item, false, () => Status("Reading driver mode...", White)),
                     (item, mode) => modeManager.WriteNewDaliDriverMode(item, mode, false),
                     (item, map, modes, _) => Verify(new HardwareInterfaces(item.EndpointsDictionary, null), map, AccessibilityOf(item), modes),
                     displayedProductDescription, (DisplayedMode, displayedConfig), !AssignShortAddresses);
@@ -863,7 +863,7 @@ namespace PELTATIA
             displayedConfig[mode][instance].SetValue(name, 0, true);
             bool ok = WriteSpecificGroups(mode, instance, new[] { groupName });
             Status(ok ? $"Reset {name}" : $"Resetting {name} failed", ok ? Green : Red);
-            UpdateSmartDataViewModel(displayedConfig, fileObjects.deviceDescriptions.featureGroups, displayedProductDescription, null);
+            UpdateSmartDataViewModel(displayedConfig, fileObjects.deviceDescriptions.featureGroups, displayedProductDescription, readAutoSmartParams);
         }
 
         /// <summary>

@@ -38,8 +38,8 @@ namespace driver_config_common.src.Driver.IO
         }
 
         /// <summary>
-        /// Writes every instance of the modes to upload: all modes of config with uploadAllModes,
-        /// otherwise those the configuration's mode can edit. An instance without a logical control
+        /// Writes every instance of the modes the configuration's mode can edit (uploadAllModes, which
+        /// every caller passes false, changes nothing). An instance without a logical control
         /// gear is left out when access is OneChannelOnly and fails the upload otherwise.
         /// progress (may be null) hears of each instance written. Returns (success, modes
         /// uploaded); a bus error is thrown.
@@ -48,8 +48,7 @@ namespace driver_config_common.src.Driver.IO
             HardwareInterfaces hw, ParameterAccessibility access, ParameterMap map, Action<string> progress, bool uploadAllModes)
         {
             DriverMode configMode = driverModeFinder.GetDriverMode(description.MultiModeBootstrapInfo, config);
-            IEnumerable<DriverMode> candidates = uploadAllModes ? config.Keys : modeCalculator.GetEditableModes(configMode);
-            List<DriverMode> modes = candidates
+            List<DriverMode> modes = modeCalculator.GetEditableModes(configMode)
                 .Where(m => config.ContainsKey(m) && description.ModeDescriptions.ContainsKey(m))
                 .ToList();
             if (modes.Count == 0)

@@ -1,12 +1,14 @@
 using System.Collections.Generic;
+using System.IO.Ports;
 using driver_config_common.Ports;
 using driver_config_common.src.DriverInterfaces.NFC;
 
 namespace driver_config_common.src.Ports.USB
 {
     /// <summary>
-    /// The connected USB DALI adapters, one PortUSBDali each, named "USB 1", "USB 2", ... in the
-    /// order Windows lists them, and the USB NFC readers, one PortNFCPcsc each.
+    /// The serial ports, one PortSerial each, the connected USB DALI adapters, one PortUSBDali
+    /// each, named "USB 1", "USB 2", ... in the order Windows lists them, and the USB NFC readers,
+    /// one PortNFCPcsc each.
     /// </summary>
     public class PortWatcher : IPortWatcher
     {
@@ -22,6 +24,10 @@ namespace driver_config_common.src.Ports.USB
         public IEnumerable<ICompatiblePort> getPorts()
         {
             var ports = new List<ICompatiblePort>();
+            foreach (string name in SerialPort.GetPortNames())
+            {
+                ports.Add(new PortSerial(name));
+            }
             List<string> paths = usbWatcher.GetDaliAdapterPaths();
             for (int i = 0; i < paths.Count; i++)
             {
