@@ -3,7 +3,6 @@ using driver_config_common.src.Driver.Config;
 using driver_config_common.src.Driver.Features;
 using driver_config_common.src.Driver.IO;
 using PELTATIA;
-using static driver_config_common.src.Driver.Features.BasicCapabilityValues;
 
 namespace FenviNor
 {

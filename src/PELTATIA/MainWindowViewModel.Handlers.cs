@@ -349,7 +349,7 @@ namespace PELTATIA
             {
                 foreach (IDaliEndpoint endpoint in SelectedBusItem.EndpointsDictionary.Values)
                 {
-                    endpoint.SendCommand(0x25, true);
+                    endpoint.SendCommand(DaliCommandConstants.IDENTIFY_DEVICE, true);
                 }
                 Status("Identifying " + SelectedBusItem.DisplayName, White);
             }
@@ -546,15 +546,15 @@ namespace PELTATIA
         private static void SetShortAddress(IDaliEndpoint endpoint, byte addressByte)
         {
             endpoint.SetDTR0(addressByte);
-            endpoint.SendCommand(0x80, true);
+            endpoint.SendCommand(DaliCommandConstants.SET_SHORT_ADDRESS, true);
         }
 
         // Device type 8: SET TEMPORARY COLOUR TEMPERATURE (DTR1:DTR0 in mirek), then ACTIVATE
         private static void SetColourTemperature(IDaliEndpoint endpoint, uint kelvin)
         {
             endpoint.SetDTR16((ushort)Math.Round(1E6 / kelvin));
-            endpoint.SendExtendedCommand(8, 0xE7);
-            endpoint.SendExtendedCommand(8, 0xE2);
+            endpoint.SendExtendedCommand(8, DaliCommandConstants.SET_TEMPORARY_COLOUR_TEMPERATURE);
+            endpoint.SendExtendedCommand(8, DaliCommandConstants.ACTIVATE);
         }
 
         /// <summary>

@@ -6,7 +6,6 @@ namespace driver_config_common
     public interface IAppNames
     {
         string AppName { get; }
-        string AppNameCompact { get; }
     }
 
     /// <summary>

@@ -21,11 +21,7 @@ namespace driver_config_common
     {
         public FileObjectDependentFactory(ParameterMapLoader parameterMapLoader)
         {
-            ParameterMapLoader = parameterMapLoader;
         }
-
-        // the parameter maps the created objects' users read with
-        public IParameterMapLoader ParameterMapLoader { get; }
 
         public IProductDescriptionProvider CreateProductDescriptionProvider(IFileObjectStore files)
         {

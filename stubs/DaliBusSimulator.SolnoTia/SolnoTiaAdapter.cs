@@ -19,11 +19,6 @@ namespace DaliBusSimulator
             _name = name;
         }
 
-        public Bus Bus
-        {
-            get { return _bus; }
-        }
-
         public void Send(byte[] bytes)
         {
             if (!_open)

@@ -35,10 +35,9 @@ namespace DaliBusSimulator
         // The coolest and warmest limits; when absent they are the physical ones.
         public int? CoolestMirek { get; set; }
         public int? WarmestMirek { get; set; }
-        // Answers of QUERY COLOUR TYPE FEATURES (0x02: colour temperature capable), QUERY GEAR
-        // FEATURES/STATUS (0x01: automatic activation) and QUERY EXTENDED VERSION NUMBER.
+        // Answers of QUERY COLOUR TYPE FEATURES (0x02: colour temperature capable) and QUERY
+        // EXTENDED VERSION NUMBER.
         public int TypeFeatures { get; set; } = 0x02;
-        public int GearFeatures { get; set; } = 0x01;
         public int ExtendedVersion { get; set; } = 2;
     }
 
@@ -50,7 +49,6 @@ namespace DaliBusSimulator
         public int DimmingCurve { get; set; }
         // QUERY FAILURE STATUS bits: 0 short circuit, 1 open circuit, 5 thermal shutdown, ...
         public int FailureStatus { get; set; }
-        public int ExtendedVersion { get; set; } = 1;
     }
 
     public class MemoryBank

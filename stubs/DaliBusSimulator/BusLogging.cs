@@ -22,7 +22,7 @@ namespace DaliBusSimulator
             return payload.Length == 3 && payload[0] == 0x82 && payload[1] == 0x02;
         }
 
-        // A host frame is reported as [request kind without its send-twice and query bits,
+        // A host frame is reported as [request kind with bits 7 (send twice) and 0 cleared,
         // address, opcode], an answer as [0x64, 0x00, answer].
         void LogFrames(byte[] payload, List<int> answers)
         {

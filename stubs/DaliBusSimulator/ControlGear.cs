@@ -303,7 +303,7 @@ namespace DaliBusSimulator
         {
             byte data = frame.Data;
             if (frame.Address != 0xA3 && frame.Address != 0xC3 && frame.Address != 0xC5 &&
-                frame.Address != 0xC7 && frame.Address != 0xC9)
+                frame.Address != 0xC7)
             {
                 WriteEnabled = false;
             }
@@ -379,9 +379,6 @@ namespace DaliBusSimulator
                     return NoAnswer;
                 case 0xC7: // WRITE MEMORY LOCATION
                     return WriteMemoryLocation(data) ? data : NoAnswer;
-                case 0xC9: // WRITE MEMORY LOCATION - NO REPLY
-                    WriteMemoryLocation(data);
-                    return NoAnswer;
             }
             return NoAnswer;
         }
@@ -479,12 +476,8 @@ namespace DaliBusSimulator
                     return (Levels.Actual > 0 ? 0x04 : 0x00) | (ShortAddress == null ? 0x40 : 0x00);
                 case 0x91: // QUERY CONTROL GEAR PRESENT
                     return Yes;
-                case 0x93: // QUERY LAMP POWER ON
-                    return Levels.Actual > 0 ? Yes : NoAnswer;
                 case 0x96: // QUERY MISSING SHORT ADDRESS
                     return ShortAddress == null ? Yes : NoAnswer;
-                case 0x97: // QUERY VERSION NUMBER
-                    return DaliVersion == 1 ? 0x01 : 0x08;
                 case 0x98: // QUERY CONTENT DTR0
                     return Dtr0;
                 case 0x99: // QUERY DEVICE TYPE
@@ -535,8 +528,6 @@ namespace DaliBusSimulator
                     return led.DimmingCurve;
                 case 0xF1: // QUERY FAILURE STATUS
                     return led.FailureStatus;
-                case 0xFF: // QUERY EXTENDED VERSION NUMBER
-                    return led.ExtendedVersion;
             }
             return NoAnswer;
         }
@@ -556,10 +547,6 @@ namespace DaliBusSimulator
                 case 0xE7: // SET TEMPORARY COLOUR TEMPERATURE
                     TemporaryTcMirek = (Dtr1 << 8) | Dtr0;
                     return NoAnswer;
-                case 0xF7: // QUERY GEAR FEATURES/STATUS
-                    return Colour.GearFeatures;
-                case 0xF8: // QUERY COLOUR STATUS: colour temperature active
-                    return 0x20;
                 case 0xF9: // QUERY COLOUR TYPE FEATURES
                     return Colour.TypeFeatures;
                 case 0xFA: // QUERY COLOUR VALUE

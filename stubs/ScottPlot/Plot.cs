@@ -22,7 +22,7 @@ namespace ScottPlot
         string[] tickLabels = new string[0];
         double? xMin, xMax, yMin, yMax;
 
-        public Plot(int width = 800, int height = 600)
+        public Plot(int width, int height)
         {
             this.width = width;
             this.height = height;
@@ -31,9 +31,9 @@ namespace ScottPlot
         public Renderable.Axis XAxis { get; } = new Renderable.Axis();
         public Renderable.Axis YAxis { get; } = new Renderable.Axis();
 
-        public Plottable.BarSeries AddBarSeries(List<Plottable.Bar> bars = null)
+        public Plottable.BarSeries AddBarSeries(List<Plottable.Bar> bars)
         {
-            var barSeries = new Plottable.BarSeries(bars ?? new List<Plottable.Bar>());
+            var barSeries = new Plottable.BarSeries(bars);
             series.Add(barSeries);
             return barSeries;
         }
@@ -43,18 +43,19 @@ namespace ScottPlot
             return series.ToArray();
         }
 
-        public void XTicks(double[] positions = null, string[] labels = null)
+        public void XTicks(double[] positions, string[] labels)
         {
-            tickPositions = positions ?? new double[0];
-            tickLabels = labels ?? tickPositions.Select(p => p.ToString()).ToArray();
+            tickPositions = positions;
+            tickLabels = labels;
         }
 
         /// <summary>
-        /// Fits the axes to the bars, widened by the given fractions of their span; limits set
-        /// before are replaced, those set after win.
+        /// Fits the axes to the bars, widened by 5% (horizontal) and 10% (vertical) of their span;
+        /// limits set before are replaced, those set after win.
         /// </summary>
-        public void AxisAuto(double horizontalMargin = .05, double verticalMargin = .1)
+        public void AxisAuto()
         {
+            const double horizontalMargin = .05, verticalMargin = .1;
             var bars = series.SelectMany(s => s.Bars).ToList();
             if (bars.Count == 0)
             {
@@ -72,20 +73,16 @@ namespace ScottPlot
             yMax = top + spanY * verticalMargin;
         }
 
-        public void SetAxisLimits(double? xMin = null, double? xMax = null, double? yMin = null, double? yMax = null, int xAxisIndex = 0, int yAxisIndex = 0)
+        public void SetAxisLimits(double yMin)
         {
-            this.xMin = xMin ?? this.xMin;
-            this.xMax = xMax ?? this.xMax;
-            this.yMin = yMin ?? this.yMin;
-            this.yMax = yMax ?? this.yMax;
+            this.yMin = yMin;
         }
 
-        public Bitmap Render(bool lowQuality = false, double scale = 1.0)
+        public Bitmap Render(bool lowQuality)
         {
-            var bitmap = new Bitmap((int)(width * scale), (int)(height * scale));
+            var bitmap = new Bitmap(width, height);
             using (var g = Graphics.FromImage(bitmap))
             {
-                g.ScaleTransform((float)scale, (float)scale);
                 g.SmoothingMode = lowQuality ? SmoothingMode.None : SmoothingMode.AntiAlias;
                 g.Clear(Color.White);
                 var area = new RectangleF(MarginLeft, MarginTop, width - MarginLeft - MarginRight, height - MarginTop - MarginBottom);
@@ -206,14 +203,14 @@ namespace ScottPlot.Renderable
         internal string Text { get; private set; }
         internal float TickRotation { get; private set; }
 
-        public void Label(string label = null, Color? color = null, float? size = null, bool? bold = null, string fontName = null)
+        public void Label(string label)
         {
             Text = label;
         }
 
-        public void TickLabelStyle(Color? color = null, string fontName = null, float? fontSize = null, bool? fontBold = null, float? rotation = null)
+        public void TickLabelStyle(float rotation)
         {
-            TickRotation = rotation ?? TickRotation;
+            TickRotation = rotation;
         }
     }
 }

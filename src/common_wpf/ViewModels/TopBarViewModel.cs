@@ -3,15 +3,12 @@ using System.Windows.Input;
 namespace common_wpf.ViewModels
 {
     /// <summary>
-    /// The commands of a window's top bar.
+    /// A window's top bar; nothing reads the about command it is given.
     /// </summary>
     public class TopBarViewModel
     {
         public TopBarViewModel(ICommand aboutCommand)
         {
-            AboutCommand = aboutCommand;
         }
-
-        public ICommand AboutCommand { get; }
     }
 }

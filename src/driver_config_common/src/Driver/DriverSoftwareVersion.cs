@@ -42,18 +42,5 @@ namespace driver_config_common.src.Driver
             }
             return $"{Major}.{Minor}";
         }
-
-        public override bool Equals(object obj)
-        {
-            return obj is DriverSoftwareVersion other &&
-                Major == other.Major &&
-                Minor == other.Minor &&
-                Extended == other.Extended;
-        }
-
-        public override int GetHashCode()
-        {
-            return HashCode.Combine(Major, Minor, Extended);
-        }
     }
 }

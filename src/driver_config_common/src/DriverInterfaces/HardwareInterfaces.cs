@@ -12,7 +12,7 @@ namespace driver_config_common.src.DriverInterfaces
     {
         private NFCBuffer nfcBuffer;
 
-        // nfc: the device's tag; the DALI callers pass null
+        // nfc: the device's tag; null for a DALI device
         public HardwareInterfaces(Dictionary<string, IDaliEndpoint> daliEndpoints, IElvotraTag nfc = null)
         {
             DaliEndpoints = daliEndpoints;

@@ -146,11 +146,4 @@ namespace driver_config_common.src.Driver.Features
         public long Min { get; set; }
         public long Max { get; set; }
     }
-
-    /// <summary>
-    /// Named by a `using static` in the program; it has no members.
-    /// </summary>
-    public static class BasicCapabilityValues
-    {
-    }
 }

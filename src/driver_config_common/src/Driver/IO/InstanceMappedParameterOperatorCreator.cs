@@ -1,11 +1,9 @@
 using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
 using driver_config_common.src.Driver.DeviceParameterMaps;
 using driver_config_common.src.DriverInterfaces;
 using driver_config_common.src.DriverInterfaces.DALI;
 using driver_config_common.src.DriverInterfaces.NFC;
-using NLog;
 
 namespace driver_config_common.src.Driver.IO
 {
@@ -16,16 +14,12 @@ namespace driver_config_common.src.Driver.IO
     /// </summary>
     public class DaliParameterOperator
     {
-        private static readonly Logger logger = LogManager.GetCurrentClassLogger();
-
         private readonly Dictionary<string, ParameterMapEntry> entries;
-        private readonly bool logSteps;
 
-        public DaliParameterOperator(IDaliEndpoint endpoint, ParameterMap map, bool logSteps, NFCBuffer nfcBuffer = null)
+        public DaliParameterOperator(IDaliEndpoint endpoint, ParameterMap map, NFCBuffer nfcBuffer = null)
         {
             Endpoint = endpoint;
             NfcBuffer = nfcBuffer;
-            this.logSteps = logSteps;
             entries = new Dictionary<string, ParameterMapEntry>();
             foreach (ParameterMapEntry entry in map?.Parameters ?? new List<ParameterMapEntry>())
             {
@@ -65,14 +59,6 @@ namespace driver_config_common.src.Driver.IO
             value = found.Value;
             return true;
         }
-
-        public void LogStep(string step)
-        {
-            if (logSteps)
-            {
-                logger.Debug(string.Format(CultureInfo.InvariantCulture, "[{0}] {1}", Endpoint?.DeviceAddress, step));
-            }
-        }
     }
 
     public static class InstanceMappedParameterOperatorCreator
@@ -80,14 +66,14 @@ namespace driver_config_common.src.Driver.IO
         /// <summary>
         /// The operator for instance: its logical control gear's endpoint, or the device's tag,
         /// and the part of map that belongs to it. Throws KeyNotFoundException when the instance
-        /// has neither.
+        /// has neither. The callers pass false for logSteps.
         /// </summary>
         public static (DaliParameterOperator, IDaliEndpoint) Create(HardwareInterfaces interfaces, ParameterMap map, bool logSteps, GroupInstance instance)
         {
             if (interfaces.NfcTag != null)
             {
                 ParameterMap tagMap = new ParameterMapFilter().GetMapForGroupInstance(instance, map ?? new ParameterMap());
-                return (new DaliParameterOperator(null, tagMap, logSteps, interfaces.NfcBuffer), null);
+                return (new DaliParameterOperator(null, tagMap, interfaces.NfcBuffer), null);
             }
             IDaliEndpoint endpoint = FindEndpoint(interfaces, instance);
             if (endpoint == null)
@@ -95,7 +81,7 @@ namespace driver_config_common.src.Driver.IO
                 throw new KeyNotFoundException("No DALI endpoint for instance " + instance);
             }
             ParameterMap instanceMap = new ParameterMapFilter().GetMapForGroupInstance(instance, map ?? new ParameterMap());
-            return (new DaliParameterOperator(endpoint, instanceMap, logSteps), endpoint);
+            return (new DaliParameterOperator(endpoint, instanceMap), endpoint);
         }
 
         /// <summary>

@@ -21,27 +21,23 @@ namespace driver_config_common.src.Driver.IO
     }
 
     /// <summary>
-    /// Each step is an array [name, args...]. An argument is a JSON number or bool, or a string:
+    /// Each step is an array [name, args...]. An argument is a JSON integer or bool, or a string:
     /// "0x.." hex, a decimal number, true/false, a DALI command name, a parameter map name
-    /// ("Name.DaliBank", "Name.DaliAddress"), a variable of the instance, or a shared variable,
-    /// tried in that order. Steps that read store their result under the name given as their last
-    /// argument. An unknown step throws; the steps before it have already reached the gear.
+    /// ("Name.DaliBank", "Name.DaliAddress") or a variable of the instance, tried in that order.
+    /// Steps that read store their result under the name given as their last argument. An
+    /// unknown step throws; the steps before it have already reached the gear.
     /// </summary>
     public class Parser : IParser
     {
-        public Parser()
-        {
-        }
-
         /// <summary>
         /// Runs the scripts in order. Hardware steps go to endpoint, or to the operator's endpoint
         /// when endpoint is null; memory steps go to the operator's tag memory when it has one.
-        /// sharedVariables (may be null) is only read.
+        /// sharedVariables is not used.
         /// </summary>
         public void ParseScripts(IEnumerable<Script> scripts, IDynamicVariables variables, DaliParameterOperator parameterOperator,
             IDynamicVariables sharedVariables, IDaliEndpoint endpoint)
         {
-            var context = new StepContext(variables, parameterOperator, sharedVariables, endpoint ?? parameterOperator?.Endpoint);
+            var context = new StepContext(variables, parameterOperator, endpoint ?? parameterOperator?.Endpoint);
             foreach (Script script in scripts)
             {
                 if (script == null)
@@ -57,19 +53,15 @@ namespace driver_config_common.src.Driver.IO
 
         public object ResolveValue(JToken argument, IDynamicVariables variables)
         {
-            return ResolveValue(argument, variables, null, null);
+            return ResolveValue(argument, variables, null);
         }
 
         private void RunStep(JArray step, StepContext c)
         {
             string command = step[0].Value<string>();
-            c.Operator?.LogStep(step.ToString(Newtonsoft.Json.Formatting.None));
 
             switch (command)
             {
-                case "SetValue":
-                    c.Variables.SetValue(Name(step, 2), c.Resolve(step[1]), true);
-                    break;
                 case "RemoveKey":
                     c.Variables.RemoveKey(Name(step, 1));
                     break;
@@ -79,23 +71,8 @@ namespace driver_config_common.src.Driver.IO
                 case "SendCommand":
                     c.Gear.SendCommand(c.Byte(step[1]), c.OptionalBool(step, 2));
                     break;
-                case "SendExtendedCommand":
-                    c.Gear.SendExtendedCommand(c.Byte(step[1]), c.Byte(step[2]), c.OptionalBool(step, 3));
-                    break;
-                case "SendExtendedQuery":
-                    c.Variables.SetValue(Name(step, 3), (long)c.Gear.SendExtendedQuery(c.Byte(step[1]), c.Byte(step[2])), true);
-                    break;
-                case "QueryColourValue":
-                    c.Variables.SetValue(Name(step, 2), (long)c.Gear.QueryColourValue(c.Byte(step[1])), true);
-                    break;
                 case "SetDTR0":
                     c.Gear.SetDTR0(c.Byte(step[1]));
-                    break;
-                case "SetDTR2":
-                    c.Gear.SetDTR2(c.Byte(step[1]));
-                    break;
-                case "SetDTR16":
-                    c.Gear.SetDTR16(c.UInt16(step[1]));
                     break;
                 case "ReadMemory":
                     c.Variables.SetValue(Name(step, 3), (long)c.Memory.ReadMemory(c.Byte(step[1]), c.Byte(step[2])), true);
@@ -108,15 +85,6 @@ namespace driver_config_common.src.Driver.IO
                     break;
                 case "WriteMemory16":
                     c.Memory.WriteMemory16(c.Byte(step[1]), c.Byte(step[2]), c.UInt16(step[3]));
-                    break;
-                case "ReadRAM":
-                    c.Variables.SetValue(Name(step, 2), (long)c.Gear.ReadRAM(c.Byte(step[1])), true);
-                    break;
-                case "ReadE2":
-                    c.Variables.SetValue(Name(step, 2), (long)c.Gear.ReadE2(c.Byte(step[1])), true);
-                    break;
-                case "WriteE2":
-                    c.Gear.WriteE2(c.Byte(step[1]), c.Byte(step[2]));
                     break;
                 // ["GetBit", byte, bit (0-7), result name]: true when the bit is set
                 case "GetBit":
@@ -155,7 +123,7 @@ namespace driver_config_common.src.Driver.IO
         /// <summary>
         /// Resolves a step argument (see the class summary).
         /// </summary>
-        public static object ResolveValue(JToken token, IDynamicVariables variables, DaliParameterOperator parameterOperator, IDynamicVariables sharedVariables)
+        public static object ResolveValue(JToken token, IDynamicVariables variables, DaliParameterOperator parameterOperator)
         {
             switch (token.Type)
             {
@@ -185,10 +153,6 @@ namespace driver_config_common.src.Driver.IO
                 return mapValue;
             }
             object value = variables?.GetValueNoThrow(text, true);
-            if (value == null && sharedVariables != null)
-            {
-                value = sharedVariables.GetValueNoThrow(text, true);
-            }
             if (value == null)
             {
                 throw new Exception("Get Value failed: " + text);
@@ -198,11 +162,10 @@ namespace driver_config_common.src.Driver.IO
 
         private class StepContext
         {
-            public StepContext(IDynamicVariables variables, DaliParameterOperator op, IDynamicVariables shared, IDaliEndpoint gear)
+            public StepContext(IDynamicVariables variables, DaliParameterOperator op, IDaliEndpoint gear)
             {
                 Variables = variables;
                 Operator = op;
-                Shared = shared;
                 this.gear = gear;
             }
 
@@ -210,7 +173,6 @@ namespace driver_config_common.src.Driver.IO
 
             public IDynamicVariables Variables { get; }
             public DaliParameterOperator Operator { get; }
-            public IDynamicVariables Shared { get; }
 
             // the tag memory when the scripts run on a tag, else the gear's memory banks
             public IMemoryBanks Memory => (IMemoryBanks)Operator?.NfcBuffer ?? Gear;
@@ -229,7 +191,7 @@ namespace driver_config_common.src.Driver.IO
 
             public object Resolve(JToken token)
             {
-                return ResolveValue(token, Variables, Operator, Shared);
+                return ResolveValue(token, Variables, Operator);
             }
 
             public byte Byte(JToken token)

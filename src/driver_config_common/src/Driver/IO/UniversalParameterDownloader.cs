@@ -37,7 +37,7 @@ namespace driver_config_common.src.Driver.IO
 
         /// <summary>
         /// Reads the driver's mode (multi-mode products) and then every instance of the modes that
-        /// mode can edit, or of all described modes with readAllModes. getExtraScripts may add a
+        /// mode can edit; the callers pass false for readAllModes. getExtraScripts may add a
         /// script group per instance (null: none). Groups of type READ_ONLY, SMART_PARAMETERS and
         /// Test are read only with includeReadOnlyGroups. An instance without a logical control
         /// gear is left out. When the driver's mode is not one the product describes,
@@ -58,8 +58,7 @@ namespace driver_config_common.src.Driver.IO
                 return result;
             }
 
-            IEnumerable<DriverMode> modes = readAllModes ? description.ModeDescriptions.Keys : modeCalculator.GetEditableModes(deviceMode);
-            foreach (DriverMode mode in modes.Where(m => description.ModeDescriptions.ContainsKey(m)).ToList())
+            foreach (DriverMode mode in modeCalculator.GetEditableModes(deviceMode).Where(m => description.ModeDescriptions.ContainsKey(m)).ToList())
             {
                 var instances = new Dictionary<GroupInstance, IInstanceConfig>();
                 foreach (var instance in description.ModeDescriptions[mode])

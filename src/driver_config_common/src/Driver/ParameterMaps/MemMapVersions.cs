@@ -1,5 +1,3 @@
-using System;
-
 namespace driver_config_common.src.Driver.ParameterMaps
 {
     /// <summary>
@@ -20,16 +18,6 @@ namespace driver_config_common.src.Driver.ParameterMaps
         public override string ToString()
         {
             return $"{Major}.{Minor}";
-        }
-
-        public override bool Equals(object obj)
-        {
-            return obj is MemMapVersions other && Major == other.Major && Minor == other.Minor;
-        }
-
-        public override int GetHashCode()
-        {
-            return HashCode.Combine(Major, Minor);
         }
     }
 }

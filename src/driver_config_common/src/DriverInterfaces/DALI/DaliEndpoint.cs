@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using driver_config_common.src.Driver;
 using driver_config_common.src.Driver.ParameterMaps;
+using static driver_config_common.src.Driver.IO.DaliCommandConstants;
 
 namespace driver_config_common.src.DriverInterfaces.DALI
 {
@@ -14,32 +15,9 @@ namespace driver_config_common.src.DriverInterfaces.DALI
     /// </summary>
     public class DaliEndpoint : IDaliEndpoint
     {
-        // Special commands: the opcode goes in the address byte
-        const byte DTR0 = 0xA3;
-        const byte DTR1 = 0xC3;
-        const byte DTR2 = 0xC5;
-        const byte ENABLE_DEVICE_TYPE = 0xC1;
-        const byte WRITE_MEMORY_LOCATION = 0xC7;
-
-        // Addressed commands and queries
-        const byte ENABLE_WRITE_MEMORY = 0x81;
-        const byte QUERY_CONTENT_DTR0 = 0x98;
-        const byte QUERY_CONTENT_DTR1 = 0x9C;
-        const byte QUERY_ACTUAL_LEVEL = 0xA0;
-        const byte READ_MEMORY_LOCATION = 0xC5;
-
         // Device type 6 (LED) and 8 (colour)
         const byte DEVICE_TYPE_LED = 6;
         const byte DEVICE_TYPE_COLOUR = 8;
-        const byte QUERY_FAILURE_STATUS = 0xF1;
-        const byte QUERY_COLOUR_TYPE_FEATURES = 0xF9;
-        const byte QUERY_COLOUR_VALUE = 0xFA;
-
-        // 17-bit E2/RAM access
-        const byte E2_SELECT = 0xE5;
-        const byte READ_E2 = 0x9A;
-        const byte READ_RAM = 0x9B;
-        const byte ENABLE_WRITE_E2 = 0x84;
 
         const byte BANK_0 = 0;
         const byte BANK_1 = 1;
@@ -71,9 +49,9 @@ namespace driver_config_common.src.DriverInterfaces.DALI
         // Commands always go with bit 0 set (bit 0 clear is direct arc power)
         private byte CommandAddress => (byte)(deviceAddress | 0x01);
 
-        public void SendCommand(byte command, bool twice = false, byte bits = 16)
+        public void SendCommand(byte command, bool twice = false)
         {
-            helper.SendCommand(CommandAddress, command, twice, bits);
+            helper.SendCommand(CommandAddress, command, twice);
         }
 
         public void SetArcPower(byte level)
@@ -81,9 +59,10 @@ namespace driver_config_common.src.DriverInterfaces.DALI
             helper.SendCommand((byte)(deviceAddress & 0xFE), level);
         }
 
+        // bits: the callers send 16-bit frames only
         public byte SendQuery(byte command, byte bits = 16)
         {
-            return helper.SendQuery(CommandAddress, command, bits);
+            return helper.SendQuery(CommandAddress, command);
         }
 
         public void SendExtendedCommand(byte deviceType, byte command, bool twice = false)
@@ -106,11 +85,6 @@ namespace driver_config_common.src.DriverInterfaces.DALI
         public void SetDTR1(byte value)
         {
             helper.SendCommand(DTR1, value);
-        }
-
-        public void SetDTR2(byte value)
-        {
-            helper.SendCommand(DTR2, value);
         }
 
         public void SetDTR16(ushort value)
@@ -152,28 +126,6 @@ namespace driver_config_common.src.DriverInterfaces.DALI
             // DTR0 advances with each write: LSB to location, MSB to location + 1
             helper.SendCommand(WRITE_MEMORY_LOCATION, (byte)(data & 0xFF));
             helper.SendCommand(WRITE_MEMORY_LOCATION, (byte)(data >> 8));
-        }
-
-        public byte ReadE2(byte location)
-        {
-            SendQuery(E2_SELECT, 17);
-            SetDTR0(location);
-            return SendQuery(READ_E2, 17);
-        }
-
-        public byte ReadRAM(byte location)
-        {
-            SendQuery(E2_SELECT, 17);
-            SetDTR0(location);
-            return SendQuery(READ_RAM, 17);
-        }
-
-        public void WriteE2(byte location, byte data)
-        {
-            SendQuery(E2_SELECT, 17);
-            SetDTR0(location);
-            SendCommand(ENABLE_WRITE_E2, false, 17);
-            helper.SendCommand(DTR1, data, false, 17);
         }
 
         /// <summary>

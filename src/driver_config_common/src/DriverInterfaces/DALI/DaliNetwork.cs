@@ -1,13 +1,13 @@
 using System.Collections.Generic;
 using System.Threading;
 using NLog;
+using static driver_config_common.src.Driver.IO.DaliCommandConstants;
 
 namespace driver_config_common.src.DriverInterfaces.DALI
 {
     /// <summary>
     /// The DALI bus behind one port: lists the gear on it and gives short addresses to gear
-    /// without one. Short addresses are numbered as the programs show them, 1..64 (DALI address
-    /// 0..63), device address 2n-1, 255 broadcast.
+    /// without one. Short addresses are 0..63, device address 2n+1, 255 broadcast.
     /// </summary>
     public class DaliNetwork : IDaliNetwork
     {
@@ -19,20 +19,6 @@ namespace driver_config_common.src.DriverInterfaces.DALI
         // Device address of all gear without short address
         const byte UNADDRESSED = 0xFD;
         const byte BROADCAST = 0xFF;
-
-        const byte QUERY_CONTROL_GEAR_PRESENT = 0x91;
-        const byte QUERY_MISSING_SHORT_ADDRESS = 0x96;
-
-        // Special commands: the opcode goes in the address byte
-        const byte TERMINATE = 0xA1;
-        const byte INITIALISE = 0xA5;
-        const byte RANDOMISE = 0xA7;
-        const byte COMPARE = 0xA9;
-        const byte WITHDRAW = 0xAB;
-        const byte SEARCHADDRH = 0xB1;
-        const byte SEARCHADDRM = 0xB3;
-        const byte SEARCHADDRL = 0xB5;
-        const byte PROGRAM_SHORT_ADDRESS = 0xB7;
 
         // INITIALISE data: only gear without short address takes part
         const byte INITIALISE_UNADDRESSED = 0xFF;

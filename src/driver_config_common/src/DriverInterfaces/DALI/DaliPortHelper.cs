@@ -1,5 +1,6 @@
 using System;
 using driver_config_common.Ports;
+using static driver_config_common.src.Driver.IO.DaliCommandConstants;
 
 namespace driver_config_common.src.DriverInterfaces.DALI
 {
@@ -16,7 +17,6 @@ namespace driver_config_common.src.DriverInterfaces.DALI
         public class NoResponseException : Exception
         {
             public NoResponseException() : base("No response") { }
-            public NoResponseException(string message) : base(message) { }
         }
 
         /// <summary>
@@ -25,22 +25,17 @@ namespace driver_config_common.src.DriverInterfaces.DALI
         public class MultipleResponseException : Exception
         {
             public MultipleResponseException() : base("Multiple response") { }
-            public MultipleResponseException(string message) : base(message) { }
         }
 
         const int DALI_RETRIES = 10;
 
         const byte KIND_FORWARD_16 = 0x51;
-        const byte KIND_FORWARD_17 = 0x59;
         const byte KIND_QUERY_16 = 0x55;
-        const byte KIND_QUERY_17 = 0x5D;
         const byte KIND_TWICE = 0x80;
 
         const byte STATUS_NO_RESPONSE = 0x6B;
         const byte STATUS_MULTIPLE_RESPONSE = 0x6C;
         const byte STATUS_BUSY = 0x74;
-
-        const byte WRITE_MEMORY_LOCATION = 0xC7;
 
         private readonly IDaliFramePort port;
 
@@ -50,19 +45,19 @@ namespace driver_config_common.src.DriverInterfaces.DALI
         }
 
         /// <summary>
-        /// Sends a forward frame (16 or 17 bits, optionally twice). WRITE MEMORY LOCATION gets a
-        /// second reply from the adapter, the gear's answer to the write; it is read and dropped.
+        /// Sends a forward frame (optionally twice). WRITE MEMORY LOCATION gets a second reply
+        /// from the adapter, the gear's answer to the write; it is read and dropped.
         /// </summary>
-        internal void SendCommand(byte addressByte, byte data, bool twice = false, byte bits = 16)
+        internal void SendCommand(byte addressByte, byte data, bool twice = false)
         {
-            byte kind = bits == 17 ? KIND_FORWARD_17 : KIND_FORWARD_16;
+            byte kind = KIND_FORWARD_16;
             if (twice)
             {
                 kind |= KIND_TWICE;
             }
             Transfer(new byte[] { kind, addressByte, data });
 
-            if (bits != 17 && addressByte == WRITE_MEMORY_LOCATION)
+            if (addressByte == WRITE_MEMORY_LOCATION)
             {
                 port.Recv();
             }
@@ -71,10 +66,9 @@ namespace driver_config_common.src.DriverInterfaces.DALI
         /// <summary>
         /// Sends a query frame and returns the answer of the one gear that answered.
         /// </summary>
-        internal byte SendQuery(byte addressByte, byte data, byte bits = 16)
+        internal byte SendQuery(byte addressByte, byte data)
         {
-            byte kind = bits == 17 ? KIND_QUERY_17 : KIND_QUERY_16;
-            return Transfer(new byte[] { kind, addressByte, data });
+            return Transfer(new byte[] { KIND_QUERY_16, addressByte, data });
         }
 
         /// <summary>

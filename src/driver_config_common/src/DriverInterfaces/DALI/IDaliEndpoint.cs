@@ -17,7 +17,7 @@ namespace driver_config_common.src.DriverInterfaces.DALI
         /// </summary>
         byte DeviceAddress { get; }
 
-        void SendCommand(byte command, bool twice = false, byte bits = 16);
+        void SendCommand(byte command, bool twice = false);
         // Direct arc power: the level goes with bit 0 of the address byte clear
         void SetArcPower(byte level);
         byte SendQuery(byte command, byte bits = 16);
@@ -26,13 +26,8 @@ namespace driver_config_common.src.DriverInterfaces.DALI
 
         void SetDTR0(byte value);
         void SetDTR1(byte value);
-        void SetDTR2(byte value);
         // Low byte to DTR0, high byte to DTR1
         void SetDTR16(ushort value);
-
-        byte ReadE2(byte location);
-        byte ReadRAM(byte location);
-        void WriteE2(byte location, byte data);
 
         ushort QueryColourValue(byte colourValueSelector);
         byte QueryActualLevel();

@@ -11,10 +11,6 @@ namespace driver_config_common.src.Ports.USB
     {
         const string DALI_ADAPTER_ID = "vid_16eb&pid_0510";
 
-        public USBWatcher()
-        {
-        }
-
         internal List<string> GetDaliAdapterPaths()
         {
             if (!OperatingSystem.IsWindows())

@@ -9,10 +9,6 @@ namespace driver_config_common.src.Driver.IO.InfineonNLM
     /// </summary>
     public class InfineonParameterLoader
     {
-        public InfineonParameterLoader()
-        {
-        }
-
         /// <summary>
         /// Runs the DALI read script (on a tag the NFC one) of each group in order into one new
         /// instance configuration.
