@@ -28,38 +28,58 @@ namespace Tests
 
     public class PeltatiaLoggerTests
     {
+        /// <summary>
+        /// The logger window's view model polling the simulator's logger connection.
+        /// </summary>
+        internal sealed class BusLog
+        {
+            readonly LockingDispatcher dispatcher = new LockingDispatcher();
+            readonly ObservableCollection<StatusInfo> log;
+
+            public BusLog(SimulatorProcess sim)
+            {
+                // The logger window's view model is internal to the program, hence reflection.
+                var vmType = typeof(ProgramReturnCodes).Assembly.GetType("Elvotra.LoggerDecoderViewModel");
+                object vm = Activator.CreateInstance(vmType, dispatcher, new ObservableCollection<ICompatiblePort> { new PortSerial(sim.LoggerPortPath) });
+                log = (ObservableCollection<StatusInfo>)vmType.GetProperty("DaliActionLog").GetValue(vm);
+                vmType.GetProperty("selectedCompatiblePort").SetValue(vm, 0);
+            }
+
+            // The lines so far, once there are count of them or two seconds have passed
+            public StatusInfo[] Lines(int count)
+            {
+                StatusInfo[] lines = Array.Empty<StatusInfo>();
+                for (int i = 0; i < 100 && lines.Length < count; i++)
+                {
+                    Thread.Sleep(20);
+                    lock (dispatcher.Lock)
+                    {
+                        lines = log.ToArray();
+                    }
+                }
+                return lines;
+            }
+        }
+
         [Fact]
-        public void Logger_DecodesFramesOfQuerySentThroughSameSimulator()
+        public void Logger_DecodesMemoryReadSentThroughSameSimulator_WithTheDtr0ItUsed()
         {
             using var sim = new SimulatorProcess("peltatia-single.json");
-            var dispatcher = new LockingDispatcher();
-            var ports = new ObservableCollection<ICompatiblePort> { new PortSerial(sim.LoggerPortPath) };
-            // The logger window's view model is internal to the program, hence reflection.
-            var vmType = typeof(ProgramReturnCodes).Assembly.GetType("Elvotra.LoggerDecoderViewModel");
-            object vm = Activator.CreateInstance(vmType, dispatcher, ports);
-            var log = (ObservableCollection<StatusInfo>)vmType.GetProperty("DaliActionLog").GetValue(vm);
+            var log = new BusLog(sim);
 
-            vmType.GetProperty("selectedCompatiblePort").SetValue(vm, 0);
             var port = new PortSerial(sim.PortPath);
             Assert.True(port.Open());
-            // QUERY MAX LEVEL to short address 3
-            Assert.Equal(254, new DaliEndpoint(new DaliPortHelper(port), 7).SendQuery(0xA1));
+            // bank 5, location 3 of short address 3: the output current's low byte
+            Assert.Equal(94, new DaliEndpoint(new DaliPortHelper(port), 7).ReadMemory(5, 3));
             port.Close();
 
-            StatusInfo[] lines = Array.Empty<StatusInfo>();
-            for (int i = 0; i < 100 && lines.Length < 3; i++)
-            {
-                Thread.Sleep(20);
-                lock (dispatcher.Lock)
-                {
-                    lines = log.ToArray();
-                }
-            }
+            StatusInfo[] lines = log.Lines(5);
             Assert.Equal("Succesfully opened port " + sim.LoggerPortPath, lines[0].Text);
-            Assert.EndsWith(" 0x54: 0x07 0xA1 | Device 4: Query max level", lines[1].Text);
-            Assert.Equal("#FF0A0000", lines[1].Colour);
-            Assert.EndsWith(" 0x64: 0x00 0xFE | - Response = 254", lines[2].Text);
-            Assert.Equal("#FF999190", lines[2].Colour);
+            Assert.EndsWith(" 0x50: 0xA3 0x03 | DTR0 = 3", lines[2].Text);
+            Assert.EndsWith(" 0x54: 0x07 0xC5 | Device 4: Read memory [0x05:0x03]", lines[3].Text);
+            Assert.Equal("#FF0A0000", lines[3].Colour);
+            Assert.EndsWith(" 0x64: 0x00 0x5E | - Response = 94", lines[4].Text);
+            Assert.Equal("#FF999190", lines[4].Colour);
         }
     }
 }

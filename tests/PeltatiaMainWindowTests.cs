@@ -42,7 +42,7 @@ namespace Tests
             }
         }
 
-        sealed class Window
+        internal sealed class Window
         {
             public readonly object Model;
             readonly Type type;
@@ -132,17 +132,36 @@ namespace Tests
         }
 
         [Fact]
-        public void Scan_ListsEveryDriverOnTheBus()
+        public void Scan_ListsEveryDriverOnTheBus_CollisionLast()
         {
             using var sim = new SimulatorProcess("peltatia-scan.json");
             var window = new Window(new PortSerial(sim.PortPath));
 
             window.Call("ScanDevicesButtonPressed", true, true);
 
-            Assert.Equal(new[] { 100002L, 100003L, 200002L }, window.BusItems.Select(i => i.serial));
+            // two gear answer at short address 3
+            Assert.Equal(new[] { (100002L, "1"), (100003L, "2"), (200002L, "7 8"), (100004L, "63"), (0L, "3") },
+                window.BusItems.Select(i => (i.serial, string.Join(" ", i.AllShortAddresses))));
+            Assert.Equal(DisplayableDaliBusItemType.Multiple, window.BusItems.Last().type);
             Assert.Equal(0, window.Property("AddressSelectedIndex"));
-            Assert.Contains("Found 3 driver(s)", window.Log);
+            Assert.Contains("Found 5 driver(s)", window.Log);
             Assert.False((bool)window.Property("Connected"));
+        }
+
+        [Fact]
+        public void Identify_SimulatorSeesIdentifyDeviceSentTwiceAtTheSelectedAddress()
+        {
+            using var sim = new SimulatorProcess("peltatia-scan.json");
+            var window = new Window(new PortSerial(sim.PortPath));
+            window.Call("ScanDevicesButtonPressed", true, true);
+            window.Property("AddressSelectedIndex", 1);
+            var log = new PeltatiaLoggerTests.BusLog(sim);
+
+            window.Call("IdentifyDeviceButtonPressed");
+
+            StatusInfo[] lines = log.Lines(3);
+            Assert.Equal(3, lines.Length);
+            Assert.All(lines.Skip(1), l => Assert.EndsWith(" 0x50: 0x05 0x25 | Device 3: Identify device", l.Text));
         }
 
         [Theory]
@@ -220,6 +239,26 @@ namespace Tests
             finally
             {
                 File.Delete(saved);
+            }
+        }
+
+        [Fact]
+        public void Load_BelowWpfFileDialog_BrokenFileGivesRedLineAndNothingToShow()
+        {
+            var window = new Window(null);
+            string broken = Path.GetTempFileName();
+            File.WriteAllText(broken, "{ \"Gtin\": ");
+            try
+            {
+                Assert.Null(window.Call("LoadConfiguration", broken));
+
+                var line = ((IEnumerable<StatusInfo>)window.Property("StatusLog")).Last();
+                Assert.StartsWith("Loading " + broken + " failed: ", line.Text);
+                Assert.Equal("#ffff0000", line.Colour);
+            }
+            finally
+            {
+                File.Delete(broken);
             }
         }
 

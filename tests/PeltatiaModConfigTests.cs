@@ -55,7 +55,7 @@ namespace Tests
             }
         }
 
-        static object Implement(string interfaceName, Func<MethodInfo, object[], object> handler)
+        internal static object Implement(string interfaceName, Func<MethodInfo, object[], object> handler)
         {
             object proxy = DispatchProxy.Create(program.GetType(interfaceName), typeof(Proxy));
             ((Proxy)proxy).Handler = handler;
@@ -63,7 +63,7 @@ namespace Tests
         }
 
         // ParameterUIBuilder.GetParameterGroupsFromCurrentStatus names the WPF image types of the
-        // group descriptions, so it cannot be compiled without WPF. This builds the same entries
+        // group descriptions, so it cannot run without WPF. This builds the same entries
         // below it: each Params group of each instance of the current mode through the program's
         // ParameterToControlModelConverter, its controls reporting edits to the runner.
         static List<ParameterUIEntry> BuildTreeBelowWpf(ImmutableDictionary<string, FeatureGroup> groups, object[] args)
@@ -129,11 +129,17 @@ namespace Tests
         [InlineData("two-channel-one-address.json", "peltatia-mods-two-channel.json", "OneAddress", "constantLumenEnabled", "dipCurrent3_7", 950)]
         public void ModifyBelowWpf_WritesChangedConfigurationUnderDefaultNameAndOutputOption(string config, string mods, string mode, string clicked, string tableEntry, int current)
         {
-            string defaultName = Path.GetFileNameWithoutExtension(config) + "+" + Path.GetFileNameWithoutExtension(mods) + ".json";
-            string output = Path.Combine(Path.GetTempPath(), "out-" + Guid.NewGuid().ToString("N") + ".json");
+            string folder = Path.Combine(Path.GetTempPath(), "mods-" + Guid.NewGuid().ToString("N"));
+            string defaultName = Path.Combine(folder, Path.GetFileNameWithoutExtension(config) + "+" + Path.GetFileNameWithoutExtension(mods) + ".json");
+            string output = Path.Combine(folder, "out.json");
+            string workingDirectory = Directory.GetCurrentDirectory();
+            Directory.CreateDirectory(folder);
             try
             {
+                // The default name is taken in the working directory.
+                Directory.SetCurrentDirectory(folder);
                 Assert.Equal(ProgramReturnCodes.SUCCESS, RunBelowWpf(Example(config), "--modifyWith", Data(mods)));
+                Directory.SetCurrentDirectory(workingDirectory);
                 Assert.Equal(ProgramReturnCodes.SUCCESS, RunBelowWpf(Example(config), "-m", Data(mods), "-o", output));
 
                 Assert.Equal(File.ReadAllText(defaultName), File.ReadAllText(output));
@@ -149,8 +155,8 @@ namespace Tests
             }
             finally
             {
-                File.Delete(defaultName);
-                File.Delete(output);
+                Directory.SetCurrentDirectory(workingDirectory);
+                Directory.Delete(folder, true);
             }
         }
 

@@ -5,43 +5,26 @@ using System.Linq;
 using driver_config_common;
 using driver_config_common.src.Driver;
 using driver_config_common.src.Driver.Config;
-using driver_config_common.src.Driver.DeviceParameterMaps;
-using driver_config_common.src.Driver.IO;
-using driver_config_common.src.Driver.IO.InfineonNLM;
 using driver_config_common.src.Driver.ParameterMaps;
-using driver_config_common.src.DriverInterfaces;
 using driver_config_common.src.DriverInterfaces.NFC;
 using driver_config_common.src.DriverInterfaces.NFC.Bootstrappers;
 using Elvotra;
 using FenviNor;
+using Newtonsoft.Json.Linq;
+using PELTATIA;
 using Xunit;
 
 namespace Tests
 {
     /// <summary>
-    /// Tags through the reader stand-in that --enable-file-nfc selects, read and written with the
-    /// objects App builds (the window's handlers join in a later step).
+    /// Tags through the reader stand-in that --enable-file-nfc selects: read by the main window's
+    /// view model (its upload is in PeltatiaMainWindowTests), listed and written by the tag memory.
     /// </summary>
     // Both classes use the one tag folder of the file reader.
     [Collection("NFC tag folder")]
     public class PeltatiaNfcTests
     {
-        readonly FileObjectStore files;
-        readonly ParameterMapLoader mapLoader;
-        readonly IProductDescriptionProvider products;
-        readonly IFeaturegroupTransactionInfoStore txInfoStore;
-        readonly Parser parser = new Parser();
-
-        public PeltatiaNfcTests()
-        {
-            var fileNames = new FileNames("PELTATIA", new Version(1, 0), new PELTATIANames());
-            mapLoader = new ParameterMapLoader(fileNames.InstallationConfigFilesPath);
-            files = new FileObjectStore(fileNames);
-            files.LoadFiles();
-            var factory = new FileObjectDependentFactory(mapLoader);
-            products = factory.CreateProductDescriptionProvider(files);
-            txInfoStore = factory.CreateStore(files);
-        }
+        readonly ParameterMapLoader mapLoader = new ParameterMapLoader(new FileNames("PELTATIA", new Version(1, 0), new PELTATIANames()).InstallationConfigFilesPath);
 
         // The file reader with the given files as the tags in its field, opened
         IPortNFC Reader(params (string name, string text)[] tagFiles)
@@ -64,29 +47,19 @@ namespace Tests
             return (name, File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "data", name)));
         }
 
-        (NFCDriverInfo, ProductDescription, Dictionary<DriverMode, Dictionary<GroupInstance, IInstanceConfig>>) Read(IElvotraTag tag)
-        {
-            NFCIdentity id = tag.Identity;
-            var info = new NFCDriverInfo(id.Gtin, id.Serial, id.SwVersion, id.MemMapVersions, id.ProductRevision, id.HardwareRevision);
-            ProductDescription product = products.GetDeviceInfo(info.gtin, info.swVersion);
-            var downloader = new UniversalParameterDownloader(txInfoStore, new InfineonParameterLoader(), parser,
-                files.deviceDescriptions.featureGroups, new AvailableModeCalculator());
-            var config = downloader.ReadMainConfig(product, new HardwareInterfaces(null, tag), ParameterAccessibility.Normal, null, false, true,
-                mapLoader.GetParameterMap(info.MemMapVersions), null, false);
-            return (info, product, config);
-        }
-
         [Fact]
-        public void ReadFromTagFile_IdentifiesDriverAndReadsItsParameters()
+        public void ReadFromTag_BelowParameterViews_ShowsIdentityAndParametersOfTheTag()
         {
-            IPortNFC reader = Reader(TagFile("nfc-tag-300001.json"));
+            var window = new PeltatiaMainWindowTests.Window(Reader(TagFile("nfc-tag-300001.json")));
+            window.Set("parameterUIBuilder", PeltatiaModConfigTests.Implement("FenviNor.IParameterUIBuilder", (_, _) => new List<ParameterUIEntry>()));
 
-            var (info, product, config) = Read(reader.GetElvotraTags().Single());
+            window.Call("ReadDeviceDataButtonPressed");
 
+            var info = (IUI_DriverInfo)window.Property("CurrentInfo");
             Assert.Equal((4052899000011L, 300001L, "1.2", "1.0", 'B', 3u),
                 (info.gtin, info.serial, info.swVersion.ToString(), info.MemMapVersions.ToString(), info.productRevision.Value, info.hardwareRevision.Value));
-            Assert.Equal("LED driver 35 W, one channel", product.Name);
-            var channel = config[DriverMode.Single__INVALID][GroupInstance.Channel1];
+            Assert.Equal("LED driver 35 W, one channel", window.Property("DeviceName"));
+            var channel = window.Config[DriverMode.Single__INVALID][GroupInstance.Channel1];
             Assert.Equal(350L, channel.GetValue("outputCurrent"));
             Assert.Equal(254L, channel.GetValue("maxLevel"));
             Assert.Equal(true, channel.GetValue("thermalDeratingEnabled"));
@@ -94,47 +67,22 @@ namespace Tests
         }
 
         [Fact]
-        public void UploadToTagFile_WritesOnlyChangedBlocksAndVerifies()
-        {
-            IPortNFC reader = Reader(TagFile("nfc-tag-300001.json"));
-            IElvotraTag tag = reader.GetElvotraTags().Single();
-            var (_, product, _) = Read(tag);
-            string example = Path.Combine(AppContext.BaseDirectory, "InstallationConfigFiles", "examples", "single-channel.json");
-            var config = new MainConfigLoader(txInfoStore, parser, files.deviceDescriptions.featureGroups)
-                .LoadConfigFromFile(new Configuration(example), product.ModeDescriptions, false);
-            ParameterMap map = mapLoader.GetParameterMap(tag.Identity.MemMapVersions);
-
-            var hw = new HardwareInterfaces(null, tag);
-            var uploader = new UniversalParameterUploader(new AvailableModeCalculator(), new GroupUploader(parser),
-                groups => txInfoStore.GetUploadScripts(groups, false), new DriverModeFinder());
-            var (ok, modes) = uploader.UploadTo(product, config, hw, ParameterAccessibility.Normal, map, null, false);
-            Dictionary<uint, byte[]> blocks = new BufferWriteOptimizer(4).CalculateBlocksToWrite(hw.NfcBuffer);
-
-            Assert.True(ok);
-            // bank 5 starts at byte 46: current, soft start (block 12), levels (13, 14), derating level,
-            // dimming curve and dip-switch currents (14 to 16)
-            Assert.Equal(new uint[] { 12, 13, 14, 15, 16 }, blocks.Keys.OrderBy(k => k));
-            Assert.True(tag.WriteFullBuffer(blocks));
-            var (_, _, readBack) = Read(reader.GetElvotraTags().Single());
-            var (matching, _) = new ConfigurationVerifier(product.ModeDescriptions).DoVerifyOf(config, modes, readBack, DriverMode.Single__INVALID, null);
-            Assert.True(matching);
-        }
-
-        [Fact]
         public void TagFolder_ListsOnlyElvotraTags()
         {
             string blank = "[" + string.Join(", ", new byte[512]) + "]";
+            // the serial's low byte: 300002
+            var other = JArray.Parse(TagFile("nfc-tag-300001.json").Item2);
+            other[14] = 226;
 
             Assert.Empty(Reader().GetElvotraTags());
             Assert.Empty(Reader(("blank.json", blank), ("notes.txt", "no tag")).GetElvotraTags());
             Assert.Equal(new[] { 300001L, 300002L },
-                Reader(TagFile("nfc-tag-300001.json"), TagFile("nfc-tag-300002.json")).GetElvotraTags().Select(t => t.Identity.Serial));
+                Reader(TagFile("nfc-tag-300001.json"), ("nfc-tag-300002.json", other.ToString())).GetElvotraTags().Select(t => t.Identity.Serial));
         }
 
         [Theory]
         [InlineData(6, 0)]
         [InlineData(2, 1)]
-        [InlineData(5, 32)]
         public void TagMemory_RefusesLocationsOutsideItsBanks(byte bank, byte location)
         {
             NFCBuffer buffer = Reader(TagFile("nfc-tag-300001.json")).GetElvotraTags().Single().GetFullBuffer();

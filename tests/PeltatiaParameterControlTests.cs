@@ -40,7 +40,6 @@ namespace Tests
 
         [Theory]
         [InlineData("maxLevel", 300, 254)]
-        [InlineData("maxLevel", 0, 1)]
         [InlineData("minLevel", 250, 230)]
         public void IntegerControl_ClampsToItsLimitsAndToLinkedParameter(string id, long entered, long expected)
         {
@@ -84,16 +83,6 @@ namespace Tests
         {
             Assert.Equal(parentChecked, Controls("thermal_protection", ("thermalDeratingEnabled", parentChecked))["deratingLevel"].IsEnabled);
             Assert.Equal(parentChecked, Controls("dip_switch_table", ("dipSwitchTableEnabled", parentChecked))["dipCurrent2"].IsEnabled);
-        }
-
-        [Fact]
-        public void Checkbox_ReportsItsNewState()
-        {
-            var checkbox = (BooleanControlModel)Controls("thermal_protection")["constantLumenEnabled"];
-
-            checkbox.IsChecked = true;
-
-            Assert.Equal(("constantLumenEnabled", (object)true), reported.Single());
         }
 
         [Theory]

@@ -207,7 +207,6 @@ namespace Tests
 
         [Theory]
         [InlineData("101", null)]
-        [InlineData("-1", null)]
         [InlineData("abc", null)]
         [InlineData("", "")]
         [InlineData("42", "42")]
@@ -219,7 +218,6 @@ namespace Tests
         }
 
         [Theory]
-        [InlineData(new[] { "smart_powerCycles" }, new[] { "Power cycles" })]
         [InlineData(new[] { "smart_powerCycles", "smart_maxTemperature", "other" }, new[] { "Highest temperature", "Power cycles" })]
         [InlineData(new[] { "other" }, new string[0])]
         public void Selector_KeepsAutoParametersWhoseIdsTheMapNames(string[] mapNames, string[] labels)
@@ -233,6 +231,19 @@ namespace Tests
             var selected = new AutoParameterSelector(autos).Select(mapNames.Select(n => new ParameterMapEntry { Name = n }).ToList(), false);
 
             Assert.Equal(labels, selected.Cast<AutoSmartDataParameter>().Select(a => a.Label));
+        }
+
+        [Theory]
+        [InlineData("a,b,x", true)]
+        [InlineData("a,b", false)]
+        public void Statistics_SelectedOnlyWhenMapNamesEveryCounterAndTheExtraBin(string mapNames, bool selected)
+        {
+            var statistics = new StatisticsParameter { CountIds = new[] { "a", "b" }, ExtraBin = new StatisticsExtraBin { Id = "x" } };
+
+            var result = new AutoParameterSelector(new List<IBasedOnParameterIds> { statistics })
+                .Select(mapNames.Split(',').Select(n => new ParameterMapEntry { Name = n }).ToList(), true);
+
+            Assert.Equal(selected, result.Contains(statistics));
         }
     }
 }

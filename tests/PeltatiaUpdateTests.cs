@@ -1,83 +1,96 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
+using System.Threading;
 using driver_config_common;
+using driver_config_common.src.CommandLine;
 using driver_config_common.src.Updating;
 using Elvotra;
 using FenviNor;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Tests
 {
     /// <summary>
-    /// The program's files with the installation config folder replaced by one whose update
-    /// settings point at the given local port.
+    /// The update server stand-in on the port that the shipped UpdateSettings.json names,
+    /// answering with the given newest version of the program, or not knowing it (null).
     /// </summary>
-    sealed class UpdateFileNames : IFileNames
+    sealed class UpdateServerProcess : IDisposable
     {
-        public UpdateFileNames(string folder, int port, Version appVersion)
+        readonly Process process;
+        readonly string versions = Path.GetTempFileName();
+
+        public UpdateServerProcess(string newest)
         {
-            InstallationConfigFilesPath = folder;
-            AppVersion = appVersion;
-            File.WriteAllText(Path.Combine(folder, "UpdateSettings.json"), "{ \"UpdateAddress\": \"http://localhost:" + port + "/\" }");
+            string settings = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "InstallationConfigFiles", "UpdateSettings.json"));
+            int port = new Uri((string)JObject.Parse(settings)["UpdateAddress"]).Port;
+            var known = new JObject();
+            if (newest != null)
+            {
+                known[new PELTATIANames().AppName] = newest;
+            }
+            File.WriteAllText(versions, new JObject { ["Versions"] = known }.ToString());
+            var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, UseShellExecute = false };
+            foreach (var a in new[] { Path.Combine(AppContext.BaseDirectory, "UpdateServer.dll"), "--versions", versions, "--port", port.ToString() })
+            {
+                start.ArgumentList.Add(a);
+            }
+            process = Process.Start(start);
+            Assert.StartsWith("READY", process.StandardOutput.ReadLine());
         }
 
-        public string InstallationConfigFilesPath { get; }
-        public string LogFilesPath => InstallationConfigFilesPath;
-        public Version AppVersion { get; }
+        public void Dispose()
+        {
+            process.Kill();
+            process.WaitForExit();
+            File.Delete(versions);
+        }
     }
 
     public class PeltatiaUpdateTests
     {
-        static int FreePort()
+        // The objects App builds for the check, for a program of version 1.3
+        static Updater Updater()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
+            var appNames = new PELTATIANames();
+            var fileNames = new FileNames("PELTATIA", new Version(1, 3), appNames);
+            return new Updater(fileNames, new LockingDispatcher(), appNames, new UpdateInquirer(fileNames, appNames));
         }
 
-        // serverVersion null: no server answers at the address
+        // newest null: the server does not know the program
         [Theory]
         [InlineData("1.3.0.0", ProgramReturnCodes.SUCCESS)]
         [InlineData("1.4", ProgramReturnCodes.INFO_UPDATE_AVAILABLE)]
         [InlineData(null, ProgramReturnCodes.ERROR_QUERY_UPDATE_INFO)]
-        public void UpdateCheck_AgainstUpdateServer(string serverVersion, ProgramReturnCodes expected)
+        public void OnlyCheckForUpdates_AsAppRunsIt_ReturnsTheCheckOutcome(string newest, ProgramReturnCodes expected)
         {
-            string folder = Path.Combine(Path.GetTempPath(), "update-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
-            int port = FreePort();
-            Process server = null;
-            try
-            {
-                if (serverVersion != null)
-                {
-                    string versions = Path.Combine(folder, "versions.json");
-                    File.WriteAllText(versions, "{ \"Versions\": { \"TCI Configurator\": \"" + serverVersion + "\" } }");
-                    var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, UseShellExecute = false };
-                    foreach (var a in new[] { Path.Combine(AppContext.BaseDirectory, "UpdateServer.dll"), "--versions", versions, "--port", port.ToString() })
-                    {
-                        start.ArgumentList.Add(a);
-                    }
-                    server = Process.Start(start);
-                    Assert.StartsWith("READY", server.StandardOutput.ReadLine());
-                }
-                var fileNames = new UpdateFileNames(folder, port, new Version(1, 3));
-                var appNames = new PELTATIANames();
+            using var server = new UpdateServerProcess(newest);
+            // ParseProgramArgs is internal to the program, hence reflection.
+            var argsType = typeof(ProgramReturnCodes).Assembly.GetType("Elvotra.ParseProgramArgs");
+            object parsed = argsType.GetMethod("ParseArg").Invoke(Activator.CreateInstance(argsType, new ColoredConsole()),
+                new object[] { new[] { "--onlyCheckForUpdates" } });
+            Assert.True((bool)parsed.GetType().GetField("checkForUpdates").GetValue(parsed));
 
-                UpdateCheckResult result = new Updater(fileNames, new LockingDispatcher(), appNames, new UpdateInquirer(fileNames, appNames)).CheckForUpdates();
+            Assert.Equal(expected, (ProgramReturnCodes)Updater().CheckForUpdates());
+        }
 
-                Assert.Equal(expected, (ProgramReturnCodes)(int)result);
-            }
-            finally
+        // The window starts this check in its constructor, which reaches WPF.
+        [Fact]
+        public void BackgroundCheck_AsTheWindowStartsIt_ReportsNewerVersion()
+        {
+            using var server = new UpdateServerProcess("1.4");
+            using var reported = new ManualResetEventSlim();
+            string message = null;
+
+            Updater().CheckForUpdatesInBackground(text =>
             {
-                server?.Kill();
-                server?.WaitForExit();
-                Directory.Delete(folder, true);
-            }
+                message = text;
+                reported.Set();
+            });
+
+            Assert.True(reported.Wait(TimeSpan.FromSeconds(20)));
+            Assert.Equal("TCI Configurator 1.4 is available (running 1.3)", message);
         }
     }
 }

@@ -50,23 +50,7 @@ namespace Tests
 
         public static SolnoTiaBench Load(string busFile)
         {
-            return new SolnoTiaBench(Bus.Load(DataFile(busFile)));
-        }
-
-        // tests/data of the checkout, found upwards from the test output folder.
-        public static string DataFile(string name)
-        {
-            var dir = new DirectoryInfo(AppContext.BaseDirectory);
-            while (dir != null)
-            {
-                string path = Path.Combine(dir.FullName, "tests", "data", name);
-                if (File.Exists(path))
-                {
-                    return path;
-                }
-                dir = dir.Parent;
-            }
-            throw new FileNotFoundException(name);
+            return new SolnoTiaBench(Bus.Load(Path.Combine(AppContext.BaseDirectory, "data", busFile)));
         }
 
         public static void Set(object target, string field, object value)

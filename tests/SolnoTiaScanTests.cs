@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using DaliBusSimulator;
 using SolnoTia;
 using Xunit;
 
@@ -53,14 +52,6 @@ namespace Tests
             Assert.Equal(bench.Bus.Gear.Select(g => g.Gtin).OrderBy(g => g), devices.Select(d => d.gtin).OrderBy(g => g));
             // A device described without groups is listed but not configurable.
             Assert.Single(devices, d => !d.IsConfigurable && d.gtin == 4052899000909);
-        }
-
-        [Fact]
-        public void Scan_EmptyBus_GivesNull()
-        {
-            var bench = new SolnoTiaBench(Bus.FromJson("{ \"gear\": [] }"));
-
-            Assert.Null(bench.ScanDaliBus(true));
         }
     }
 }

@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using System.Linq;
 using DaliBusSimulator;
 using SolnoTia;
@@ -5,7 +7,8 @@ using Xunit;
 
 namespace Tests
 {
-    // Upload (UploadTo) and its verify (VerifyConfiguration), below the WPF upload button.
+    // Upload (UploadTo) and its verify (VerifyConfiguration), below the WPF upload button, and the
+    // command line that runs them.
     public class SolnoTiaUploadTests
     {
         [Fact]
@@ -101,6 +104,14 @@ namespace Tests
 
             bank5[9] = 0x02;
             Assert.False(bench.Model.VerifyConfiguration());
+        }
+
+        [Fact]
+        public void CommandLine_AsAppCallsIt_MissingConfigurationFileGives2()
+        {
+            var bench = SolnoTiaBench.Load("solnotia-bus.json");
+
+            Assert.Equal(2, bench.Model.CommandLine(new[] { Path.Combine(AppContext.BaseDirectory, "missing.json"), "-p", "SIM", "-a", "2" }));
         }
     }
 }

@@ -31,7 +31,13 @@ namespace DaliBusSimulator
             {
                 return;
             }
-            handler(new byte[] { LogPacket, 0, (byte)(payload[0] & 0x7E), payload[1], payload[2] });
+            var sent = new byte[] { LogPacket, 0, (byte)(payload[0] & 0x7E), payload[1], payload[2] };
+            handler(sent);
+            // A frame sent twice is on the bus twice.
+            if ((payload[0] & 0x80) != 0)
+            {
+                handler(sent);
+            }
             if (answers.Count == 1)
             {
                 handler(new byte[] { LogPacket, 1, LogAnswer, 0x00, (byte)answers[0] });
