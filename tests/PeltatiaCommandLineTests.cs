@@ -52,7 +52,7 @@ namespace Tests
             Assert.StartsWith("READY", line);
         }
 
-        public JToken Gear(long serial, int shortAddress)
+        public JToken Gear(long serial, int? shortAddress)
         {
             var state = JObject.Parse(File.ReadAllText(StatePath));
             return state["gear"].First(g => (long)g["serial"] == serial && (int?)g["shortAddress"] == shortAddress);
@@ -150,9 +150,13 @@ namespace Tests
         }
 
         [Fact]
-        public void ScanUploadWithAssign_AddressesAndWritesUnaddressedGear()
+        public void ScanUpload_LeavesUnaddressedGearAlone_WithAssignAddressesAndWritesIt()
         {
             using var sim = new SimulatorProcess("peltatia-unaddressed.json");
+
+            Assert.Equal(ProgramReturnCodes.SUCCESS, Run(Example("single-channel.json"), "-p", sim.PortPath, "-s"));
+            Assert.Equal(200, (int)sim.Gear(100004, 0)["levels"]["powerOn"]);
+            Assert.Equal(254, (int)sim.Gear(100005, null)["levels"]["powerOn"]);
 
             Assert.Equal(ProgramReturnCodes.SUCCESS, Run(Example("single-channel.json"), "-p", sim.PortPath, "-s", "-x"));
 

@@ -18,6 +18,8 @@ using driver_config_common.src.DriverInterfaces.NFC.Bootstrappers;
 using driver_config_common.src.MVVM;
 using Elvotra;
 using FenviNor;
+using FenviNor.ViewModels.Controls;
+using PELTATIA;
 using Xunit;
 
 namespace Tests
@@ -117,9 +119,15 @@ namespace Tests
                 object loaded = Call("LoadConfiguration", file);
                 Assert.NotNull(loaded);
                 var fields = loaded.GetType().GetFields();
-                Property("CurrentInfo", fields[0].GetValue(loaded));
-                Set("displayedProductDescription", fields[1].GetValue(loaded));
-                Set("displayedConfig", fields[2].GetValue(loaded));
+                Show(fields[0].GetValue(loaded), fields[1].GetValue(loaded), fields[2].GetValue(loaded));
+            }
+
+            // A configuration as ShowConfiguration shows it, below the parameter views.
+            public void Show(object info, object product, object config)
+            {
+                Property("CurrentInfo", info);
+                Set("displayedProductDescription", product);
+                Set("displayedConfig", config);
             }
 
             public Dictionary<DriverMode, Dictionary<GroupInstance, IInstanceConfig>> Config =>
@@ -149,20 +157,27 @@ namespace Tests
         [InlineData("peltatia-single.json", "LED driver 35 W, one channel", "outputCurrent", 350L)]
         [InlineData("peltatia-two-channel.json", "LED driver 2 x 25 W, two channels", "outputCurrent", 350L)]
         [InlineData("peltatia-tunable-white.json", "LED driver 40 W tunable white, one channel", "smart_maxTemperature", 71L)]
-        public void Read_BelowWpfGroupViews_ReadsEachProductFromTheDriver(string bus, string product, string parameter, long value)
+        public void ReadThenUpload_BelowWpfGroupViews_ReadsEachProductAndWritesItBackVerified(string bus, string product, string parameter, long value)
         {
             using var sim = new SimulatorProcess(bus);
             var window = new Window(new PortSerial(sim.PortPath));
             window.Call("ScanDevicesButtonPressed", true, false);
             var item = window.BusItems.Single();
+            var hw = new HardwareInterfaces(item.EndpointsDictionary, null);
+            var map = new ParameterMapLoader(Path.Combine(AppContext.BaseDirectory, "InstallationConfigFiles")).GetParameterMap(item.MemMapVersions);
 
-            var read = window.Call("ReadFromDriver", item.productDescription, new HardwareInterfaces(item.EndpointsDictionary, null),
-                new ParameterMapLoader(Path.Combine(AppContext.BaseDirectory, "InstallationConfigFiles")).GetParameterMap(item.MemMapVersions),
-                ParameterAccessibility.Normal, false);
+            var read = window.Call("ReadFromDriver", item.productDescription, hw, map, ParameterAccessibility.Normal, false);
 
             var config = (Dictionary<DriverMode, Dictionary<GroupInstance, IInstanceConfig>>)read.GetType().GetField("Item1").GetValue(read);
             Assert.Equal(product, item.productDescription.Name);
             Assert.Equal(value, Convert.ToInt64(config.Values.First()[GroupInstance.Channel1].GetValue(parameter)));
+
+            window.Show(item, item.productDescription, config);
+            window.Call("UploadButtonPressed");
+            Assert.Equal("Upload and verify succeeded", window.Log.Last());
+            config.Values.First()[GroupInstance.Channel1].SetValue("maxLevel", 200L, true);
+            window.Call("Connect");
+            Assert.False((bool)window.Call("Verify", hw, map, ParameterAccessibility.Normal, null));
         }
 
         [Fact]
@@ -182,17 +197,28 @@ namespace Tests
         }
 
         [Fact]
-        public void Create_BelowWpfWindow_DefaultConfigurationHoldsEveryModeWithItsDefaults()
+        public void Create_BelowWpfWindowAndGroupViews_SecondModeOfDefaultConfigurationUploadsVerified()
         {
-            var window = new Window(null);
-            var products = (IProductDescriptionProvider)window.Get("productDescriptionProvider");
+            using var sim = new SimulatorProcess("peltatia-two-channel.json");
+            var window = new Window(new PortSerial(sim.PortPath));
+            window.Call("ScanDevicesButtonPressed", true, true);
+            var version = new DriverSoftwareVersion("2.0");
+            var product = ((IProductDescriptionProvider)window.Get("productDescriptionProvider")).GetDeviceInfo(4052899000028L, version);
 
-            var config = (Dictionary<DriverMode, Dictionary<GroupInstance, IInstanceConfig>>)window.Call("CreateDefaultConfiguration",
-                products.GetDeviceInfo(4052899000028L, new DriverSoftwareVersion("2.0")));
-
+            var config = (Dictionary<DriverMode, Dictionary<GroupInstance, IInstanceConfig>>)window.Call("CreateDefaultConfiguration", product);
             Assert.Equal(new[] { GroupInstance.Channel1, GroupInstance.Channel2 }, config[DriverMode.IndependentChannels].Keys);
             Assert.Equal(new[] { GroupInstance.Channel1 }, config[DriverMode.OneAddress].Keys);
-            Assert.Equal(350L, Convert.ToInt64(config[DriverMode.OneAddress][GroupInstance.Channel1].GetValue("outputCurrent")));
+            window.Show(new UI_Stub_DriverInfo(4052899000028L, version), product, config);
+            // the operating mode box of the shown mode, as HandleControlModelUpdated hands it on
+            object handler = Activator.CreateInstance(Program.GetType("FenviNor.ControlUpdateHandler", true), product, window.Get("txInfoStore"), config,
+                new ParameterUIEntry[0], new DriverModeFinder());
+            handler.GetType().GetMethod("HandleUpdate").Invoke(handler, new object[] { DriverMode.IndependentChannels, GroupInstance.Channel1,
+                new DropdownParameterViewModel("Operating mode", null, 0, 0, null, null, null), "driverMode", 1L });
+            window.Call("UploadButtonPressed");
+
+            Assert.Contains("Switching driver mode to OneAddress", window.Log);
+            Assert.Equal("Upload and verify succeeded", window.Log.Last());
+            Assert.Equal(1, SimulatorProcess.Byte(sim.Gear(200001, 5), 1, 7));
         }
 
         [Fact]

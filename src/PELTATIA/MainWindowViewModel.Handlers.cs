@@ -566,29 +566,28 @@ namespace PELTATIA
             var products = fileObjects.deviceDescriptions.products.GroupBy(p => p.Gtin.ToString()).ToDictionary(g => g.Key, g => g.ToList());
             List<DeviceInfo> devices = new PresentableDeviceInfoCreator().CreateDeviceInfos(products);
             ICreateConfigurationWindow window = null;
-            bool? result = null;
             dispatcher.Dispatch(() =>
             {
                 window = windowFactory.ProduceCreateConfigurationWindow(devices);
-                result = window.ShowDialog();
+                window.ShowDialog();
             });
-            if (result != true || !window.IsSuccess())
-            {
-                return;
-            }
-            ProductDescription product = productDescriptionProvider.GetDeviceInfo(window.GetGTIN(), window.GetVersion());
             elvotraMode = window.IsElvotraMode();
             if (window.IsDetailedLoggingEnabled)
             {
                 logLevelConfigurator.EnableDetailedLogging();
             }
+            if (!window.IsSuccess())
+            {
+                return;
+            }
+            ProductDescription product = productDescriptionProvider.GetDeviceInfo(window.GetGTIN(), window.GetVersion());
             ShowConfiguration(new UI_Stub_DriverInfo(window.GetGTIN(), window.GetVersion()), product, CreateDefaultConfiguration(product), null);
             Status("Created a configuration for " + product.Name, Green);
         }
 
         /// <summary>
         /// Every mode and instance of the product with the default values of its parameters and of
-        /// its input and test groups.
+        /// its input and test groups; a multi-mode product's mode group holds each mode's own value.
         /// </summary>
         private Dictionary<DriverMode, InstanceConfigs> CreateDefaultConfiguration(ProductDescription product)
         {
@@ -597,11 +596,16 @@ namespace PELTATIA
             var config = new MainConfigLoader(txInfoStore, ioParser, fileObjects.deviceDescriptions.featureGroups)
                 .LoadConfigFromFile(new Configuration(product.Gtin, null, empty), product.ModeDescriptions, true);
             var defaults = new DefaultConfigurationLoader(fileObjects.deviceDescriptions.featureGroups);
+            MultiModeBootstrapInfo modeInfo = product.MultiModeBootstrapInfo;
             foreach (var (mode, instances) in product.ModeDescriptions)
             {
                 foreach (var (instance, description) in instances)
                 {
                     defaults.Load(description.Groups, config[mode][instance]);
+                    if (modeInfo != null && description.Groups.Contains(modeInfo.GroupToRead))
+                    {
+                        config[mode][instance].SetValue(modeInfo.CompareId, modeInfo.ModeMap.First(m => m.Value == mode).Key, true);
+                    }
                 }
             }
             return config;

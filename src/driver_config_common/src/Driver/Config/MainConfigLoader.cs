@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Collections.Immutable;
 using System.Linq;
@@ -32,7 +33,8 @@ namespace driver_config_common.src.Driver.Config
         /// Keeps the saved modes and instances that the product describes, each with its saved
         /// values. With fillDefaults, a parameter of the instance's groups that the file lacks
         /// gets its DefaultValue, resolved like a script argument (so it may name another
-        /// variable). Throws KeyNotFoundException when a description names an unknown group.
+        /// variable), as true or false for a boolean parameter. Throws KeyNotFoundException when
+        /// a description names an unknown group.
         /// </summary>
         public Dictionary<DriverMode, Dictionary<GroupInstance, IInstanceConfig>> LoadConfigFromFile(Configuration config, Dictionary<DriverMode, Dictionary<GroupInstance, InstanceDescription>> modeDescriptions, bool fillDefaults)
         {
@@ -80,7 +82,7 @@ namespace driver_config_common.src.Driver.Config
                         continue;
                     }
                     object value = parser.ResolveValue(new JValue(parameter.DefaultValue), instanceConfig);
-                    instanceConfig.SetValue(parameter.Id, value, true);
+                    instanceConfig.SetValue(parameter.Id, parameter.Type == "boolean" ? Convert.ToBoolean(value) : value, true);
                 }
             }
         }

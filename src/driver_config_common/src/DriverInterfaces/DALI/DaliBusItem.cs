@@ -5,7 +5,7 @@ namespace driver_config_common.src.DriverInterfaces.DALI
 {
     /// <summary>
     /// What a bus scan found at one address. Identity fields stay 0 or null for collisions and
-    /// for several unaddressed gear.
+    /// for gear without short address.
     /// </summary>
     public class DaliBusItem
     {

@@ -79,8 +79,7 @@ namespace driver_config_common.src.DriverInterfaces.DALI
         /// <summary>
         /// Asks every short address whether gear is present and reads what each one found is; a
         /// collision at an address gives a Multiple item. Gear without short address gives one
-        /// more item at the end: Unaddressed (identity read through the unaddressed device
-        /// address) or MultipleUnaddressed.
+        /// more item at the end, without identity: Unaddressed or MultipleUnaddressed.
         /// </summary>
         public List<(DaliBusItem, IDaliEndpoint)> ListDaliBus(IsElvotraExtendedSwVerDelegate isExtended)
         {
@@ -114,11 +113,8 @@ namespace driver_config_common.src.DriverInterfaces.DALI
             try
             {
                 unaddressed.SendQuery(QUERY_MISSING_SHORT_ADDRESS);
-                DaliBusItem item = ReadBusItem(unaddressed, isExtended);
-                item.type = DaliBusItemType.Unaddressed;
-                item.shortAddress = BROADCAST;
-                logger.Debug($"Found gear without short address: GTIN {item.gtin}, serial {item.serial}");
-                items.Add((item, unaddressed));
+                logger.Debug("Found gear without short address");
+                items.Add((new DaliBusItem { shortAddress = BROADCAST, type = DaliBusItemType.Unaddressed }, unaddressed));
             }
             catch (DaliPortHelper.NoResponseException)
             {
