@@ -182,5 +182,33 @@ namespace Tests
                 File.Delete(broken);
             }
         }
+
+        [Fact]
+        public void Upload_GearHoldsOtherValueAfterIt_WindowAndCommandLineReportVerifyFailure()
+        {
+            // The gear takes no minimum level below its physical minimum 50; the file's is 20.
+            string bus = Path.GetTempFileName();
+            var busFile = JObject.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "data", "peltatia-single.json")));
+            busFile["gear"][0]["levels"]["physicalMinimum"] = 50;
+            File.WriteAllText(bus, busFile.ToString());
+            try
+            {
+                using var sim = new SimulatorProcess(bus);
+
+                Assert.Equal(ProgramReturnCodes.ERROR_VERIFY_FAILED, Run(Example("single-channel.json"), "-p", sim.PortPath, "-a", "3"));
+                Assert.Equal(50, (int)sim.Gear(100001, 3)["levels"]["min"]);
+
+                var window = new PeltatiaMainWindowTests.Window(new driver_config_common.Ports.PortSerial(sim.PortPath));
+                window.Call("ScanDevicesButtonPressed", true, true);
+                window.Show(Example("single-channel.json"));
+                window.Call("UploadButtonPressed");
+                Assert.Contains("Verifying...", window.Log);
+                Assert.Equal("Upload failed", window.Log.Last());
+            }
+            finally
+            {
+                File.Delete(bus);
+            }
+        }
     }
 }

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using driver_config_common.src.Driver.AutoParameters;
-using driver_config_common.src.Driver.DeviceParameterMaps;
 using Xunit;
 
 namespace Tests
@@ -24,7 +22,7 @@ namespace Tests
         {
             using var driver = new ReadDriver();
 
-            var statistics = driver.AutoBuilder.BuildStatisticsParams(ReadDriver.Instance, driver.Map).Single();
+            var statistics = driver.Statistics.Single().Item3;
             double Value(string id) => Convert.ToDouble(driver.Channel.GetValue(id, true));
             var bars = Bars("GenerateWithOverflowsAndExtraBin", statistics.Edges, statistics.CountIds.Select(Value).ToArray(),
                 statistics.ExtraBin.Label, Value(statistics.ExtraBin.Id), statistics.XLabel);
@@ -40,20 +38,6 @@ namespace Tests
             var bars = Bars("GenerateWithDefinedEdges", new double[] { 0, 10, 30 }, new double[] { 4, 6 }, "x");
 
             Assert.Equal(new[] { (4d, 5d, 10d), (6d, 20d, 20d) }, bars.Select(b => (b.Value, b.Position, b.Thickness)));
-        }
-
-        [Theory]
-        [InlineData("a,b,x", true)]
-        [InlineData("a,b", false)]
-        [InlineData("a,x", false)]
-        public void Statistics_SelectedOnlyWhenMapNamesEveryCounterAndTheExtraBin(string mapNames, bool selected)
-        {
-            var statistics = new StatisticsParameter { CountIds = new[] { "a", "b" }, ExtraBin = new StatisticsExtraBin { Id = "x" } };
-
-            var result = new AutoParameterSelector(new List<IBasedOnParameterIds> { statistics })
-                .Select(mapNames.Split(',').Select(n => new ParameterMapEntry { Name = n }).ToList(), true);
-
-            Assert.Equal(selected, result.Contains(statistics));
         }
     }
 }

@@ -42,7 +42,7 @@ namespace Tests
             }
         }
 
-        sealed class Window
+        internal sealed class Window
         {
             public readonly object Model;
             readonly Type type;
@@ -285,6 +285,22 @@ namespace Tests
                 new ParameterMapLoader(fileNames.InstallationConfigFilesPath).GetParameterMap(tag.Identity.MemMapVersions), ParameterAccessibility.Normal, true);
             var config = (Dictionary<DriverMode, Dictionary<GroupInstance, IInstanceConfig>>)read.GetType().GetField("Item1").GetValue(read);
             Assert.Equal(700L, Convert.ToInt64(config[DriverMode.Single__INVALID][GroupInstance.Channel1].GetValue("outputCurrent")));
+        }
+
+        [Fact]
+        public void AutomaticMode_SkipsDriverAlreadyWrittenOnTheNextPass()
+        {
+            using var sim = new SimulatorProcess("peltatia-single.json");
+            var window = new Window(new PortSerial(sim.PortPath));
+            window.Show(Example("single-channel.json"));
+
+            var running = Task.Run(() => window.Call("AutomaticModeButtonPressed"));
+            Assert.True(SpinWait.SpinUntil(() => window.Log.Any(l => l.EndsWith("already configured!")) || running.IsCompleted,
+                TimeSpan.FromSeconds(30)), string.Join("\n", window.Log));
+            window.Property("AutomaticModeOn", false);
+            running.Wait(TimeSpan.FromSeconds(10));
+
+            Assert.Single(window.Log, l => l.StartsWith("Uploading to"));
         }
     }
 }

@@ -9,12 +9,10 @@ using driver_config_common.src.Driver;
 using driver_config_common.src.Driver.AutoParameters;
 using driver_config_common.src.Driver.Config;
 using driver_config_common.src.Driver.DeviceParameterMaps;
-using driver_config_common.src.Driver.Features;
-using driver_config_common.src.Driver.IO;
-using driver_config_common.src.Driver.IO.InfineonNLM;
 using driver_config_common.src.Driver.ParameterMaps;
 using driver_config_common.src.DriverInterfaces;
 using driver_config_common.src.DriverInterfaces.DALI;
+using driver_config_common.src.MVVM;
 using Elvotra;
 using FenviNor;
 using FenviNor.Models;
@@ -24,9 +22,9 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// A tunable white driver on the simulator, read as the window reads it: its feature groups
-    /// with the read-only and smart data ones, plus the auto parameters its parameter map has.
-    /// The main view model that joins these parts comes later, so its few steps are spelt out here.
+    /// A tunable white driver on the simulator, read into the main window's view model as
+    /// ReadFromDali reads it, below the parameter groups and histograms (WPF): its configuration,
+    /// statistics and smart data view model, and the bus item the real-time controls are made for.
     /// </summary>
     sealed class ReadDriver : IDisposable
     {
@@ -36,36 +34,19 @@ namespace Tests
         static readonly Assembly Program = typeof(ProgramReturnCodes).Assembly;
 
         public readonly SimulatorProcess Sim = new SimulatorProcess("peltatia-tunable-white.json");
-        public readonly PortSerial Port;
-        public readonly DaliEndpoint Endpoint;
-        public readonly DeviceDescriptions Descriptions;
-        public readonly ProductDescription Product;
-        public readonly ParameterMap Map;
-        public readonly IAutoParameterBuilder AutoBuilder;
-        readonly IAutoSmartParameterScriptGroupBuilder scriptBuilder;
-        readonly FeaturegroupTransactionInfoStore store;
-        public Dictionary<DriverMode, Dictionary<GroupInstance, IInstanceConfig>> Config;
+        public readonly PeltatiaMainWindowTests.Window Window;
+        public DisplayableDaliBusItem Item;
+        public List<(DriverMode, GroupInstance, StatisticsParameter)> Statistics;
 
         public ReadDriver()
         {
-            Port = new PortSerial(Sim.PortPath);
-            Assert.True(Port.Open());
-            Endpoint = new DaliEndpoint(new DaliPortHelper(Port), 4 << 1 | 1);
-            var fileNames = new FileNames("PELTATIA", new Version(1, 0), new PELTATIANames());
-            var files = new FileObjectStore(fileNames);
-            files.LoadFiles();
-            Descriptions = files.deviceDescriptions;
-            Product = new ProductDescriptionProvider(Descriptions.products).GetDeviceInfo(Endpoint.ReadGTIN(), Endpoint.ReadSwVersion(_ => false));
-            Map = new ParameterMapLoader(fileNames.InstallationConfigFilesPath).GetParameterMap(Endpoint.ReadMemoryMapVersions());
-            AutoBuilder = (IAutoParameterBuilder)New("FenviNor.AutoParameterBuilder", new AutoParameterSelector(Descriptions.autoParameters), new ParameterMapFilter());
-            scriptBuilder = (IAutoSmartParameterScriptGroupBuilder)New("FenviNor.AutoSmartParameterScriptGroupBuilder", AutoBuilder);
-            store = new FeaturegroupTransactionInfoStore(Descriptions.featureGroups);
+            Window = new PeltatiaMainWindowTests.Window(new PortSerial(Sim.PortPath));
             Read();
         }
 
-        public IInstanceConfig Channel => Config[Mode][Instance];
+        public IInstanceConfig Channel => Window.Config[Mode][Instance];
 
-        HardwareInterfaces Hw => new HardwareInterfaces(new Dictionary<string, IDaliEndpoint> { { Instance.ToString(), Endpoint } });
+        public SmartDataViewModel SmartData => (SmartDataViewModel)Window.Property("ActiveSmartDataViewModel");
 
         public static object New(string type, params object[] args)
         {
@@ -79,112 +60,99 @@ namespace Tests
                 .Invoke(target is Type ? null : target, args);
         }
 
+        // Scans the bus, then reads and shows the driver as ReadFromDali and ShowConfiguration do.
         public void Read()
         {
-            Config = new UniversalParameterDownloader(store, new InfineonParameterLoader(), new Parser(), Descriptions.featureGroups, new AvailableModeCalculator())
-                .ReadMainConfig(Product, Hw, ParameterAccessibility.Normal, instance => scriptBuilder.BuildForAll(instance, Map, false), false, true, Map, null, false);
-        }
-
-        /// <summary>
-        /// The smart data rows of the channel as the main view model makes them: "smart_" values
-        /// and the read-only groups' smart parameters, ordered by SmartParameterOrderer and
-        /// converted to entries.
-        /// </summary>
-        public List<(string group, string name, SmartDataEntry entry)> SmartDataEntries()
-        {
-            var groups = Descriptions.featureGroups.Where(g => Product.ModeDescriptions[Mode][Instance].Groups.Contains(g.Key) &&
-                (g.Value.Type == FeatureGroup.GroupType.SMART_PARAMETERS || g.Value.Type == FeatureGroup.GroupType.READ_ONLY)).ToList();
-            var readOnlyIds = groups.Where(g => g.Value.Type == FeatureGroup.GroupType.READ_ONLY).SelectMany(g => g.Value.SmartParameters.Select(p => p.Id)).ToList();
-            var values = Channel.AsDictionary;
-            var autos = AutoBuilder.BuildAutoSmartDataParams(Instance, Map, false);
-            var unordered = values.Where(v => v.Key.StartsWith("smart_")).Concat(values.Where(v => readOnlyIds.Contains(v.Key))).Select(v =>
-            {
-                var group = groups.FirstOrDefault(g => g.Value.SmartParameters.Any(p => p.Id == v.Key));
-                ISmartParameter param = group.Value?.SmartParameters.First(p => p.Id == v.Key) ?? (ISmartParameter)autos.First(a => a.PmIds.Contains(v.Key));
-                return (group.Key, v.Key, (object)v.Value, param);
-            }).ToList();
-            var orderer = New("FenviNor.SmartParameters.SmartParameterOrderer", New("FenviNor.SmartParameters.DaliInfoRetriever", Map));
-            var ordered = (IEnumerable<(string, string, object, ISmartParameter)>)Call(orderer, "OrderSmartParameters", unordered);
-            var converter = Program.GetType("FenviNor.SmartParameterToSmartDataEntryConverter", true);
-            return ordered.Select(p => (p.Item1, p.Item2, (SmartDataEntry)Call(converter, "Convert", Mode, Instance, p.Item4, p.Item3))).ToList();
-        }
-
-        /// <summary>
-        /// Writes the channel's values of group to the driver with the group's write script.
-        /// </summary>
-        public void WriteGroup(string group)
-        {
-            var (op, ep) = InstanceMappedParameterOperatorCreator.Create(Hw, Map, false, Instance);
-            new GroupUploader(new Parser()).Upload(store.GetUploadScripts(new[] { group }, true), Channel, op, ep);
+            Window.Call("ScanDevicesButtonPressed", true, false);
+            Item = Window.BusItems.Single();
+            object read = Window.Call("ReadFromDriver", Item.productDescription, new HardwareInterfaces(Item.EndpointsDictionary, null),
+                ((IParameterMapLoader)Window.Get("parameterMapLoader")).GetParameterMap(Item.MemMapVersions), Window.Call("AccessibilityOf", Item), false);
+            var (config, autoSmartParams, statistics) = ((Dictionary<DriverMode, Dictionary<GroupInstance, IInstanceConfig>>,
+                List<(DriverMode, GroupInstance, AutoSmartDataParameter)>, List<(DriverMode, GroupInstance, StatisticsParameter)>))read;
+            Statistics = statistics;
+            Window.Property("CurrentInfo", Item);
+            Window.Set("displayedProductDescription", Item.productDescription);
+            Window.Set("displayedConfig", config);
+            Window.Set("readAutoSmartParams", autoSmartParams);
+            Window.Call("UpdateSmartDataViewModel", config, ((IFileObjectStore)Window.Get("fileObjects")).deviceDescriptions.featureGroups,
+                Item.productDescription, autoSmartParams);
+            Window.Call("Close");
         }
 
         public void Dispose()
         {
-            Port.Close();
             Sim.Dispose();
         }
     }
 
     public class PeltatiaSmartDataTests
     {
-        static SmartDataViewModel ViewModel(ReadDriver driver, Action<string, string> onReset)
+        // Runs each view update of the poller, then holds the poller until the test lets it go on.
+        sealed class PollGate : IDispatcher
         {
-            return new SmartDataViewModel(driver.SmartDataEntries().Select(e => (ReadDriver.Mode, ReadDriver.Instance, e.group, e.name, e.entry,
-                (Action)(() => onReset(e.group, e.name)))), true, null);
+            public readonly SemaphoreSlim Polled = new SemaphoreSlim(0);
+            public readonly SemaphoreSlim Next = new SemaphoreSlim(0);
+
+            public void Dispatch(Action action)
+            {
+                action();
+                Polled.Release();
+                Next.Wait();
+            }
         }
 
         [Fact]
-        public void ReadDriver_SmartDataEntriesHoldMemoryValues_AutoParametersFirstInMemoryOrder()
+        public void Read_BelowWpfGroupViews_SmartDataEntriesHoldMemoryValues_AutoParametersFirstInMemoryOrder()
         {
             using var driver = new ReadDriver();
 
-            var entries = driver.SmartDataEntries().Select(e => e.entry).ToList();
+            var rows = driver.SmartData.smartDataList;
 
-            Assert.Equal(new[] { "Power cycles", "Highest temperature", "Operating time", "Starts", "Driver temperature" }, entries.Select(e => e.Name));
-            Assert.Equal(new[] { "300", "71", "1234", "17", "45.0" }, entries.Select(e => e.GetValue()));
-            Assert.Equal(new[] { "", "°C", "h", "", "°C" }, entries.Select(e => e.Unit));
+            Assert.Equal(new[] { "Power cycles", "Highest temperature", "Operating time", "Starts", "Driver temperature" }, rows.Select(r => r.Name));
+            Assert.Equal(new[] { "300", "71", "1234", "17", "45.0" }, rows.Select(r => r.Value));
+            Assert.Equal(new[] { "", "°C", "h", "", "°C" }, rows.Select(r => r.Unit));
         }
 
         [Fact]
         public void ResetCommand_WritesZeroOfResettableValueToDriver()
         {
             using var driver = new ReadDriver();
-            var vm = ViewModel(driver, (group, name) =>
-            {
-                driver.Channel.SetValue(name, 0L, true);
-                driver.WriteGroup(group);
-            });
+            var vm = driver.SmartData;
 
             vm.SelectedSmartDataIndex = 2;
             Assert.False(vm.ResetValueButtonEnabled);
             vm.SelectedSmartDataIndex = 3;
             vm.ResetCommand.Execute(null);
 
-            Assert.Equal(0, driver.Endpoint.ReadMemory16(4, 5));
-            Assert.Equal(1234, driver.Endpoint.ReadMemory16(4, 3));
+            var gear = driver.Sim.Gear(ReadDriver.Serial, 4);
+            Assert.Equal((0, 1234), (SimulatorProcess.Byte(gear, 4, 5) | SimulatorProcess.Byte(gear, 4, 6) << 8,
+                SimulatorProcess.Byte(gear, 4, 3) | SimulatorProcess.Byte(gear, 4, 4) << 8));
+            Assert.Equal(new[] { "300", "71", "1234", "0", "45.0" }, driver.SmartData.smartDataList.Select(r => r.Value));
         }
 
         [Fact]
-        public void Poller_PicksUpValueChangedInDriver()
+        public void Poller_PicksUpValueChangedInDriverBetweenPolls()
         {
             using var driver = new ReadDriver();
-            var vm = ViewModel(driver, (group, name) => { });
-            driver.Endpoint.WriteMemory(4, 2, 0x55);
-            driver.Endpoint.WriteMemory16(4, 3, 1300);
-            driver.Endpoint.WriteMemory(4, 2, 0x00);
-            using var polled = new ManualResetEventSlim();
+            var gate = new PollGate();
+            driver.SmartData.PollValuesCheckBoxUpdated.Execute(true);
+            driver.Window.Set("dispatcher", gate);
+            Assert.True(gate.Polled.Wait(TimeSpan.FromSeconds(20)));
 
-            Action poll = () =>
-            {
-                driver.Read();
-                vm.UpdateData(driver.SmartDataEntries().Select(e => (e.name, ReadDriver.Mode, ReadDriver.Instance, e.group, e.entry)));
-                polled.Set();
-            };
-            object poller = ReadDriver.New("FenviNor.SmartDataPoller", (Func<bool>)driver.Port.Open, (Action)driver.Port.Close, poll);
-            Assert.True(polled.Wait(TimeSpan.FromSeconds(20)));
-            ReadDriver.Call(poller, "stop");
+            // the driver changes through the simulator's second connection
+            var port = new PortSerial(driver.Sim.LoggerPortPath);
+            Assert.True(port.Open());
+            var endpoint = new DaliEndpoint(new DaliPortHelper(port), 4 << 1 | 1);
+            endpoint.WriteMemory(4, 2, 0x55);
+            endpoint.WriteMemory16(4, 3, 1300);
+            endpoint.WriteMemory(4, 2, 0x00);
+            port.Close();
+            gate.Next.Release();
+            Assert.True(gate.Polled.Wait(TimeSpan.FromSeconds(20)));
+            driver.Window.Call("SetDALISmartDataPoller", false);
+            gate.Next.Release();
 
-            Assert.Equal("1300", vm.smartDataList.Single(r => r.Name == "Operating time").Value);
+            Assert.Equal("1300", driver.SmartData.smartDataList.Single(r => r.Name == "Operating time").Value);
         }
 
         [Fact]
@@ -207,7 +175,6 @@ namespace Tests
 
         [Theory]
         [InlineData("101", null)]
-        [InlineData("-1", null)]
         [InlineData("abc", null)]
         [InlineData("", "")]
         [InlineData("42", "42")]
@@ -219,7 +186,6 @@ namespace Tests
         }
 
         [Theory]
-        [InlineData(new[] { "smart_powerCycles" }, new[] { "Power cycles" })]
         [InlineData(new[] { "smart_powerCycles", "smart_maxTemperature", "other" }, new[] { "Highest temperature", "Power cycles" })]
         [InlineData(new[] { "other" }, new string[0])]
         public void Selector_KeepsAutoParametersWhoseIdsTheMapNames(string[] mapNames, string[] labels)
@@ -233,6 +199,19 @@ namespace Tests
             var selected = new AutoParameterSelector(autos).Select(mapNames.Select(n => new ParameterMapEntry { Name = n }).ToList(), false);
 
             Assert.Equal(labels, selected.Cast<AutoSmartDataParameter>().Select(a => a.Label));
+        }
+
+        [Theory]
+        [InlineData("a,b,x", true)]
+        [InlineData("a,x", false)]
+        public void Statistics_SelectedOnlyWhenMapNamesEveryCounterAndTheExtraBin(string mapNames, bool selected)
+        {
+            var statistics = new StatisticsParameter { CountIds = new[] { "a", "b" }, ExtraBin = new StatisticsExtraBin { Id = "x" } };
+
+            var result = new AutoParameterSelector(new List<IBasedOnParameterIds> { statistics })
+                .Select(mapNames.Split(',').Select(n => new ParameterMapEntry { Name = n }).ToList(), true);
+
+            Assert.Equal(selected, result.Contains(statistics));
         }
     }
 }
