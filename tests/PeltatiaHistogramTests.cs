@@ -22,7 +22,7 @@ namespace Tests
         {
             using var driver = new ReadDriver();
 
-            var statistics = driver.AutoBuilder.BuildStatisticsParams(ReadDriver.Instance, driver.Map).Single();
+            var statistics = driver.Statistics.Single().Item3;
             double Value(string id) => Convert.ToDouble(driver.Channel.GetValue(id, true));
             var bars = Bars("GenerateWithOverflowsAndExtraBin", statistics.Edges, statistics.CountIds.Select(Value).ToArray(),
                 statistics.ExtraBin.Label, Value(statistics.ExtraBin.Id), statistics.XLabel);
