@@ -288,6 +288,18 @@ namespace Tests
             }
         }
 
+        // Runs automatic mode until done holds for the status log, then switches it off; the run
+        // ends without an exception.
+        static void RunAutomaticModeUntil(Window window, Func<List<string>, bool> done)
+        {
+            var running = Task.Run(() => window.Call("AutomaticModeButtonPressed"));
+            Assert.True(SpinWait.SpinUntil(() => done(window.Log) || running.IsCompleted,
+                TimeSpan.FromSeconds(30)), string.Join("\n", window.Log));
+            window.Property("AutomaticModeOn", false);
+            running.Wait(TimeSpan.FromSeconds(10));
+            Assert.True(running.IsCompletedSuccessfully);
+        }
+
         [Fact]
         public void AutomaticMode_AssignsShortAddressAndWritesEveryCompatibleDriver()
         {
@@ -296,13 +308,8 @@ namespace Tests
             window.Show(Example("single-channel.json"));
             window.Property("AssignShortAddresses", true);
 
-            var running = Task.Run(() => window.Call("AutomaticModeButtonPressed"));
-            Assert.True(SpinWait.SpinUntil(() => window.Log.Count(l => l == "Verify ok!") >= 2 || running.IsCompleted,
-                TimeSpan.FromSeconds(30)), string.Join("\n", window.Log));
-            window.Property("AutomaticModeOn", false);
-            running.Wait(TimeSpan.FromSeconds(10));
+            RunAutomaticModeUntil(window, log => log.Count(l => l == "Verify ok!") >= 2);
 
-            Assert.True(running.IsCompletedSuccessfully);
             Assert.Equal(200, (int)sim.Gear(100005, 1)["levels"]["powerOn"]);
             Assert.Equal(200, (int)sim.Gear(100004, 0)["levels"]["powerOn"]);
         }
@@ -314,13 +321,8 @@ namespace Tests
             var window = new Window(new PortSerial(sim.PortPath));
             window.Show(Example("two-channel-independent.json"));
 
-            var running = Task.Run(() => window.Call("AutomaticModeButtonPressed"));
-            Assert.True(SpinWait.SpinUntil(() => window.Log.Contains("Verify ok!") || running.IsCompleted,
-                TimeSpan.FromSeconds(30)), string.Join("\n", window.Log));
-            window.Property("AutomaticModeOn", false);
-            running.Wait(TimeSpan.FromSeconds(10));
+            RunAutomaticModeUntil(window, log => log.Contains("Verify ok!"));
 
-            Assert.True(running.IsCompletedSuccessfully);
             Assert.Equal(100, (int)sim.Gear(200001, 6)["levels"]["powerOn"]);
         }
 
@@ -359,11 +361,7 @@ namespace Tests
             var window = new Window(new PortSerial(sim.PortPath));
             window.Show(Example("single-channel.json"));
 
-            var running = Task.Run(() => window.Call("AutomaticModeButtonPressed"));
-            Assert.True(SpinWait.SpinUntil(() => window.Log.Any(l => l.EndsWith("already configured!")) || running.IsCompleted,
-                TimeSpan.FromSeconds(30)), string.Join("\n", window.Log));
-            window.Property("AutomaticModeOn", false);
-            running.Wait(TimeSpan.FromSeconds(10));
+            RunAutomaticModeUntil(window, log => log.Any(l => l.EndsWith("already configured!")));
 
             Assert.Single(window.Log, l => l.StartsWith("Uploading to"));
         }
