@@ -14,6 +14,8 @@ namespace DaliBusSimulator
         // Blocks until one byte arrives; -1 when the stream has ended.
         int ReadByte();
         void Write(byte[] bytes);
+        // Writes the bytes only when the other end can take them at once; false when dropped.
+        bool TryWrite(byte[] bytes);
     }
 
     public class SerialChannel : IPortChannel
@@ -37,6 +39,25 @@ namespace DaliBusSimulator
             _port.Write(bytes, 0, bytes.Length);
         }
 
+        public bool TryWrite(byte[] bytes)
+        {
+            // A write the other end does not take within the timeout is given up
+            _port.WriteTimeout = 1;
+            try
+            {
+                _port.Write(bytes, 0, bytes.Length);
+                return true;
+            }
+            catch (TimeoutException)
+            {
+                return false;
+            }
+            finally
+            {
+                _port.WriteTimeout = SerialPort.InfiniteTimeout;
+            }
+        }
+
         public void Dispose()
         {
             _port.Close();
@@ -49,6 +70,9 @@ namespace DaliBusSimulator
         const int O_NOCTTY = 0x0100;
         const int TCSANOW = 0;
         const int EINTR = 4;
+        const int FIONREAD = 0x541B;
+        // The client's unread bytes past which a write may block: the terminal's input buffer holds 4096
+        const int UnreadLimit = 1024;
 
         [DllImport("libc", SetLastError = true)]
         static extern int posix_openpt(int flags);
@@ -82,6 +106,9 @@ namespace DaliBusSimulator
 
         [DllImport("libc", SetLastError = true)]
         static extern IntPtr write(int fd, byte[] buffer, IntPtr count);
+
+        [DllImport("libc", SetLastError = true)]
+        static extern int ioctl(int fd, UIntPtr request, out int count);
 
         int _master = -1;
         int _slave = -1;
@@ -159,6 +186,17 @@ namespace DaliBusSimulator
                 }
                 done += (int)n;
             }
+        }
+
+        public bool TryWrite(byte[] bytes)
+        {
+            // What the client has not read yet waits on the slave side, which our descriptor sees
+            if (ioctl(_slave, (UIntPtr)FIONREAD, out int unread) < 0 || unread > UnreadLimit)
+            {
+                return false;
+            }
+            Write(bytes);
+            return true;
         }
 
         public void Dispose()

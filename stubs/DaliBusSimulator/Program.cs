@@ -92,12 +92,16 @@ namespace DaliBusSimulator
         {
             var writeLock = new object();
             bool logging = false;
-            // Frames of every connection go to this one while its logging is on
+            // Frames of every connection go to this one while its logging is on; one it can't take
+            // at once is dropped, so the bus does not wait for a log nobody reads
             Action<byte[]> report = packet =>
             {
                 if (logging)
                 {
-                    Write(channel, packet, writeLock);
+                    lock (writeLock)
+                    {
+                        channel.TryWrite(Wire(packet));
+                    }
                 }
             };
             _bus.FrameLogged += report;
@@ -144,13 +148,18 @@ namespace DaliBusSimulator
 
         static void Write(IPortChannel channel, byte[] payload, object writeLock)
         {
+            lock (writeLock)
+            {
+                channel.Write(Wire(payload));
+            }
+        }
+
+        static byte[] Wire(byte[] payload)
+        {
             var wire = new byte[payload.Length + 1];
             wire[0] = (byte)payload.Length;
             Array.Copy(payload, 0, wire, 1, payload.Length);
-            lock (writeLock)
-            {
-                channel.Write(wire);
-            }
+            return wire;
         }
 
         static void Save()
