@@ -35,14 +35,23 @@ namespace Tests
         {
             readonly LockingDispatcher dispatcher = new LockingDispatcher();
             readonly ObservableCollection<StatusInfo> log;
+            readonly object vm;
 
             public BusLog(SimulatorProcess sim)
             {
                 // The logger window's view model is internal to the program, hence reflection.
                 var vmType = typeof(ProgramReturnCodes).Assembly.GetType("Elvotra.LoggerDecoderViewModel");
-                object vm = Activator.CreateInstance(vmType, dispatcher, new ObservableCollection<ICompatiblePort> { new PortSerial(sim.LoggerPortPath) });
+                vm = Activator.CreateInstance(vmType, dispatcher, new ObservableCollection<ICompatiblePort> { new PortSerial(sim.LoggerPortPath) });
                 log = (ObservableCollection<StatusInfo>)vmType.GetProperty("DaliActionLog").GetValue(vm);
                 vmType.GetProperty("selectedCompatiblePort").SetValue(vm, 0);
+            }
+
+            // Selects the port at index (-1 none) as the window's list does, giving the selection
+            public int Select(int index)
+            {
+                var selected = vm.GetType().GetProperty("selectedCompatiblePort");
+                selected.SetValue(vm, index);
+                return (int)selected.GetValue(vm);
             }
 
             // The lines so far, once there are count of them or two seconds have passed
@@ -80,6 +89,9 @@ namespace Tests
             Assert.Equal("#FF0A0000", lines[3].Colour);
             Assert.EndsWith(" 0x64: 0x00 0x5E | - Response = 94", lines[4].Text);
             Assert.Equal("#FF999190", lines[4].Colour);
+
+            // a cleared selection only closes the port
+            Assert.Equal(-1, log.Select(-1));
         }
     }
 }

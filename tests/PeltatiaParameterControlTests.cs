@@ -6,6 +6,7 @@ using System.Linq;
 using driver_config_common;
 using driver_config_common.src.Driver;
 using driver_config_common.src.Driver.Config;
+using driver_config_common.src.Driver.Features;
 using Elvotra;
 using FenviNor;
 using FenviNor.UIConverters;
@@ -22,6 +23,8 @@ namespace Tests
     public class PeltatiaParameterControlTests
     {
         readonly List<(string id, object value)> reported = new List<(string, object)>();
+        // Applied to each parameter of the group before its controls are built
+        Action<Parameter> editParameter = _ => { };
 
         Dictionary<string, IControlModel> Controls(string group, params (string id, object value)[] changes)
         {
@@ -33,6 +36,7 @@ namespace Tests
             {
                 config.SetValue(change.id, change.value, true);
             }
+            store.deviceDescriptions.featureGroups[group].Parameters.ForEach(editParameter);
             var controls = new ParameterToControlModelConverter(config).Convert(null, store.deviceDescriptions.featureGroups[group].Parameters,
                 (cm, id, value) => reported.Add((id, value)), new ClamperCreator(id => config.GetValue(id, false)), new DoubleParameterConverterFactory(config));
             return controls.GroupBy(c => c.Item1).ToDictionary(c => c.Key, c => c.First().Item2);
@@ -98,6 +102,30 @@ namespace Tests
             var marked = controls.Where(c => ((IDataErrorInfo)c.Value)["Value"] != string.Empty).Select(c => c.Key);
 
             Assert.Equal(invalid, string.Join(" ", marked.OrderBy(k => k, StringComparer.Ordinal)));
+        }
+
+        [Fact]
+        public void ConflictCallbacks_LevelAtItsOverrideDoesNotHideTheOtherLevelAboveMax()
+        {
+            editParameter = p => p.OverrideValue = p.Id == "powerOnLevel" ? 200 : p.OverrideValue;
+
+            var controls = Controls("dimming_levels", ("maxLevel", 150L));
+
+            Assert.NotEqual(string.Empty, ((IDataErrorInfo)controls["maxLevel"])["Value"]);
+        }
+
+        [Fact]
+        public void PassThroughDouble_ShowsNegativeValue_ChildOfTwoParentsEnabledOnlyByBoth()
+        {
+            editParameter = p =>
+            {
+                p.Converter = p.Id == "deratingLevel" ? "DoublePassThrough" : p.Converter;
+                p.Children = p.Id == "constantLumenEnabled" ? new List<ChildParameter> { new ChildParameter { Id = "deratingLevel" } } : p.Children;
+            };
+
+            var derating = (DoubleControlModel)Controls("thermal_protection", ("deratingLevel", -5.0))["deratingLevel"];
+
+            Assert.Equal((-5.0, false), (derating.Value, derating.IsEnabled));
         }
     }
 }

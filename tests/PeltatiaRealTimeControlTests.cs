@@ -59,6 +59,12 @@ namespace Tests
             Assert.True(Holds(driver, g => (int)g["levels"]["actual"] == 0));
             Execute(intensity, "SetLightLevelToZero");
             Assert.True(Holds(driver, g => (int)g["levels"]["actual"] == 40));
+
+            // a level of 0 set by the slider is switched on at the maximum level
+            Set(intensity, "LightLevel", (byte)0);
+            Assert.True(Holds(driver, g => (int)g["levels"]["actual"] == 0));
+            Execute(intensity, "SetLightLevelToZero");
+            Assert.True(Holds(driver, g => (int)g["levels"]["actual"] == 230));
         }
 
         [Fact]

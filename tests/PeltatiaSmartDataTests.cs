@@ -167,6 +167,7 @@ namespace Tests
             vm.DiscardEdits();
             Assert.Equal("5", vm.smartDataList[0].Value);
             Assert.Null(vm.EditedEntries);
+            vm.DiscardEdits();
 
             Assert.True(vm.IsDataGridRowEditable(vm.smartDataList[0]));
             vm.PollValuesCheckBoxUpdated.Execute(true);
@@ -183,6 +184,12 @@ namespace Tests
             var entry = new SmartDataEntry(ReadDriver.Mode, "Channel1", "Code", "", 3L, false, 255L, new SmartDataEntry.EditableValidator(0, 100));
 
             Assert.Equal(shown, entry.WithStringValue(text)?.GetValue());
+        }
+
+        [Fact]
+        public void IntegerValueInMilliamps_ShownAsWholeNumber()
+        {
+            Assert.Equal("350", new SmartDataEntry(ReadDriver.Mode, "Channel1", "Output current", "mA", 350L, false, null, null).GetValue());
         }
 
         [Theory]

@@ -40,6 +40,10 @@ namespace Elvotra
                 // Any earlier poller is stopped first, so a failed switch leaves no port being
                 // polled.
                 poller?.Stop();
+                if (value < 0) {
+                    indexInUse = -1;
+                    return;
+                }
 
                 // Only ports that implement ICompatibleDaliPort can be polled; others reset the
                 // selection to -1.

@@ -190,15 +190,14 @@ namespace FenviNor
                 }
 
                 var ovr_val = ovr_parser_.GetOverrideValue(valueId);
-                // An override match returns false for the whole check, so the other id is not
-                // examined.
+                // An override match skips only this id; the other id is still examined.
                 if (ovr_val == value) {
 
 
                     // Whilst being too high, this is the current override setting and MaxLevel must
                     // be able to match this demand as it might have been set in a XL record;
                     // otherwise we create a deadlock with this check.
-                    return false;
+                    continue;
                 }
 
                 if (value > newMaxLevel) {

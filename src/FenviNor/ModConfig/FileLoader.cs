@@ -121,7 +121,7 @@ namespace FenviNor.ModConfig
                 return (ProgramReturnCodes.ERROR_UNKNOWN, null);
             }
 
-            console.WriteLine("Loaded base and modification configurations successfully", ConsoleSeverity.Error);
+            console.WriteLine("Loaded base and modification configurations successfully", ConsoleSeverity.Success);
             // The cast is safe here because a null result was rejected above.
             return (null, ((ConfigLoadResult)configLoadResult, modConfig.Changes, transactionInfoStore, parameterUIBuilder));
         }

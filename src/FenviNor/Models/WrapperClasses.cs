@@ -168,7 +168,7 @@ namespace FenviNor.Models
             if(value_string != null)
             {
                 return value_string;
-            }else if(unit_internal == "mA")
+            }else if(unit_internal == "mA" && value_double != null)
             {
                 return value_double.Value.ToString("F0", CultureInfo.InvariantCulture);
             }
@@ -251,8 +251,7 @@ namespace FenviNor.Models
     }
 
     /// <summary>
-    /// Switches from h:m:s to d:h once a span is over 24 hours; 24 hours exactly still shows as
-    /// "24:00:00" is not possible, the hh field wraps, so 86400 s shows "00:00:00".
+    /// Switches from h:m:s to d:h once a span reaches 24 hours, so 86400 s shows "01:00".
     /// </summary>
     public class TimeFormat
     {
@@ -283,7 +282,7 @@ namespace FenviNor.Models
 
         private static bool IsBigTime(TimeSpan ts)
         {
-            return ts > TimeSpan.FromHours(24);
+            return ts >= TimeSpan.FromHours(24);
         }
 
     }

@@ -16,11 +16,10 @@ namespace FenviNor.UIConverters
 
 		public bool MatchesOverrideValue(long? override_value)
 		{
-			// A null override never matches. Convert.ToUInt32 rounds half to even (2.5 becomes 2)
-			// and throws OverflowException for negatives or values above uint.MaxValue.
+			// A null override never matches; a pass-through double matches only when equal.
 			return this.IntegerValue != null ?
 				override_value.GetValueOrDefault() == Convert.ToInt64(this.IntegerValue) && override_value != null :
-				override_value.GetValueOrDefault() == Convert.ToUInt32(this.DoubleValue) && override_value != null;
+				override_value != null && override_value.GetValueOrDefault() == this.DoubleValue;
 		}
 	}
 

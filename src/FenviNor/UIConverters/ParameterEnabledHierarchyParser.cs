@@ -53,9 +53,8 @@ namespace FenviNor.UIConverters
 
                 foreach (var child in matching_children)
                 {
-                    // Dictionary.Add throws if a parameter is reached twice, for example when two
-                    // parents list the same child.
-                    results.Add(child, effective_child_enabled);
+                    // A child that several parents list stays enabled only while each enables it.
+                    results[child] = effective_child_enabled && (!results.ContainsKey(child) || results[child]);
 
                     if(child.Children != null)
                         SetChildrenIsEnabled(all_parameters, child, effective_child_enabled, results, get_checked);

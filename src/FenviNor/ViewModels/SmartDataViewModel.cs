@@ -152,6 +152,10 @@ namespace FenviNor.ViewModels
 
         public void DiscardEdits()
         {
+            if (EditedEntries == null)
+            {
+                return;
+            }
             foreach (var entry in EditedEntries)
             {
                 // Each row is put back to the value it had before its first edit.

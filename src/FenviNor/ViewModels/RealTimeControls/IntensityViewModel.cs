@@ -107,7 +107,7 @@ namespace FenviNor.ViewModels.RealTimeControls
 
         private void SetLightLevelToZeroButtonPressed()
         {
-            if (!previousLightLevel.HasValue)
+            if (!previousLightLevel.HasValue && LightLevel != 0)
             {
                 // light was on. Store its previous level and set it to off
                 previousLightLevel = LightLevel;
@@ -115,8 +115,8 @@ namespace FenviNor.ViewModels.RealTimeControls
             }
             else
             {
-                // light is off. Retrieve previous level and set it to on
-                LightLevel = previousLightLevel.Value;
+                // light is off. Retrieve previous level, or the maximum after a level of 0, and set it to on
+                LightLevel = previousLightLevel ?? SelectedDeviceMaxLevel;
                 previousLightLevel = null;
             }
         }

@@ -25,7 +25,7 @@ namespace FenviNor.Visualization.Histograms
             if(binEdges.Length != counts.Length + 1)
                 throw new ArgumentException(nameof(binEdges) +", "+ nameof(counts));
 
-            var histogram = histogramPlotGenerator.GenerateWithDefinedEdges(binEdges, counts, x_label).Render(lowQuality: false);
+            using var histogram = histogramPlotGenerator.GenerateWithDefinedEdges(binEdges, counts, x_label).Render(lowQuality: false);
 
             return bitmapConverter.Convert(histogram);
         }
@@ -39,7 +39,7 @@ namespace FenviNor.Visualization.Histograms
             if(binEdges.Length != counts.Length-1)
                 throw new ArgumentException(nameof(binEdges) +", "+ nameof(counts));
 
-            var histogram = histogramPlotGenerator.GenerateWithOverflows(binEdges, counts, x_label).Render(lowQuality: false);
+            using var histogram = histogramPlotGenerator.GenerateWithOverflows(binEdges, counts, x_label).Render(lowQuality: false);
             return bitmapConverter.Convert(histogram);
         }
 
@@ -53,7 +53,7 @@ namespace FenviNor.Visualization.Histograms
             if(binEdges.Length != counts.Length-1)
                 throw new ArgumentException(nameof(binEdges) +", "+ nameof(counts));
 
-            var histogram = histogramPlotGenerator.GenerateWithOverflowsAndExtraBin(binEdges, counts, extraLabel, extraCount, x_label).Render(lowQuality: false);
+            using var histogram = histogramPlotGenerator.GenerateWithOverflowsAndExtraBin(binEdges, counts, extraLabel, extraCount, x_label).Render(lowQuality: false);
             return bitmapConverter.Convert(histogram);
         }
 
