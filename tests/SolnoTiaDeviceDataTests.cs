@@ -89,6 +89,15 @@ namespace Tests
         }
 
         [Fact]
+        public void AddOneConverter_StoresBackTheValueItShowsLessOne()
+        {
+            var converter = (ParameterConverter)System.Activator.CreateInstance(typeof(ParameterConverter).Assembly.GetType("SolnoTia.AddOne"));
+
+            Assert.Equal(6.0, converter.ModelToVM(5));
+            Assert.Equal(5, converter.VMToModel(6.0));
+        }
+
+        [Fact]
         public void TransferCurrentColour_AppliesTheTemporaryColourWithTheLevel()
         {
             var bench = SolnoTiaBench.Load("solnotia-bus.json");

@@ -113,5 +113,23 @@ namespace Tests
 
             Assert.Equal(2, bench.Model.CommandLine(new[] { Path.Combine(AppContext.BaseDirectory, "missing.json"), "-p", "SIM", "-a", "2" }));
         }
+
+        [Theory]
+        [InlineData("{ \"name\": \"other\", \"parameters\": {} }")]
+        [InlineData("{ \"gtin\": \"4052899000101\" }")]
+        public void CommandLine_AsAppCallsIt_JsonWithoutGtinOrParametersGives3(string json)
+        {
+            var bench = SolnoTiaBench.Load("solnotia-bus.json");
+            string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".json");
+            File.WriteAllText(file, json);
+            try
+            {
+                Assert.Equal(3, bench.Model.CommandLine(new[] { file, "-p", "SIM", "-a", "2" }));
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+        }
     }
 }

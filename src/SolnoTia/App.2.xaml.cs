@@ -26,8 +26,8 @@ namespace SolnoTia
             {
                 Console.WriteLine("File not found: devices.json");
                 // Shutdown only queues the exit, so return is needed to skip building the model;
-                // Model then stays null.
-                Application.Current.Shutdown();
+                // Model then stays null. Exit code 2 is the command line's "file not found".
+                Application.Current.Shutdown(2);
                 return;
             }
 
@@ -35,14 +35,14 @@ namespace SolnoTia
             if (!File.Exists("Newtonsoft.Json.dll"))
             {
                 Console.WriteLine("File not found: Newtonsoft.Json.dll");
-                Application.Current.Shutdown();
+                Application.Current.Shutdown(2);
                 return;
             }
 
             if (!File.Exists("languages.json"))
             {
                 Console.WriteLine("File not found: languages.json");
-                Application.Current.Shutdown();
+                Application.Current.Shutdown(2);
                 return;
             }
 
@@ -69,7 +69,8 @@ namespace SolnoTia
                 // -1 attaches to the parent process's console so output reaches the launching
                 // shell; a GUI process has none by default.
                 AttachConsole(-1);
-                // Model is null if a startup file check failed, making this throw.
+                // A failed startup file check has already shut down with code 2, and WPF then
+                // skips OnStartup, so Model is set here.
                 int status = Model.CommandLine(e.Args);
 
                 switch (status)

@@ -6,6 +6,7 @@ using System.IO;
 using System.Windows;
 using System.Runtime.CompilerServices;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
 namespace SolnoTia
 {
@@ -106,7 +107,8 @@ namespace SolnoTia
                 return 3;
             }
 
-            if (obj == null)
+            // Other JSON, without a product code or parameters, is no configuration either.
+            if (!(obj is JObject) || obj.gtin == null || obj.parameters == null)
             {
                 return 3;
             }

@@ -61,7 +61,7 @@ namespace SolnoTia
             }
             catch
             {
-
+                Status(Lang.UPLOAD_FAILED, StatusColourRed);
             }
             finally
             {

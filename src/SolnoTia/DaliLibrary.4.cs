@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
+using System.Runtime.CompilerServices;
 
 using Microsoft.Win32.SafeHandles;
 using System.Management;
@@ -78,6 +79,12 @@ namespace SolnoTia
                     IntPtr hTemplateFile
                 );
 
+                [DllImport("setupapi.dll", SetLastError = true)]
+                internal static extern
+                bool SetupDiDestroyDeviceInfoList(
+                    IntPtr DeviceInfoSet
+                );
+
                 [DllImport("hid.dll", SetLastError = true)]
                 internal static extern
                 bool HidD_SetOutputReport(
@@ -116,7 +123,7 @@ namespace SolnoTia
                 m_deviceStream = null;
                 m_devicePath = null;
                 m_inputReportBuffer = new byte[37];
-                m_outputReportBuffer = new byte[37];
+                m_outputReportBuffer = new byte[38];
                 _elvotraConnected = false;
                 // Starting the watchers in the constructor means any WMI failure makes the
                 // DaliLibrary constructor throw.
@@ -209,6 +216,7 @@ namespace SolnoTia
                     }
                     i++;
                 }
+                NativeMethods.SetupDiDestroyDeviceInfoList(DeviceInfoSet);
                 return devicePath;
             }
 
@@ -307,6 +315,7 @@ namespace SolnoTia
             /// Runs on a WMI thread. The callback fires only when presence actually changes, not
             /// for every USB event.
             /// </summary>
+            [MethodImpl(MethodImplOptions.Synchronized)]
             private void DeviceAddRemove(object sender, EventArrivedEventArgs e)
             {
                 // Check if our device is still available
@@ -325,8 +334,8 @@ namespace SolnoTia
 
             public void Send(byte[] bytes)
             {
-                // Byte 0 is the report ID and byte 1 the payload length. The length passed to the
-                // call is 38 while the buffer holds 37 bytes.
+                // Byte 0 is the report ID and byte 1 the payload length; the report is the whole
+                // 38-byte buffer.
                 m_outputReportBuffer[0] = 0;
                 m_outputReportBuffer[1] = (byte)(bytes.Length);
                 int i = 2;
@@ -336,7 +345,10 @@ namespace SolnoTia
                 }
                 try
                 {
-                  NativeMethods.HidD_SetOutputReport(m_deviceHandle, m_outputReportBuffer, 38);
+                  if (!NativeMethods.HidD_SetOutputReport(m_deviceHandle, m_outputReportBuffer, m_outputReportBuffer.Length))
+                  {
+                      throw new IOException("HidD_SetOutputReport failed");
+                  }
                 } catch (Exception)
                 {
                     System.Console.WriteLine("Error sending USB output report");
@@ -350,9 +362,11 @@ namespace SolnoTia
                 {
                     int retcode = 0;
                     // The read runs on a task so a 2-second timeout can be enforced. On timeout
-                    // the read keeps running and can still fill the shared buffer later.
+                    // the read keeps running, into its own buffer, and takes the late report, so a
+                    // later call reads the next one.
+                    byte[] inputReport = new byte[m_inputReportBuffer.Length];
                     Task task = Task.Run(() => {
-                        retcode = m_deviceStream.Read(m_inputReportBuffer, 0, m_inputReportBuffer.Length);
+                        retcode = m_deviceStream.Read(inputReport, 0, inputReport.Length);
                     });
 
                     TimeSpan duration = TimeSpan.FromMilliseconds(2000);
@@ -362,7 +376,7 @@ namespace SolnoTia
                     }
                     // Byte 0 is the report ID, byte 1 the length, and the payload starts at byte
                     // 2.
-                    int length = (int)(m_inputReportBuffer[1]);
+                    int length = (int)(inputReport[1]);
                     if (length == 0)
                     {
                         return null;
@@ -370,7 +384,7 @@ namespace SolnoTia
                     byte[] resultBuffer = new byte[length];
                     for (int i = 0; i < length; ++i)
                     {
-                        resultBuffer[i] = m_inputReportBuffer[2 + i];
+                        resultBuffer[i] = inputReport[2 + i];
                     }
                     return resultBuffer;
                 }

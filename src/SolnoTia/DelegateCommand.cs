@@ -33,7 +33,13 @@ namespace SolnoTia
 
         public void RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-
+            // An exception the action let out is shown in the status log, and the busy state it
+            // may have left is cleared, so the buttons work again.
+            if (e.Error != null)
+            {
+                AppModel.GetInstance().Status(e.Error.Message, "#ffff0000");
+                AppModel.GetInstance().StatusReady();
+            }
         }
 
         /// <summary>

@@ -42,25 +42,39 @@ namespace SolnoTia
       if (0 == inValue)
         return 0;
 
-      // Maps 1 to 10% and 254 to 100%, a logarithmic curve over three decades.
+      // Maps 1 to 0.1% and 254 to 100%, a logarithmic curve over three decades.
       return LimitResolution(Math.Pow(10, ((inValue - 1) * 3.0 / 253.0) - 1));
     }
 
     public override int VMToModel(double inValue)
     {
-      // Always linear, even when the logarithmic curve is used for display.
-      return (int)(inValue * 2.54);
+      if (AppModel.GetInstance().GetBoolValue("linearDimmingCurve", false))
+      {
+        return (int)(inValue * 2.54);
+      }
+
+      if (0 == inValue)
+        return 0;
+
+      // Inverse of the logarithmic curve, rounded up because the shown value is cut down to two
+      // decimals.
+      return (int)Math.Ceiling((Math.Log10(inValue) + 1) * 253.0 / 3.0 + 1);
     }
   };
 
   /// <summary>
-  /// Display is one higher than the stored value; the base VMToModel does not subtract it back.
+  /// Display is one higher than the stored value; VMToModel subtracts it back.
   /// </summary>
   class AddOne : ParameterConverter
   {
     public override double ModelToVM(int inValue)
     {
       return inValue + 1.0;
+    }
+
+    public override int VMToModel(double inValue)
+    {
+      return (int)inValue - 1;
     }
   };
 }
