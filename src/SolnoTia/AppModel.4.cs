@@ -55,7 +55,7 @@ namespace SolnoTia
                             Util.Invoke(() =>
                             {
                                 // Red marks an upload in progress; every exit path that has set it
-                                // puts it back to green before returning, except the catch below.
+                                // puts it back to green before returning.
                                 this.AutomaticUploadColour = StatusColourRed;
                             });
                             try
@@ -91,6 +91,10 @@ namespace SolnoTia
                             }
                             catch (Exception)
                             {
+                                Util.Invoke(() =>
+                                {
+                                    this.AutomaticUploadColour = StatusColourGreen;
+                                });
                                 // internal error
                                 return 9;
                             }
@@ -546,14 +550,20 @@ namespace SolnoTia
             // session holds it.
             if (Connect(null))
             {
-                DEBUG($"CurrentColoruKelvins set {_currentColour}");
-                // The colour temperature goes into DTR as a 16-bit value first, the extended
-                // command then applies it, and the direct level command follows so the light shows
-                // the new colour at the current level.
-                _dali.SetDTR16(_currentColour);
-                _dali.SendExtendedCommand(_deviceAddress, 8, 231, true);
-                _dali.DirectControl(_deviceAddress, _lightLevel);
-                Close();
+                try
+                {
+                    DEBUG($"CurrentColoruKelvins set {_currentColour}");
+                    // The colour temperature goes into DTR as a 16-bit value first, the extended
+                    // command then applies it, and the direct level command follows so the light
+                    // shows the new colour at the current level.
+                    _dali.SetDTR16(_currentColour);
+                    _dali.SendExtendedCommand(_deviceAddress, 8, 231, true);
+                    _dali.DirectControl(_deviceAddress, _lightLevel);
+                }
+                finally
+                {
+                    Close();
+                }
             }
             else
             {
@@ -564,9 +574,15 @@ namespace SolnoTia
         public void TransferLightLevel() {
             if (Connect(null))
             {
-                _dali.DirectControl(_deviceAddress, _lightLevel);
-                DEBUG($"lightlevel set {_lightLevel}");
-                Close();
+                try
+                {
+                    _dali.DirectControl(_deviceAddress, _lightLevel);
+                    DEBUG($"lightlevel set {_lightLevel}");
+                }
+                finally
+                {
+                    Close();
+                }
             }
             else
             {

@@ -372,6 +372,7 @@ namespace SolnoTia
 			}
 			catch
 			{
+				Status("Identify device failed!", StatusColourRed);
 			}
 			finally
 			{
@@ -404,8 +405,12 @@ namespace SolnoTia
                 string argument = args[index].ToLower();
                 if (argument.Equals("-p"))
                 {
-                    // Options that take a value read args[index + 1]. If the option is the last
-                    // argument, this throws instead of returning 1.
+                    // Options that take a value read args[index + 1]; as the last argument the
+                    // option has none, which is an illegal argument.
+                    if (index + 1 >= args.Length)
+                    {
+                        return 1;
+                    }
                     port = args[index + 1];
                     index += 2;
                 }
@@ -507,37 +512,46 @@ namespace SolnoTia
                 }
                 catch
                 {
-                	// Unlike the other failure paths, this one returns without calling Close.
+                	Close();
                 	return 9;
                 }
                 
-                //compare GTIN
-                if (!CompareGTIN(address))
+                try
                 {
-                    Close();
-                    return 6;
-                }
+                    //compare GTIN
+                    if (!CompareGTIN(address))
+                    {
+                        Close();
+                        return 6;
+                    }
                 
-                //upload
-                Console.WriteLine("Uploading...");
+                    //upload
+                    Console.WriteLine("Uploading...");
 
-                if (UploadTo(address))
-                {
-                    Console.WriteLine("Verifying...");
+                    if (UploadTo(address))
+                    {
+                        Console.WriteLine("Verifying...");
 
-                    if (!VerifyConfiguration())
+                        if (!VerifyConfiguration())
+                        {
+                        	Close();
+                            return 8;
+                        }
+                    }
+                    else
                     {
                     	Close();
-                        return 8;
+                        return 9;
                     }
+
+                    Close();
                 }
-                else
+                catch
                 {
-                	Close();
+                    // A bus error during the compare, upload or verify ends the run with code 9.
+                    Close();
                     return 9;
                 }
-
-                Close();
             }
             else
             {

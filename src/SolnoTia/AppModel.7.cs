@@ -65,9 +65,12 @@ namespace SolnoTia
                 // We need to do this deferred or the status window will nove be modal
                 Util.Invoke(() =>
                 {
-                    // The result code is discarded here, so a failed load shows no message to the
-                    // user.
-                    LoadConfiguration(fileDialog.FileName);
+                    // A failed load shows its result code to the user.
+                    int error = LoadConfiguration(fileDialog.FileName);
+                    if (error != 0)
+                    {
+                        Status("Loading the configuration failed, error " + error + "!", StatusColourRed);
+                    }
                 });
             }
 

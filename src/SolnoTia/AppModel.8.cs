@@ -45,7 +45,7 @@ namespace SolnoTia
                             }
                             catch
                             {
-
+                                Status("Writing the short address failed!", StatusColourRed);
                             }
                         }
                     }

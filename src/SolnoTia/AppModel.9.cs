@@ -133,6 +133,7 @@ namespace SolnoTia {
 
             catch (Exception)
             {
+                Status("Reading the device failed!", StatusColourRed);
             }
 
             finally

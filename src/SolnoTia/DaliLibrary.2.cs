@@ -65,9 +65,9 @@ namespace SolnoTia
                 {
                     if (m_outputLog[i] != referenceOutput[i])
                     {
-                        ResetLog();
                         Util.PrintByteArray("reference", referenceOutput);
                         Util.PrintByteArray("result", m_outputLog.ToArray());
+                        ResetLog();
                         return false;
                     }
                 }

@@ -171,8 +171,8 @@ namespace SolnoTia
         public void SetAdapterAvailabilityChangedCallback(AdapterAvailabilityChangedCallback callback)
         {
             m_adapterAvailabilityChanged = callback;
-            // The callback must be set before this call, because ListAvailablePorts invokes it
-            // without a null check.
+            // The callback must be set before this call, because ListAvailablePorts invokes it;
+            // a null callback unregisters and gets no call.
             ListAvailablePorts();
         }
 
@@ -229,7 +229,7 @@ namespace SolnoTia
                 {
                     foreach (string port in availablePorts)
                     {
-                        m_adapterAvailabilityChanged(port, true);
+                        AdapterAvailabilityChanged(port, true);
                     }
                 }
             }
@@ -580,6 +580,11 @@ namespace SolnoTia
                         break;
                     }
                 }     
+            }
+            // Still busy after the last try: the frame was never taken, so there is no answer.
+            if (errorCode == 0x74)
+            {
+                throw new TimeoutException("Adapter busy");
             }
             // A reply of one byte holds only a status, so 0 is returned in place of data.
             if (pok != null && pok.Length > 1)
