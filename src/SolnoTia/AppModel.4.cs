@@ -550,20 +550,14 @@ namespace SolnoTia
             // session holds it.
             if (Connect(null))
             {
-                try
-                {
-                    DEBUG($"CurrentColoruKelvins set {_currentColour}");
-                    // The colour temperature goes into DTR as a 16-bit value first, the extended
-                    // command then applies it, and the direct level command follows so the light
-                    // shows the new colour at the current level.
-                    _dali.SetDTR16(_currentColour);
-                    _dali.SendExtendedCommand(_deviceAddress, 8, 231, true);
-                    _dali.DirectControl(_deviceAddress, _lightLevel);
-                }
-                finally
-                {
-                    Close();
-                }
+                DEBUG($"CurrentColoruKelvins set {_currentColour}");
+                // The colour temperature goes into DTR as a 16-bit value first, the extended
+                // command then applies it, and the direct level command follows so the light shows
+                // the new colour at the current level.
+                _dali.SetDTR16(_currentColour);
+                _dali.SendExtendedCommand(_deviceAddress, 8, 231, true);
+                _dali.DirectControl(_deviceAddress, _lightLevel);
+                Close();
             }
             else
             {
@@ -574,15 +568,9 @@ namespace SolnoTia
         public void TransferLightLevel() {
             if (Connect(null))
             {
-                try
-                {
-                    _dali.DirectControl(_deviceAddress, _lightLevel);
-                    DEBUG($"lightlevel set {_lightLevel}");
-                }
-                finally
-                {
-                    Close();
-                }
+                _dali.DirectControl(_deviceAddress, _lightLevel);
+                DEBUG($"lightlevel set {_lightLevel}");
+                Close();
             }
             else
             {

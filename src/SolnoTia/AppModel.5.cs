@@ -516,42 +516,33 @@ namespace SolnoTia
                 	return 9;
                 }
                 
-                try
+                //compare GTIN
+                if (!CompareGTIN(address))
                 {
-                    //compare GTIN
-                    if (!CompareGTIN(address))
-                    {
-                        Close();
-                        return 6;
-                    }
+                    Close();
+                    return 6;
+                }
                 
-                    //upload
-                    Console.WriteLine("Uploading...");
+                //upload
+                Console.WriteLine("Uploading...");
 
-                    if (UploadTo(address))
-                    {
-                        Console.WriteLine("Verifying...");
+                if (UploadTo(address))
+                {
+                    Console.WriteLine("Verifying...");
 
-                        if (!VerifyConfiguration())
-                        {
-                        	Close();
-                            return 8;
-                        }
-                    }
-                    else
+                    if (!VerifyConfiguration())
                     {
                     	Close();
-                        return 9;
+                        return 8;
                     }
-
-                    Close();
                 }
-                catch
+                else
                 {
-                    // A bus error during the compare, upload or verify ends the run with code 9.
-                    Close();
+                	Close();
                     return 9;
                 }
+
+                Close();
             }
             else
             {

@@ -123,7 +123,7 @@ namespace SolnoTia
                 m_deviceStream = null;
                 m_devicePath = null;
                 m_inputReportBuffer = new byte[37];
-                m_outputReportBuffer = new byte[38];
+                m_outputReportBuffer = new byte[37];
                 _elvotraConnected = false;
                 // Starting the watchers in the constructor means any WMI failure makes the
                 // DaliLibrary constructor throw.
@@ -335,7 +335,7 @@ namespace SolnoTia
             public void Send(byte[] bytes)
             {
                 // Byte 0 is the report ID and byte 1 the payload length; the report is the whole
-                // 38-byte buffer.
+                // 37-byte buffer, as long as the input report.
                 m_outputReportBuffer[0] = 0;
                 m_outputReportBuffer[1] = (byte)(bytes.Length);
                 int i = 2;
