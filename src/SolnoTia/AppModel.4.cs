@@ -55,7 +55,7 @@ namespace SolnoTia
                             Util.Invoke(() =>
                             {
                                 // Red marks an upload in progress; every exit path that has set it
-                                // puts it back to green before returning, except the catch below.
+                                // puts it back to green before returning.
                                 this.AutomaticUploadColour = StatusColourRed;
                             });
                             try
@@ -91,6 +91,10 @@ namespace SolnoTia
                             }
                             catch (Exception)
                             {
+                                Util.Invoke(() =>
+                                {
+                                    this.AutomaticUploadColour = StatusColourGreen;
+                                });
                                 // internal error
                                 return 9;
                             }

@@ -6,6 +6,7 @@ using System.IO;
 using System.Windows;
 using System.Runtime.CompilerServices;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
 namespace SolnoTia
 {
@@ -64,9 +65,12 @@ namespace SolnoTia
                 // We need to do this deferred or the status window will nove be modal
                 Util.Invoke(() =>
                 {
-                    // The result code is discarded here, so a failed load shows no message to the
-                    // user.
-                    LoadConfiguration(fileDialog.FileName);
+                    // A failed load shows its result code to the user.
+                    int error = LoadConfiguration(fileDialog.FileName);
+                    if (error != 0)
+                    {
+                        Status("Loading the configuration failed, error " + error + "!", StatusColourRed);
+                    }
                 });
             }
 
@@ -106,7 +110,8 @@ namespace SolnoTia
                 return 3;
             }
 
-            if (obj == null)
+            // Other JSON, without a product code or parameters, is no configuration either.
+            if (!(obj is JObject) || obj.gtin == null || obj.parameters == null)
             {
                 return 3;
             }

@@ -45,7 +45,7 @@ namespace SolnoTia
                             }
                             catch
                             {
-
+                                Status("Writing the short address failed!", StatusColourRed);
                             }
                         }
                     }
@@ -61,7 +61,7 @@ namespace SolnoTia
             }
             catch
             {
-
+                Status(Lang.UPLOAD_FAILED, StatusColourRed);
             }
             finally
             {
