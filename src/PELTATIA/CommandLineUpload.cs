@@ -321,6 +321,7 @@ namespace PELTATIA
             {
                 if (scannedDriverIDs[0].gtin != dris.gtin || scannedDriverIDs[0].sn != dris.sn)
                 {
+                    port?.Close();
                     return ProgramReturnCodes.ERROR_DEVICE_NOT_COMPATIBLE;
                 }
             }
@@ -380,6 +381,7 @@ namespace PELTATIA
                     if(logical_count != adrs.Count)
                     {
                         _logger.Error($"Driver reports {logical_count} logical CG, but addresses given for {adrs.Count} control gear");
+                        port?.Close();
                         return ProgramReturnCodes.ERROR_ADDRESS_COUNT_DOES_NOT_MATCH;
                     }
 
@@ -413,6 +415,7 @@ namespace PELTATIA
                 if(!WriteNewDaliDriverMode(dispDbItem, configMode, port))
                 {
                     _logger.Error("Writing DALI driver mode failed");
+                    port?.Close();
                     return ProgramReturnCodes.ERROR_UNKNOWN;
                 }
                 //Wait for driver mode switch otherwise the following reads may fail
@@ -431,6 +434,7 @@ namespace PELTATIA
                 if (dispDbItem is null)
                 {
                     _logger.Error("Did not find driver in scan after mode switch");
+                    port?.Close();
                     return ProgramReturnCodes.ERROR_UNKNOWN;
                 }
             }
@@ -499,6 +503,7 @@ namespace PELTATIA
             }
             catch
             {
+                port?.Close();
                 return (false, ProgramReturnCodes.ERROR_UNKNOWN);
             }
 

@@ -127,11 +127,13 @@ namespace PELTATIA
                 // memory; zero or several tags stop here.
                 if (tags.Count != 1)
                 {
+                    Close();
                     Status("Wrong number of tags available", "#ffffffff");
                     return;
                 }
                 // Dumps the tag's original buffer as a flat byte array.
                 byte[] bytes = tags.First().GetFullBuffer().GetFullOriginalBuffer().ToArray();
+                Close();
 
                 // NFC read complete
                 Status("Read complete", "#ffffffff");
@@ -162,6 +164,7 @@ namespace PELTATIA
                     DaliMemory? memory = endpoint.ReadFullMemory();
                     if (memory is null)
                     {
+                        Close();
                         Status($"Reading configuration failed for address {address}, file not written to", "#ffff0000");
                         return;
                     }
