@@ -99,5 +99,14 @@ namespace Tests
 
             Assert.Equal(invalid, string.Join(" ", marked.OrderBy(k => k, StringComparer.Ordinal)));
         }
+
+        [Fact]
+        public void RawToLumen_ShowsHalfTheRawValueRoundedHalfUp()
+        {
+            var converter = (PELTATIA.IIntegerParameterConverter)Activator.CreateInstance(typeof(ProgramReturnCodes).Assembly.GetType("PELTATIA.RawToLumen"));
+
+            Assert.Equal(3, converter.ModelToVM(6));
+            Assert.Equal(4, converter.ModelToVM(7));
+        }
     }
 }

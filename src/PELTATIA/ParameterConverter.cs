@@ -11,13 +11,13 @@ namespace PELTATIA
     static class ParameterConverterUtils
     {
         /// <summary>
-        /// Truncates to two decimals, then adds 0.5 so that a following cast to long rounds to the
-        /// nearest integer. For example, 1E6 / 370 = 2702.7027 becomes 2702.70 + 0.5 = 3203.20,
-        /// which casts to 2703.
+        /// Truncates to two decimals. A caller that wants the nearest integer adds 0.5 and casts to
+        /// long. For example, 1E6 / 370 = 2702.7027 becomes 2702.70, and 2702.70 + 0.5 = 2703.20
+        /// casts to 2703.
         /// </summary>
         public static double LimitResolution(double inValue)
         {
-            return (long)(inValue * 100) / 100.0 + 0.5;
+            return (long)(inValue * 100) / 100.0;
         }
     }
 
@@ -32,7 +32,7 @@ namespace PELTATIA
             // returned instead.
             if (inValue > 0)
             {
-                return (long)ParameterConverterUtils.LimitResolution(1E6 / inValue);
+                return (long)(ParameterConverterUtils.LimitResolution(1E6 / inValue) + 0.5);
             }
             else
             {
@@ -61,7 +61,7 @@ namespace PELTATIA
         {
             // Two raw steps per displayed unit. Raw 7 gives 3.5 + 0.5 and shows as 4, and 4 writes
             // back as 8, so odd raw values do not come back unchanged.
-            return System.Convert.ToInt64(ParameterConverterUtils.LimitResolution(inValue / 2.0));
+            return (long)(ParameterConverterUtils.LimitResolution(inValue / 2.0) + 0.5);
         }
 
         public double ModelToVM(int inValue)
@@ -133,7 +133,7 @@ namespace PELTATIA
 
         public long ModelToVM(long inValue)
         {
-            return (long) ParameterConverterUtils.LimitResolution(CalculatePercentageValue((int)inValue));
+            return (long) (ParameterConverterUtils.LimitResolution(CalculatePercentageValue((int)inValue)) + 0.5);
         }
         public double ModelToVM(int inValue)
         {
@@ -178,7 +178,7 @@ namespace PELTATIA
 
         public long ModelToVM(long inValue)
         {
-            return (long)ParameterConverterUtils.LimitResolution(inValue / value_scale);
+            return (long)(ParameterConverterUtils.LimitResolution(inValue / value_scale) + 0.5);
         }
         public double ModelToVM(int inValue)
         {
@@ -220,7 +220,7 @@ namespace PELTATIA
 
         public long VMToModel(long inValue)
         {
-            long ret = Convert.ToInt64((inValue / value_scale) + 0.5);
+            long ret = Convert.ToInt64(inValue / value_scale);
             logger.Trace($"ModelToVM with in: {inValue}, out: {ret}");
             return ret;
         }
