@@ -12,8 +12,8 @@ namespace PELTATIA
     public class ComboBoxEx : ComboBox
     {
         /// <summary>
-        /// Raised before the dropdown opens. Setting Cancel on the event arguments
-        /// stops the default opening behaviour from running.
+        /// Raised when the dropdown opens. Setting Cancel on the event arguments
+        /// closes it again and stops the default opening behaviour from running.
         /// </summary>
         public event CancelEventHandler OnCancelableDropDown;
 
@@ -35,9 +35,11 @@ namespace PELTATIA
             InternalOnDropDownOpened(opened);
 
             // When a handler cancels, the base handler does not run, so DropDownOpened subscribers
-            // are not notified.
+            // are not notified, and the dropdown, already open by now, is closed again.
             if (!opened.Cancel)
                 base.OnDropDownOpened(e);
+            else
+                IsDropDownOpen = false;
         }
     }
 }
