@@ -61,8 +61,9 @@ namespace PELTATIA
             this.scanner = scanner;
         }
         /// <summary>
-        /// Stops at the first driver that uploads successfully, so at most one upload happens per
-        /// call.
+        /// Uploads to each compatible driver not yet configured. It stops at a failure, and at the
+        /// first driver whose mode it wrote, since that driver restarts and the bus must be scanned
+        /// again.
         /// </summary>
         public (bool success, uint? uploaded_count, ProgramReturnCodes error_code) AutoUpload()
         {
@@ -97,8 +98,9 @@ namespace PELTATIA
                     ProgramReturnCodes error_code = upload_results.error_code;
                     if (success)
                     {
-                        // The count reported here is the number of scanned entries, not the number
-                        // of uploads.
+                        // success means the driver mode was written. The count is the number of
+                        // scanned entries, the most rescans the caller makes; this code stands only
+                        // when the bus still changes after them.
                         return (true, (uint)drivers.Count, ProgramReturnCodes.ERROR_UNKNOWN);
                     }
                     else if (!continue_bus_scan)
@@ -116,8 +118,8 @@ namespace PELTATIA
                     }
                 }
             }
-            // Reaching here means nothing succeeded, so a failed upload that still let the scan
-            // continue is the only way to get SUCCESS.
+            // Reaching here means no mode was written. The single uploader lets the scan continue
+            // only after a verified upload, so SUCCESS means at least one driver was written.
             if (uploaded > 0)
             {
                 return (false, null, ProgramReturnCodes.SUCCESS);
