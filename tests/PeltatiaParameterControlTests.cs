@@ -127,5 +127,14 @@ namespace Tests
 
             Assert.Equal((-5.0, false), (derating.Value, derating.IsEnabled));
         }
+
+        [Fact]
+        public void RawToLumen_ShowsHalfTheRawValueRoundedHalfUp()
+        {
+            var converter = (PELTATIA.IIntegerParameterConverter)Activator.CreateInstance(typeof(ProgramReturnCodes).Assembly.GetType("PELTATIA.RawToLumen"));
+
+            Assert.Equal(3, converter.ModelToVM(6));
+            Assert.Equal(4, converter.ModelToVM(7));
+        }
     }
 }
