@@ -43,7 +43,7 @@ namespace Tests
                 var vmType = typeof(ProgramReturnCodes).Assembly.GetType("Elvotra.LoggerDecoderViewModel");
                 vm = Activator.CreateInstance(vmType, dispatcher, new ObservableCollection<ICompatiblePort> { new PortSerial(sim.LoggerPortPath) });
                 log = (ObservableCollection<StatusInfo>)vmType.GetProperty("DaliActionLog").GetValue(vm);
-                vmType.GetProperty("selectedCompatiblePort").SetValue(vm, 0);
+                Select(0);
             }
 
             // Selects the port at index (-1 none) as the window's list does, giving the selection

@@ -54,7 +54,7 @@ namespace FenviNor.UIConverters
                 foreach (var child in matching_children)
                 {
                     // A child that several parents list stays enabled only while each enables it.
-                    results[child] = effective_child_enabled && (!results.ContainsKey(child) || results[child]);
+                    results[child] = effective_child_enabled && results.GetValueOrDefault(child, true);
 
                     if(child.Children != null)
                         SetChildrenIsEnabled(all_parameters, child, effective_child_enabled, results, get_checked);
