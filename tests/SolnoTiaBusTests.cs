@@ -38,10 +38,10 @@ namespace Tests
             Set(Model, "_languages", JsonConvert.DeserializeObject(File.ReadAllText(Path.Combine(folder, "languages.json"))));
             Model.SetCurrentLanguage("en");
             // Command-line mode makes StatusCommandLine print instead of reaching the window.
-            Set(Model, "bx", true);
-            Set(Model, "cf", new ObservableCollection<ParameterGroupModel>());
-            Set(Model, "cg", new ObservableCollection<SolnoTia.ParameterInfo>());
-            Set(Model, "ci", new ObservableCollection<AppModel.DaliBusItem>());
+            Set(Model, "_commandLineMode", true);
+            Set(Model, "_parametersByGroup", new ObservableCollection<ParameterGroupModel>());
+            Set(Model, "_parameterInfoList", new ObservableCollection<SolnoTia.ParameterInfo>());
+            Set(Model, "_daliBusItems", new ObservableCollection<AppModel.DaliBusItem>());
             Set(Model, "_deviceAddress", (byte)0xFF);
             Set(Model, "_port", "SIM");
             Set(Model, "_lastSerials", new List<long>());

@@ -183,14 +183,14 @@ namespace SolnoTia
         {
             get
             {
-                return cf;
+                return _parametersByGroup;
             }
             set
             {
-                if (object.Equals(cf,value)){
+                if (object.Equals(_parametersByGroup,value)){
                     return;
                 }
-                cf = value;
+                _parametersByGroup = value;
                 OnPropertyChanged("ParametersByGroup");
             }
         }
@@ -199,15 +199,15 @@ namespace SolnoTia
         {
             get
             {
-                return cg;
+                return _parameterInfoList;
             }
             set
             {
-                if(object.Equals(cg,value))
+                if(object.Equals(_parameterInfoList,value))
                 {
                     return;
                 }
-                cg = value;
+                _parameterInfoList = value;
                 OnPropertyChanged("ParameterInfoList");
             }
         }
@@ -216,15 +216,15 @@ namespace SolnoTia
         {
             get
             {
-                return ch;
+                return _adapterList;
             }
             set
             {
-                if (object.Equals(ch, value))
+                if (object.Equals(_adapterList, value))
                 {
                     return;
                 }
-                ch = value;
+                _adapterList = value;
                 OnPropertyChanged("AdapterList");
             }
         }
@@ -267,15 +267,15 @@ namespace SolnoTia
         {
             get
             {
-                return ci;
+                return _daliBusItems;
             }
             set
             {
-                if (object.Equals(ci, value))
+                if (object.Equals(_daliBusItems, value))
                 {
                     return;
                 }
-                ci = value;
+                _daliBusItems = value;
                 OnPropertyChanged("DaliBusItems");
             }
         }

@@ -21,21 +21,21 @@ namespace SolnoTia
 		{
 			add
 			{
-				PropertyChangedEventHandler current = cj;
+				PropertyChangedEventHandler current = _propertyChanged;
 				PropertyChangedEventHandler previous;
 				do
 				{
 					previous = current;
 					PropertyChangedEventHandler combined = (PropertyChangedEventHandler)Delegate.Combine(previous, value);
-					// CompareExchange only stores the combined delegate if cj still holds the
+					// CompareExchange only stores the combined delegate if _propertyChanged still holds the
 					// value read; if another thread changed it, the loop retries with the newer
 					// value so no subscriber is lost.
-					current = Interlocked.CompareExchange(ref cj, combined, previous);
+					current = Interlocked.CompareExchange(ref _propertyChanged, combined, previous);
 				} while (current != previous);
 			}
 			remove
 			{
-				PropertyChangedEventHandler current = cj;
+				PropertyChangedEventHandler current = _propertyChanged;
 				PropertyChangedEventHandler previous;
 				do
 				{
@@ -43,7 +43,7 @@ namespace SolnoTia
 					PropertyChangedEventHandler reduced = (PropertyChangedEventHandler)Delegate.Remove(previous, value);
 					// Same lock-free retry as add, so a concurrent add and remove cannot overwrite
 					// each other.
-					current = Interlocked.CompareExchange(ref cj, reduced, previous);
+					current = Interlocked.CompareExchange(ref _propertyChanged, reduced, previous);
 				} while (current != previous);
 			}
 		}
@@ -52,7 +52,7 @@ namespace SolnoTia
 		{
 			// Copy to a local first, so an unsubscribe between the null check and the call cannot
 			// leave a null handler.
-			PropertyChangedEventHandler handler = cj;
+			PropertyChangedEventHandler handler = _propertyChanged;
 			if (handler != null)
 			{
 				handler(this, new PropertyChangedEventArgs(propertyName));

@@ -12,12 +12,12 @@ namespace SolnoTia
     {
         public string Version
         {
-            get { return bj; }
+            get { return _version; }
             set
             {
-                if (string.Equals(bj, value, StringComparison.Ordinal))
+                if (string.Equals(_version, value, StringComparison.Ordinal))
                     return;
-                bj = value;
+                _version = value;
                 // The title is built from Version, so its binding is refreshed here as well.
                 OnPropertyChanged("MainWindowTitle");
                 OnPropertyChanged("Version");
@@ -31,24 +31,24 @@ namespace SolnoTia
 
         public bool AssignShortAddressesInScan
         {
-            get { return bk; }
+            get { return _assignShortAddressesInScan; }
             set
             {
-                if (bk == value)
+                if (_assignShortAddressesInScan == value)
                     return;
-                bk = value;
+                _assignShortAddressesInScan = value;
                 OnPropertyChanged("AssignShortAddressesInScan");
             }
         }
 
         public dynamic Lang
         {
-            get { return bl; }
+            get { return _lang; }
             set
             {
-                if (Equals(bl, value))
+                if (Equals(_lang, value))
                     return;
-                bl = value;
+                _lang = value;
                 // The light-level text is built using the language object, so it must be redrawn
                 // when the language changes.
                 OnPropertyChanged("LightLevelPercentageString");
@@ -58,96 +58,96 @@ namespace SolnoTia
 
         public string Name
         {
-            get { return bm; }
+            get { return _name; }
             set
             {
-                if (string.Equals(bm, value, StringComparison.Ordinal))
+                if (string.Equals(_name, value, StringComparison.Ordinal))
                     return;
-                bm = value;
+                _name = value;
                 OnPropertyChanged("Name");
             }
         }
 
         public string ProductCode
         {
-            get { return bn; }
+            get { return _productCode; }
             set
             {
-                if (string.Equals(bn, value, StringComparison.Ordinal))
+                if (string.Equals(_productCode, value, StringComparison.Ordinal))
                     return;
-                bn = value;
+                _productCode = value;
                 OnPropertyChanged("ProductCode");
             }
         }
 
         public string Serial
         {
-            get { return bo; }
+            get { return _serial; }
             set
             {
-                if (string.Equals(bo, value, StringComparison.Ordinal))
+                if (string.Equals(_serial, value, StringComparison.Ordinal))
                     return;
-                bo = value;
+                _serial = value;
                 OnPropertyChanged("Serial");
             }
         }
 
         public string CopyShortAddressText
         {
-            get { return bp; }
+            get { return _copyShortAddressText; }
             set
             {
-                if (string.Equals(bp, value, StringComparison.Ordinal))
+                if (string.Equals(_copyShortAddressText, value, StringComparison.Ordinal))
                     return;
-                bp = value;
+                _copyShortAddressText = value;
                 OnPropertyChanged("CopyShortAddressText");
             }
         }
 
         public string SwVersion
         {
-            get { return bq; }
+            get { return _swVersion; }
             set
             {
-                if (string.Equals(bq, value, StringComparison.Ordinal))
+                if (string.Equals(_swVersion, value, StringComparison.Ordinal))
                     return;
-                bq = value;
+                _swVersion = value;
                 OnPropertyChanged("SwVersion");
             }
         }
 
         public ObservableCollection<StatusInfo> StatusLog
         {
-            get { return br; }
+            get { return _statusLog; }
             set
             {
-                if (Equals(br, value))
+                if (Equals(_statusLog, value))
                     return;
-                br = value;
+                _statusLog = value;
                 OnPropertyChanged("StatusLog");
             }
         }
 
         public bool Ready
         {
-            get { return bs; }
+            get { return _ready; }
             set
             {
-                if (bs == value)
+                if (_ready == value)
                     return;
-                bs = value;
+                _ready = value;
                 OnPropertyChanged("Ready");
             }
         }
 
         public bool HasConfiguration
         {
-            get { return bt; }
+            get { return _hasConfiguration; }
             set
             {
-                if (bt == value)
+                if (_hasConfiguration == value)
                     return;
-                bt = value;
+                _hasConfiguration = value;
                 // AutomaticModeAvailable and the colour values are computed from this flag, so
                 // their bindings have to be refreshed whenever it changes.
                 OnPropertyChanged("AutomaticModeAvailable");
@@ -166,12 +166,12 @@ namespace SolnoTia
 
         public bool AutomaticModeShutDown
         {
-            get { return ca; }
+            get { return _automaticModeShutDown; }
             set
             {
-                if (ca == value)
+                if (_automaticModeShutDown == value)
                     return;
-                ca = value;
+                _automaticModeShutDown = value;
                 // AutomaticModeAvailable reads this flag, so its binding must be notified too.
                 OnPropertyChanged("AutomaticModeAvailable");
                 OnPropertyChanged("AutomaticModeShutDown");
@@ -180,96 +180,96 @@ namespace SolnoTia
 
         public bool DeviceConnected
         {
-            get { return bu; }
+            get { return _deviceConnected; }
             set
             {
-                if (bu == value)
+                if (_deviceConnected == value)
                     return;
-                bu = value;
+                _deviceConnected = value;
                 OnPropertyChanged("DeviceConnected");
             }
         }
 
         public bool CompatibleDeviceConnected
         {
-            get { return bv; }
+            get { return _compatibleDeviceConnected; }
             set
             {
-                if (bv == value)
+                if (_compatibleDeviceConnected == value)
                     return;
-                bv = value;
+                _compatibleDeviceConnected = value;
                 OnPropertyChanged("CompatibleDeviceConnected");
             }
         }
 
         public bool AdapterSelected
         {
-            get { return cb; }
+            get { return _adapterSelected; }
             set
             {
-                if (cb == value)
+                if (_adapterSelected == value)
                     return;
-                cb = value;
+                _adapterSelected = value;
                 OnPropertyChanged("AdapterSelected");
             }
         }
 
         public bool EnableCopyShortAddress
         {
-            get { return cc; }
+            get { return _enableCopyShortAddress; }
             set
             {
-                if (cc == value)
+                if (_enableCopyShortAddress == value)
                     return;
-                cc = value;
+                _enableCopyShortAddress = value;
                 OnPropertyChanged("EnableCopyShortAddress");
             }
         }
 
         public byte NewShortAddress
         {
-            get { return cd; }
+            get { return _newShortAddress; }
             set
             {
-                if (cd == value)
+                if (_newShortAddress == value)
                     return;
-                cd = value;
+                _newShortAddress = value;
                 OnPropertyChanged("NewShortAddress");
             }
         }
 
         public bool Connected
         {
-            get { return bw; }
+            get { return _connected; }
             set
             {
-                if (bw == value)
+                if (_connected == value)
                     return;
-                bw = value;
+                _connected = value;
                 OnPropertyChanged("Connected");
             }
         }
 
         public bool CopyShortAddress
         {
-            get { return ce; }
+            get { return _copyShortAddress; }
             set
             {
-                if (ce == value)
+                if (_copyShortAddress == value)
                     return;
-                ce = value;
+                _copyShortAddress = value;
                 OnPropertyChanged("CopyShortAddress");
             }
         }
 
         public bool CommandLineMode
         {
-            get { return bx; }
+            get { return _commandLineMode; }
             set
             {
-                if (bx == value)
+                if (_commandLineMode == value)
                     return;
-                bx = value;
+                _commandLineMode = value;
                 OnPropertyChanged("CommandLineMode");
             }
         }
@@ -381,12 +381,12 @@ namespace SolnoTia
 
         public bool TunableWhite
         {
-            get { return bz; }
+            get { return _tunableWhite; }
             set
             {
-                if (bz == value)
+                if (_tunableWhite == value)
                     return;
-                bz = value;
+                _tunableWhite = value;
                 // Colour values depend on the tunable-white flag, so their bindings are notified
                 // along with it.
                 OnPropertyChanged("CurrentColourSlider");

@@ -57,16 +57,16 @@ namespace SolnoTia
         private dynamic _languages;
         private dynamic _currentDevice;
         private string _automaticUploadColour;
-        private string bj, bm, bn, bo, bp, bq;
-        private bool bk, bs, bt, bu, bv, bw, bx, bz, ca, cb, cc, ce;
-        private dynamic bl;
-        private byte cd;
-        private ObservableCollection<StatusInfo> br;
-        private ObservableCollection<ParameterGroupModel> cf;
-        private ObservableCollection<ParameterInfo> cg;
-        private ObservableCollection<string> ch;
-        private ObservableCollection<AppModel.DaliBusItem> ci;
-        private PropertyChangedEventHandler cj;
+        private string _version, _name, _productCode, _serial, _copyShortAddressText, _swVersion;
+        private bool _assignShortAddressesInScan, _ready, _hasConfiguration, _deviceConnected, _compatibleDeviceConnected, _connected, _commandLineMode, _tunableWhite, _automaticModeShutDown, _adapterSelected, _enableCopyShortAddress, _copyShortAddress;
+        private dynamic _lang;
+        private byte _newShortAddress;
+        private ObservableCollection<StatusInfo> _statusLog;
+        private ObservableCollection<ParameterGroupModel> _parametersByGroup;
+        private ObservableCollection<ParameterInfo> _parameterInfoList;
+        private ObservableCollection<string> _adapterList;
+        private ObservableCollection<AppModel.DaliBusItem> _daliBusItems;
+        private PropertyChangedEventHandler _propertyChanged;
 
         public void RemoveKey(string key)
         {
