@@ -14,16 +14,16 @@ namespace SolnoTia
     /// </summary>
     public partial class MainWindow : Window, INotifyPropertyChanged
     {
-        private AppModel np;
+        private AppModel _model;
         public AppModel Model
         {
-            get { return np; }
+            get { return _model; }
             set
             {
                 // A repeated assignment of the same model raises no notifications.
-                if (object.Equals(np, value))
+                if (object.Equals(_model, value))
                     return;
-                np = value;
+                _model = value;
 
                 // Every command property builds its DelegateCommand from the current Model, so
                 // bindings must re-read each one after the model changes or they keep delegates to
