@@ -210,7 +210,7 @@ namespace SolnoTia
 
 
                 StatusCommandLine("Scanning for devices without unique short address...", StatusColourWhite);
-                byte sa2 = 1;
+                byte nextShortAddress = 1;
                 bool done = false;
                 while (!done)
                 {
@@ -301,17 +301,17 @@ namespace SolnoTia
                         if (resp == 0xFF)
                         {
                             // program short address of assigned deivce
-                            while (busDevices.Contains(DaliLibrary.ShortAddressToDeviceAddress(sa2)))
+                            while (busDevices.Contains(DaliLibrary.ShortAddressToDeviceAddress(nextShortAddress)))
                             {
-                                ++sa2;
+                                ++nextShortAddress;
                             }
 
-                            StatusCommandLine($"Programming short address {sa2}", StatusColourWhite);
+                            StatusCommandLine($"Programming short address {nextShortAddress}", StatusColourWhite);
                             // Programs the short address of the device selected by the search
                             // address; 0xB7 goes out as the address byte with the device address
                             // as data.
-                            _dali.SendCommand(0xB7, DaliLibrary.ShortAddressToDeviceAddress(sa2), false, 16);
-                            busDevices.Add(DaliLibrary.ShortAddressToDeviceAddress(sa2));
+                            _dali.SendCommand(0xB7, DaliLibrary.ShortAddressToDeviceAddress(nextShortAddress), false, 16);
+                            busDevices.Add(DaliLibrary.ShortAddressToDeviceAddress(nextShortAddress));
 
 
                         }

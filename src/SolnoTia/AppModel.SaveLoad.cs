@@ -98,12 +98,12 @@ namespace SolnoTia
 
             if (str == null) return 2;
 
-            dynamic obj = null;
+            dynamic configuration = null;
 
             try
             {
                 // Parse json
-                obj = JsonConvert.DeserializeObject(str);
+                configuration = JsonConvert.DeserializeObject(str);
             }
             catch
             {
@@ -111,18 +111,18 @@ namespace SolnoTia
             }
 
             // Other JSON, without a product code or parameters, is no configuration either.
-            if (!(obj is JObject) || obj.gtin == null || obj.parameters == null)
+            if (!(configuration is JObject) || configuration.gtin == null || configuration.parameters == null)
             {
                 return 3;
             }
 
             // Is the configuration of this model?
-            if (!ReadDeviceDescriptionByGTIN(obj.gtin.Value))
+            if (!ReadDeviceDescriptionByGTIN(configuration.gtin.Value))
             {
                 return 6;
             }
 
-            IEnumerable<dynamic> parameters = obj.parameters;
+            IEnumerable<dynamic> parameters = configuration.parameters;
 
             foreach (var parameter in parameters)
             {

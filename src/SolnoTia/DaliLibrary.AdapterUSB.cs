@@ -152,8 +152,8 @@ namespace SolnoTia
             public string[] ListAvailablePorts()
             {
                 // Also refreshes the connected flag that DeviceAddRemove compares against.
-                string deviceTest = FindDevicePath();
-                if (deviceTest == null)
+                string devicePath = FindDevicePath();
+                if (devicePath == null)
                 {
                     _elvotraConnected = false;
                     return null;
@@ -319,13 +319,13 @@ namespace SolnoTia
             private void DeviceAddRemove(object sender, EventArrivedEventArgs e)
             {
                 // Check if our device is still available
-                string test = FindDevicePath();
-                if (_elvotraConnected && test == null)
+                string devicePath = FindDevicePath();
+                if (_elvotraConnected && devicePath == null)
                 {
                     m_dali.AdapterAvailabilityChanged(GetName(), false);
                     _elvotraConnected = false;
                 }
-                else if (!_elvotraConnected && test != null)
+                else if (!_elvotraConnected && devicePath != null)
                 {
                     m_dali.AdapterAvailabilityChanged(GetName(), true);
                     _elvotraConnected = true;

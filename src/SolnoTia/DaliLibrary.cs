@@ -561,20 +561,20 @@ namespace SolnoTia
         /// </summary>
         private byte SendRetry(int count, byte[] bytes, ref byte errorCode)
         {
-            byte[] pok = null;
+            byte[] reply = null;
             for (int i = 0; i < count; ++i)
             {
                 m_activeAdapter.Send(bytes);
                 try
                 { 
-                    pok = m_activeAdapter.Recv();
+                    reply = m_activeAdapter.Recv();
                 } catch(Exception)
                 {
                     throw;
                 }
-                if (pok != null)
+                if (reply != null)
                 {
-                    errorCode = pok[0];
+                    errorCode = reply[0];
                     if (errorCode != 0x74)
                     {
                         break;
@@ -587,9 +587,9 @@ namespace SolnoTia
                 throw new TimeoutException("Adapter busy");
             }
             // A reply of one byte holds only a status, so 0 is returned in place of data.
-            if (pok != null && pok.Length > 1)
+            if (reply != null && reply.Length > 1)
             {
-                return pok[pok.Length - 1];
+                return reply[reply.Length - 1];
             }
             else
             {
