@@ -332,9 +332,9 @@ namespace SolnoTia
         {
             // Sets the 24-bit search address one byte per command, high byte first. For example
             // 0x123456 sends 0x12, 0x34, then 0x56.
-            _dali.SendCommand(177, (byte)(address >> 16 & 0xFF), false, 16);
-            _dali.SendCommand(179, (byte)(address >> 8 & 0xFF), false, 16);
-            _dali.SendCommand(181, (byte)(address & 0xFF), false, 16);
+            _dali.SendCommand(DaliLibrary.Constants.SEARCHADDRH, (byte)(address >> 16 & 0xFF), false, 16);
+            _dali.SendCommand(DaliLibrary.Constants.SEARCHADDRM, (byte)(address >> 8 & 0xFF), false, 16);
+            _dali.SendCommand(DaliLibrary.Constants.SEARCHADDRL, (byte)(address & 0xFF), false, 16);
         }
 
         /// <summary>
@@ -361,9 +361,9 @@ namespace SolnoTia
                     // thread blocks for this time if it is the caller.
                     for (int i = 0; i < 10; i++)
                     {
-                        _dali.SendCommand(_deviceAddress, 6, false, 16);
+                        _dali.SendCommand(_deviceAddress, DaliLibrary.Constants.RECALL_MIN_LEVEL, false, 16);
                         Thread.Sleep(500);
-                        _dali.SendCommand(_deviceAddress, 5, false, 16);
+                        _dali.SendCommand(_deviceAddress, DaliLibrary.Constants.RECALL_MAX_LEVEL, false, 16);
                         Thread.Sleep(500);
                     }
                     
@@ -494,7 +494,7 @@ namespace SolnoTia
                 {
 	                // The device must answer the query with 255 before anything is written. Any
 	                // other answer ends the run with code 9.
-	                if (_dali.SendQuery(address, 145, 16) != 255)
+	                if (_dali.SendQuery(address, DaliLibrary.Constants.QUERY_CONTROL_GEAR_PRESENT, 16) != 255)
 	                {
 	                	Close();
 	                	return 9;

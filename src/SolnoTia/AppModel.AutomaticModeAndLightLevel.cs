@@ -555,7 +555,7 @@ namespace SolnoTia
                 // command then applies it, and the direct level command follows so the light shows
                 // the new colour at the current level.
                 _dali.SetDTR16(_currentColour);
-                _dali.SendExtendedCommand(_deviceAddress, 8, 231, true);
+                _dali.SendExtendedCommand(_deviceAddress, 8, DaliLibrary.Constants.SET_TEMPORARY_COLOUR_TEMPERATURE, true);
                 _dali.DirectControl(_deviceAddress, _lightLevel);
                 Close();
             }

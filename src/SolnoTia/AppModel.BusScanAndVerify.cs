@@ -53,7 +53,7 @@ namespace SolnoTia
             {
                 // A broadcast query; a collision proves more than one device answered, which sends
                 // the scan straight to the per-address listing.
-                _dali.SendQuery(0xFF, 0x91, 16);
+                _dali.SendQuery(0xFF, Constants.QUERY_CONTROL_GEAR_PRESENT, 16);
             }
             catch (MultipleResponseException)
             {
@@ -174,7 +174,7 @@ namespace SolnoTia
                 byte busNr = DaliLibrary.ShortAddressToDeviceAddress((byte)sa);
                 try
                 {
-                    var response = _dali.SendQuery(busNr, 0x91, 16);
+                    var response = _dali.SendQuery(busNr, Constants.QUERY_CONTROL_GEAR_PRESENT, 16);
                     // Only a 0xFF reply counts as a device at this address.
                     if (response == 0xFF)
                     {
@@ -189,7 +189,7 @@ namespace SolnoTia
                     // found again by the random search.
                     StatusCommandLine($"Multiple devices at short address {sa}", StatusColourWhite);
                     _dali.SetDTR0(0xFF);
-                    _dali.SendCommand(busNr, 0x80, true, 16);
+                    _dali.SendCommand(busNr, Constants.SET_SHORT_ADDRESS, true, 16);
                 }
                 catch (NoResponseException)
                 {
@@ -215,10 +215,10 @@ namespace SolnoTia
                 while (!done)
                 {
                     // INITIASE
-                    _dali.SendCommand(0xA5, 0xFF, true, 16);
+                    _dali.SendCommand(Constants.INITIALISE, 0xFF, true, 16);
 
                     // RANDOMISE
-                    _dali.SendCommand(0xA7, 0x00, true, 16);
+                    _dali.SendCommand(Constants.RANDOMISE, 0x00, true, 16);
                     System.Threading.Thread.Sleep(100);
 
                     // Start the search at the 24-bit maximum, so every device with any random
@@ -229,7 +229,7 @@ namespace SolnoTia
                     byte resp = 0x00;
                     try
                     {
-                        resp = _dali.SendQuery(0xA9, 0x00, 16);
+                        resp = _dali.SendQuery(Constants.COMPARE, 0x00, 16);
                     }
                     catch (MultipleResponseException)
                     {
@@ -260,7 +260,7 @@ namespace SolnoTia
                             SetSearchAddress(addr & (UInt32)(~mask));
                             try
                             {
-                                resp = _dali.SendQuery(0xA9, 0x00, 16);
+                                resp = _dali.SendQuery(Constants.COMPARE, 0x00, 16);
                             }
                             catch (MultipleResponseException)
                             {
@@ -284,7 +284,7 @@ namespace SolnoTia
                         SetSearchAddress(addr);
                         try
                         {
-                            resp = _dali.SendQuery(0xA9, 0x00, 16);
+                            resp = _dali.SendQuery(Constants.COMPARE, 0x00, 16);
                         }
                         catch (MultipleResponseException)
                         {
@@ -310,7 +310,7 @@ namespace SolnoTia
                             // Programs the short address of the device selected by the search
                             // address; 0xB7 goes out as the address byte with the device address
                             // as data.
-                            _dali.SendCommand(0xB7, DaliLibrary.ShortAddressToDeviceAddress(nextShortAddress), false, 16);
+                            _dali.SendCommand(Constants.PROGRAM_SHORT_ADDRESS, DaliLibrary.ShortAddressToDeviceAddress(nextShortAddress), false, 16);
                             busDevices.Add(DaliLibrary.ShortAddressToDeviceAddress(nextShortAddress));
 
 

@@ -303,7 +303,7 @@ namespace SolnoTia
                     _dali.SetDTR0(newDeviceAddress);
                     // Sends command 128 to the currently selected device; the true flag and the
                     // trailing 16 are passed as given to DaliLibrary.
-                    _dali.SendCommand(_deviceAddress, 128, true, 16);
+                    _dali.SendCommand(_deviceAddress, DaliLibrary.Constants.SET_SHORT_ADDRESS, true, 16);
 
                 }
                 catch (DaliLibrary.MultipleResponseException)
@@ -355,7 +355,7 @@ namespace SolnoTia
                 // Same order as when setting an address: DTR0 first, then the store command that
                 // reads it.
                 _dali.SetDTR0(newDeviceAddress);
-                _dali.SendCommand(_deviceAddress, 128, true, 16);
+                _dali.SendCommand(_deviceAddress, DaliLibrary.Constants.SET_SHORT_ADDRESS, true, 16);
             }
             catch (DaliLibrary.MultipleResponseException)
             {

@@ -40,7 +40,7 @@ namespace SolnoTia
                                 // DTR0 has to be loaded before the command on the next line, which
                                 // takes its value from DTR0.
                                 _dali.SetDTR0(newAddress);
-                                _dali.SendCommand(_deviceAddress, 128, true, 16);
+                                _dali.SendCommand(_deviceAddress, DaliLibrary.Constants.SET_SHORT_ADDRESS, true, 16);
                                 endScanAfter = true;
                             }
                             catch

@@ -430,7 +430,7 @@ namespace SolnoTia
         // 0xA0 Query Actual Level
         public byte QueryActualLevel(byte deviceAddress)
         {
-            return SendQuery(deviceAddress, 0xA0);
+            return SendQuery(deviceAddress, Constants.QUERY_ACTUAL_LEVEL);
         }    
 
         // Check for DALI version Returns 1 or 2
@@ -543,7 +543,7 @@ namespace SolnoTia
         {
             // The enable-device-type command goes out with 0xC1 in the address position before the
             // extended command.
-            SendCommand(0xC1, deviceType, false, 16);
+            SendCommand(Constants.ENABLE_DEVICE_TYPE, deviceType, false, 16);
             SendCommand(deviceAddress, command, twice);
         }
 
