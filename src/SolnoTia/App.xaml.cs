@@ -27,7 +27,7 @@ namespace SolnoTia
                 Console.WriteLine("File not found: devices.json");
                 // Shutdown only queues the exit, so return is needed to skip building the model;
                 // Model then stays null. Exit code 2 is the command line's "file not found".
-                Application.Current.Shutdown(2);
+                Application.Current.Shutdown(DaliLibrary.ERROR_FILE_NOT_FOUND);
                 return;
             }
 
@@ -35,14 +35,14 @@ namespace SolnoTia
             if (!File.Exists("Newtonsoft.Json.dll"))
             {
                 Console.WriteLine("File not found: Newtonsoft.Json.dll");
-                Application.Current.Shutdown(2);
+                Application.Current.Shutdown(DaliLibrary.ERROR_FILE_NOT_FOUND);
                 return;
             }
 
             if (!File.Exists("languages.json"))
             {
                 Console.WriteLine("File not found: languages.json");
-                Application.Current.Shutdown(2);
+                Application.Current.Shutdown(DaliLibrary.ERROR_FILE_NOT_FOUND);
                 return;
             }
 
@@ -75,37 +75,37 @@ namespace SolnoTia
 
                 switch (status)
                 {
-                    case 0:
+                    case DaliLibrary.ERROR_SUCCESS:
                         Console.WriteLine("SUCCESS!");
                         break;
-                    case 10:
+                    case DaliLibrary.ERROR_DALI_BUS_EMPTY:
                         Console.WriteLine("Error: Dali bus empty!");
                         break;
-                    case 9:
+                    case DaliLibrary.ERROR_UNKNOWN:
                         Console.WriteLine("Error: Unknown error!");
                         break;
-                    case 8:
+                    case DaliLibrary.ERROR_VERIFY_FAILED:
                         Console.WriteLine("Error: Verify failed!");
                         break;
-                    case 7:
+                    case DaliLibrary.ERROR_PORT_NOT_AVAILABLE:
                         Console.WriteLine("Error: Port not available!");
                         break;
-                    case 6:
+                    case DaliLibrary.ERROR_DEVICE_NOT_COMPATIBLE:
                         Console.WriteLine("Error: Device not compatible!");
                         break;
-                    case 5:
+                    case DaliLibrary.ERROR_NO_RESPONSE:
                         Console.WriteLine("Error: No response!");
                         break;
-                    case 4:
+                    case DaliLibrary.ERROR_MULTIPLE_RESPONSE:
                         Console.WriteLine("Error: Multiple response!");
                         break;
-                    case 1:
+                    case DaliLibrary.ERROR_ILLEGAL_ARGUMENT:
                         Console.WriteLine("Error: Illegal argument!");
                         break;
-                    case 3:
+                    case DaliLibrary.ERROR_ILLEGAL_CONFIGURATION_FILE:
                         Console.WriteLine("Error: Illegal configuration file!");
                         break;
-                    case 2:
+                    case DaliLibrary.ERROR_FILE_NOT_FOUND:
                         Console.WriteLine("Error: File not found!");
                         break;
                     default:

@@ -409,7 +409,7 @@ namespace SolnoTia
                     // option has none, which is an illegal argument.
                     if (index + 1 >= args.Length)
                     {
-                        return 1;
+                        return DaliLibrary.ERROR_ILLEGAL_ARGUMENT;
                     }
                     port = args[index + 1];
                     index += 2;
@@ -424,7 +424,7 @@ namespace SolnoTia
                     }
                     catch
                     {
-                        return 1;
+                        return DaliLibrary.ERROR_ILLEGAL_ARGUMENT;
                     }
                     index += 2;
                 }
@@ -447,7 +447,7 @@ namespace SolnoTia
                 }
                 else
                 {
-                    return 1;
+                    return DaliLibrary.ERROR_ILLEGAL_ARGUMENT;
                 }
             }
 
@@ -472,7 +472,7 @@ namespace SolnoTia
             Console.WriteLine("Address: " + s);
 
             int error = LoadConfiguration(filename);
-            if (error != 0)
+            if (error != DaliLibrary.ERROR_SUCCESS)
             {
                 return error;
             }
@@ -487,7 +487,7 @@ namespace SolnoTia
                 //connect
                 if (!Connect(port))
                 {
-                    return 7;
+                    return DaliLibrary.ERROR_PORT_NOT_AVAILABLE;
                 }
 
                 try
@@ -497,30 +497,30 @@ namespace SolnoTia
 	                if (_dali.SendQuery(address, DaliLibrary.Constants.QUERY_CONTROL_GEAR_PRESENT, 16) != 255)
 	                {
 	                	Close();
-	                	return 9;
+	                	return DaliLibrary.ERROR_UNKNOWN;
 	                }
                 }
                 catch (DaliLibrary.NoResponseException)
                 {
                 	Close();
-                    return 5;
+                    return DaliLibrary.ERROR_NO_RESPONSE;
                 }
                 catch (DaliLibrary.MultipleResponseException)
                 {
                 	Close();
-                    return 4;
+                    return DaliLibrary.ERROR_MULTIPLE_RESPONSE;
                 }
                 catch
                 {
                 	Close();
-                	return 9;
+                	return DaliLibrary.ERROR_UNKNOWN;
                 }
                 
                 //compare GTIN
                 if (!CompareGTIN(address))
                 {
                     Close();
-                    return 6;
+                    return DaliLibrary.ERROR_DEVICE_NOT_COMPATIBLE;
                 }
                 
                 //upload
@@ -533,13 +533,13 @@ namespace SolnoTia
                     if (!VerifyConfiguration())
                     {
                     	Close();
-                        return 8;
+                        return DaliLibrary.ERROR_VERIFY_FAILED;
                     }
                 }
                 else
                 {
                 	Close();
-                    return 9;
+                    return DaliLibrary.ERROR_UNKNOWN;
                 }
 
                 Close();
@@ -559,12 +559,12 @@ namespace SolnoTia
                     }
                     else
                     {
-                        return 7;
+                        return DaliLibrary.ERROR_PORT_NOT_AVAILABLE;
                     }
                 }
                 catch (Exception)
                 {
-                    return 9;
+                    return DaliLibrary.ERROR_UNKNOWN;
                 }
                 finally
                 {
@@ -574,7 +574,7 @@ namespace SolnoTia
 
             Console.WriteLine("Ready.");
 
-            return 0;
+            return DaliLibrary.ERROR_SUCCESS;
         }
 
         public static void EnableDebug()

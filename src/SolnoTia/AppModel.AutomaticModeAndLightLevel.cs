@@ -44,7 +44,7 @@ namespace SolnoTia
                         catch
                         {
                             // Failed to read serial!
-                            return 9;
+                            return DaliLibrary.ERROR_UNKNOWN;
                         }
 
                         // _lastSerials is reset each time automatic mode is switched on, so
@@ -70,7 +70,7 @@ namespace SolnoTia
                                     });
                                     // The first failing device stops the whole pass; later devices
                                     // on the bus are not attempted in this call.
-                                    return 9;
+                                    return DaliLibrary.ERROR_UNKNOWN;
                                 }
 
                                 StatusCommandLine(Lang.VERIFYING);
@@ -82,7 +82,7 @@ namespace SolnoTia
                                         this.AutomaticUploadColour = StatusColourGreen;
                                     });
                                     StatusCommandLine(Lang.VERIFY_FAILED, StatusColourRed);
-                                    return 8;
+                                    return DaliLibrary.ERROR_VERIFY_FAILED;
                                 }
                                 else
                                 {
@@ -96,7 +96,7 @@ namespace SolnoTia
                                     this.AutomaticUploadColour = StatusColourGreen;
                                 });
                                 // internal error
-                                return 9;
+                                return DaliLibrary.ERROR_UNKNOWN;
                             }
                             Util.Invoke(() =>
                             {
@@ -121,15 +121,15 @@ namespace SolnoTia
             else
             {
                 // No devices available on bus!
-                return 10;
+                return DaliLibrary.ERROR_DALI_BUS_EMPTY;
             }
 
             if (configuredCount > 0)
             {
-                return 0;
+                return DaliLibrary.ERROR_SUCCESS;
             }
             // Reached when devices exist but all were incompatible or already configured.
-            return 6; 
+            return DaliLibrary.ERROR_DEVICE_NOT_COMPATIBLE; 
         }
 
         public bool AutomaticMode

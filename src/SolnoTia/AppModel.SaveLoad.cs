@@ -67,7 +67,7 @@ namespace SolnoTia
                 {
                     // A failed load shows its result code to the user.
                     int error = LoadConfiguration(fileDialog.FileName);
-                    if (error != 0)
+                    if (error != DaliLibrary.ERROR_SUCCESS)
                     {
                         Status("Loading the configuration failed, error " + error + "!", StatusColourRed);
                     }
@@ -93,10 +93,10 @@ namespace SolnoTia
             }
             catch
             {
-                return 2;
+                return DaliLibrary.ERROR_FILE_NOT_FOUND;
             }
 
-            if (str == null) return 2;
+            if (str == null) return DaliLibrary.ERROR_FILE_NOT_FOUND;
 
             dynamic configuration = null;
 
@@ -107,19 +107,19 @@ namespace SolnoTia
             }
             catch
             {
-                return 3;
+                return DaliLibrary.ERROR_ILLEGAL_CONFIGURATION_FILE;
             }
 
             // Other JSON, without a product code or parameters, is no configuration either.
             if (!(configuration is JObject) || configuration.gtin == null || configuration.parameters == null)
             {
-                return 3;
+                return DaliLibrary.ERROR_ILLEGAL_CONFIGURATION_FILE;
             }
 
             // Is the configuration of this model?
             if (!ReadDeviceDescriptionByGTIN(configuration.gtin.Value))
             {
-                return 6;
+                return DaliLibrary.ERROR_DEVICE_NOT_COMPATIBLE;
             }
 
             IEnumerable<dynamic> parameters = configuration.parameters;
@@ -135,7 +135,7 @@ namespace SolnoTia
             CreateParameterGroups();
             HasConfiguration = true;
 
-            return 0;
+            return DaliLibrary.ERROR_SUCCESS;
         }
 
         #region Dynamic variable maintenance section     
