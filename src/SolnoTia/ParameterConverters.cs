@@ -13,7 +13,7 @@ namespace SolnoTia
 
     public override int VMToModel(double inValue)
     {
-      return inValue > 0.0 ? (int)(1000000.0 / (double)inValue) : 2147483647;
+      return inValue > 0.0 ? (int)(1000000.0 / inValue) : 2147483647;
     }
   };
 
