@@ -458,8 +458,7 @@ namespace SolnoTia
                     double min = mtk.ModelToVM(GetUInt16Value("ch2Tc", true));
 
                     // Inverse of the getter: 0.5 with limits of 2700 K and 6500 K gives 4600 K.
-                    double nv = (max - min) * value + min;
-                    this.CurrentColourKelvins = nv;
+                    this.CurrentColourKelvins = (max - min) * value + min;
                 }
                 OnPropertyChanged("CurrentColourSlider");
             }

@@ -97,10 +97,9 @@ namespace SolnoTia {
                             EnableCopyShortAddress = true;
                         }
 
-                        var g = _currentDevice.groups;
                         // Colour temperature is read only for devices whose description lists the
                         // "TunableWhite" group.
-                        if (Util.HasArrayString(g, "TunableWhite"))
+                        if (Util.HasArrayString(_currentDevice.groups, "TunableWhite"))
                         {
                             TunableWhite = true;
                             MiredToKelvin converter = new MiredToKelvin();

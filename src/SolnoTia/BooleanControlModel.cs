@@ -159,8 +159,7 @@ namespace SolnoTia
 
                 if (_json.defaultValue != null)
                 {
-                    int id = appModel.GetUInt16Value(_json.defaultValue.Value);
-                    return id;
+                    return appModel.GetUInt16Value(_json.defaultValue.Value);
                 }
                 return 0;
             }

@@ -136,8 +136,7 @@ namespace SolnoTia
             {
                 throw new Exception("DaliLibrary.Constants unknown command!");
             }
-            object value = field.GetValue(null);
-            return (byte)value;
+            return (byte)field.GetValue(null);
         }
 
         private Adapter m_activeAdapter;
