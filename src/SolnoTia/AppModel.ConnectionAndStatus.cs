@@ -116,7 +116,7 @@ namespace SolnoTia
 			return false;
 		}
 
-		public void Status(string status, string colour="#ffffffff")
+		public void Status(string status, string colour=StatusColourWhite)
 		{
 			// A null status means a lookup in languages.json found no entry.
 			if (status == null)
@@ -129,7 +129,7 @@ namespace SolnoTia
 			});
 		}
 
-		public void StatusCommandLine(string status, string colour="#ffffffff")
+		public void StatusCommandLine(string status, string colour=StatusColourWhite)
 		{
 			if (!CommandLineMode)
 			{
