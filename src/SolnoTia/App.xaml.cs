@@ -1,132 +1,128 @@
 using System;
-using System.ComponentModel;
-using System.Management;
-using Microsoft.Win32;
-using Newtonsoft.Json;
+using System.IO;
+using System.IO.Ports;
+using System.Windows;
+using System.Runtime.InteropServices;
+using System.IO.Compression;
+using System.IO.Pipes;
 
 namespace SolnoTia
 {
-	public partial class AppModel : INotifyPropertyChanged
-	{
-		public bool UploadTo(byte deviceAddress)
-		{
-			DEBUG("UploadTo");
-			_deviceAddress = deviceAddress;
+    /// <summary>
+    /// Interaction logic for App.xaml
+    /// </summary>
+    public partial class App : Application
+    {
+        public AppModel Model { get; set; }
 
-			// Three device families, checked in order: a "Multifunction" group wins over funcbyte,
-			// and a funcbyte other than 1 or 2 writes no mode bits at all.
-			if (Util.HasArrayString(_currentDevice.groups, "Multifunction"))
-			{
-				// Bank 5 writes are bracketed: 0x55 goes to offset 2 before any change and 0xfe
-				// after, so an exception thrown between them skips the closing write.
-				_dali.WriteMemory(_deviceAddress, 5, 2, 0x55);
-				byte ntcMode = 0;
-				{
-					try
-					{
-						ntcMode = GetByteValue("_defaultConnectorMode", true);
-					}
-					catch
-					{
-						// A missing or unreadable default is turned into a hard failure, so
-						// nothing is written past the opening 0x55.
-						throw new Exception("multifunction device has no _defaultConnectorMode!");
-					}
-					// Only one mode may be active; priority is NTC, then simple control, then
-					// isetBySw, and the losing flags are cleared in the model so the UI matches
-					// what gets written.
-					if (GetBoolValue("ntcEnabled", false))
-					{
-						ntcMode = 0x02;
-						SetValue("simpleControl", false, false);
-						SetValue("isetBySw", true, false);
-					}
-					else if (GetBoolValue("simpleControl", false))
-					{
-						ntcMode = 0x04;
-						SetValue("ntcEnabled", false, false);
-						SetValue("isetBySw", true, false);
-					}
-					else if (GetBoolValue("isetBySw", false))
-					{
-						ntcMode = 0x01;
-						SetValue("simpleControl", false, false);
-						SetValue("ntcEnabled", false, false);
-					}
-					else
-					{
-						SetValue("simpleControl", false, false);
-						SetValue("ntcEnabled", false, false);
-					}
-				}
-				_dali.WriteMemory(_deviceAddress, 5, 7, ntcMode);
-				if (Util.HasArrayString(_currentDevice.groups, "SwitchControl"))
-				{
-					// Read-modify-write keeps every bit of offset 3 except bit 5.
-					byte switchControl = _dali.ReadMemory(_deviceAddress, 5, 3);
-					if (GetBoolValue("switchControlEnabled", false))
-						switchControl |= (1 << 5);
-					else
-						switchControl &= unchecked((byte)~(1 << 5));
-					_dali.WriteMemory(_deviceAddress, 5, 3, switchControl);
-				}
-				_dali.WriteMemory(_deviceAddress, 5, 2, 0xfe);
-			}
-			else if (_currentDevice.funcbyte.Value == 1)
-			{
-				byte operationMode = _dali.ReadE2(_deviceAddress, 51);
-				if (Util.HasArrayString(_currentDevice.groups, "SwitchControl"))
-				{
-					if (GetBoolValue("switchControlEnabled", false))
-						operationMode |= (1 << 5);
-					else
-						operationMode &= unchecked((byte)~(1 << 5));
-				}
-				if (Util.HasArrayString(_currentDevice.groups, "NTC"))
-				{
-					if (GetBoolValue("ntcEnabled", false))
-						operationMode |= (1 << 4);
-					else
-						operationMode &= unchecked((byte)~(1 << 4));
-				}
-				// Inverted sense: single-address mode clears bit 2, otherwise it is set.
-				if (GetBoolValue("oneAddressMode", false))
-					operationMode &= unchecked((byte)~(1 << 2));
-				else
-					operationMode |= (1 << 2);
-				_dali.WriteE2(_deviceAddress, 51, operationMode);
-			}
-			else if (_currentDevice.funcbyte.Value == 2)
-			{
-				_dali.WriteMemory(_deviceAddress, 5, 2, 0x55);
-				byte operationMode = _dali.ReadMemory(_deviceAddress, 5, 3);
-				if (Util.HasArrayString(_currentDevice.groups, "SwitchControl"))
-				{
-					if (GetBoolValue("switchControlEnabled", false))
-						operationMode |= (1 << 5);
-					else
-						operationMode &= unchecked((byte)~(1 << 5));
-				}
-				if (Util.HasArrayString(_currentDevice.groups, "NTC"))
-				{
-					// This family keeps the NTC flag in bit 3, not bit 4 as in E2 byte 51.
-					if (GetBoolValue("ntcEnabled", false))
-						operationMode |= (1 << 3);
-					else
-						operationMode &= unchecked((byte)~(1 << 3));
-				}
-				_dali.WriteMemory(_deviceAddress, 5, 3, operationMode);
-				_dali.WriteMemory(_deviceAddress, 5, 2, 0xfe);
-			}
 
-			// загружаем параметры воспроизведений
-			foreach (ParameterGroupModel pgm in ParametersByGroup)
-			{
-				// Group scripts run after the mode bytes, in ParametersByGroup order.
-				ParseScript(pgm.WriteScript);
-			}
+        public App()
+        {
+            Util.Language = "en";
 
-			return true;
-		}
-	}
+            // Relative paths resolve against the working directory, so a launch from another
+            // folder fails these checks.
+            if (!File.Exists("devices.json"))
+            {
+                Console.WriteLine("File not found: devices.json");
+                // Shutdown only queues the exit, so return is needed to skip building the model;
+                // Model then stays null. Exit code 2 is the command line's "file not found".
+                Application.Current.Shutdown(DaliLibrary.ERROR_FILE_NOT_FOUND);
+                return;
+            }
+
+            // Checked here because the JSON library must load before AppModel touches it.
+            if (!File.Exists("Newtonsoft.Json.dll"))
+            {
+                Console.WriteLine("File not found: Newtonsoft.Json.dll");
+                Application.Current.Shutdown(DaliLibrary.ERROR_FILE_NOT_FOUND);
+                return;
+            }
+
+            if (!File.Exists("languages.json"))
+            {
+                Console.WriteLine("File not found: languages.json");
+                Application.Current.Shutdown(DaliLibrary.ERROR_FILE_NOT_FOUND);
+                return;
+            }
+
+            Model = new AppModel();
+        }
+
+
+        [DllImport("Kernel32.dll")]
+        private static extern bool AllocConsole();
+
+        [DllImport("Kernel32.dll")]
+        public static extern bool AttachConsole(int processID);
+
+        ~App()
+        {
+        }
+
+        protected override void OnStartup(StartupEventArgs e)
+        {
+            // Any argument switches to command-line mode; no window is closed explicitly, so this
+            // relies on shutdown preceding its display.
+            if (e.Args.Length > 0)
+            {
+                // -1 attaches to the parent process's console so output reaches the launching
+                // shell; a GUI process has none by default.
+                AttachConsole(-1);
+                // A failed startup file check has already shut down with code 2, and WPF then
+                // skips OnStartup, so Model is set here.
+                int status = Model.CommandLine(e.Args);
+
+                switch (status)
+                {
+                    case DaliLibrary.ERROR_SUCCESS:
+                        Console.WriteLine("SUCCESS!");
+                        break;
+                    case DaliLibrary.ERROR_DALI_BUS_EMPTY:
+                        Console.WriteLine("Error: Dali bus empty!");
+                        break;
+                    case DaliLibrary.ERROR_UNKNOWN:
+                        Console.WriteLine("Error: Unknown error!");
+                        break;
+                    case DaliLibrary.ERROR_VERIFY_FAILED:
+                        Console.WriteLine("Error: Verify failed!");
+                        break;
+                    case DaliLibrary.ERROR_PORT_NOT_AVAILABLE:
+                        Console.WriteLine("Error: Port not available!");
+                        break;
+                    case DaliLibrary.ERROR_DEVICE_NOT_COMPATIBLE:
+                        Console.WriteLine("Error: Device not compatible!");
+                        break;
+                    case DaliLibrary.ERROR_NO_RESPONSE:
+                        Console.WriteLine("Error: No response!");
+                        break;
+                    case DaliLibrary.ERROR_MULTIPLE_RESPONSE:
+                        Console.WriteLine("Error: Multiple response!");
+                        break;
+                    case DaliLibrary.ERROR_ILLEGAL_ARGUMENT:
+                        Console.WriteLine("Error: Illegal argument!");
+                        break;
+                    case DaliLibrary.ERROR_ILLEGAL_CONFIGURATION_FILE:
+                        Console.WriteLine("Error: Illegal configuration file!");
+                        break;
+                    case DaliLibrary.ERROR_FILE_NOT_FOUND:
+                        Console.WriteLine("Error: File not found!");
+                        break;
+                    default:
+                        Console.WriteLine("Error: UNKNOWN ERROR CODE");
+                        break;
+                }
+                // The status from CommandLine becomes the process exit code for scripts.
+                Application.Current.Shutdown(status);
+                return;
+            }
+        }
+
+        protected override void OnExit(ExitEventArgs e)
+        {
+            base.OnExit(e);
+            // Guarded because startup may have shut down before the model was created.
+            if (Model != null) Model.Finish();
+        }
+    }
 }

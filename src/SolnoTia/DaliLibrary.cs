@@ -136,8 +136,7 @@ namespace SolnoTia
             {
                 throw new Exception("DaliLibrary.Constants unknown command!");
             }
-            object value = field.GetValue(null);
-            return (byte)value;
+            return (byte)field.GetValue(null);
         }
 
         private Adapter m_activeAdapter;
@@ -430,7 +429,7 @@ namespace SolnoTia
         // 0xA0 Query Actual Level
         public byte QueryActualLevel(byte deviceAddress)
         {
-            return SendQuery(deviceAddress, 0xA0);
+            return SendQuery(deviceAddress, Constants.QUERY_ACTUAL_LEVEL);
         }    
 
         // Check for DALI version Returns 1 or 2
@@ -543,7 +542,7 @@ namespace SolnoTia
         {
             // The enable-device-type command goes out with 0xC1 in the address position before the
             // extended command.
-            SendCommand(0xC1, deviceType, false, 16);
+            SendCommand(Constants.ENABLE_DEVICE_TYPE, deviceType, false, 16);
             SendCommand(deviceAddress, command, twice);
         }
 
@@ -561,20 +560,20 @@ namespace SolnoTia
         /// </summary>
         private byte SendRetry(int count, byte[] bytes, ref byte errorCode)
         {
-            byte[] pok = null;
+            byte[] reply = null;
             for (int i = 0; i < count; ++i)
             {
                 m_activeAdapter.Send(bytes);
                 try
                 { 
-                    pok = m_activeAdapter.Recv();
+                    reply = m_activeAdapter.Recv();
                 } catch(Exception)
                 {
                     throw;
                 }
-                if (pok != null)
+                if (reply != null)
                 {
-                    errorCode = pok[0];
+                    errorCode = reply[0];
                     if (errorCode != 0x74)
                     {
                         break;
@@ -587,9 +586,9 @@ namespace SolnoTia
                 throw new TimeoutException("Adapter busy");
             }
             // A reply of one byte holds only a status, so 0 is returned in place of data.
-            if (pok != null && pok.Length > 1)
+            if (reply != null && reply.Length > 1)
             {
-                return pok[pok.Length - 1];
+                return reply[reply.Length - 1];
             }
             else
             {

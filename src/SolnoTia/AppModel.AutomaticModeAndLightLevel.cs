@@ -44,7 +44,7 @@ namespace SolnoTia
                         catch
                         {
                             // Failed to read serial!
-                            return 9;
+                            return DaliLibrary.ERROR_UNKNOWN;
                         }
 
                         // _lastSerials is reset each time automatic mode is switched on, so
@@ -70,7 +70,7 @@ namespace SolnoTia
                                     });
                                     // The first failing device stops the whole pass; later devices
                                     // on the bus are not attempted in this call.
-                                    return 9;
+                                    return DaliLibrary.ERROR_UNKNOWN;
                                 }
 
                                 StatusCommandLine(Lang.VERIFYING);
@@ -82,7 +82,7 @@ namespace SolnoTia
                                         this.AutomaticUploadColour = StatusColourGreen;
                                     });
                                     StatusCommandLine(Lang.VERIFY_FAILED, StatusColourRed);
-                                    return 8;
+                                    return DaliLibrary.ERROR_VERIFY_FAILED;
                                 }
                                 else
                                 {
@@ -96,7 +96,7 @@ namespace SolnoTia
                                     this.AutomaticUploadColour = StatusColourGreen;
                                 });
                                 // internal error
-                                return 9;
+                                return DaliLibrary.ERROR_UNKNOWN;
                             }
                             Util.Invoke(() =>
                             {
@@ -121,15 +121,15 @@ namespace SolnoTia
             else
             {
                 // No devices available on bus!
-                return 10;
+                return DaliLibrary.ERROR_DALI_BUS_EMPTY;
             }
 
             if (configuredCount > 0)
             {
-                return 0;
+                return DaliLibrary.ERROR_SUCCESS;
             }
             // Reached when devices exist but all were incompatible or already configured.
-            return 6; 
+            return DaliLibrary.ERROR_DEVICE_NOT_COMPATIBLE; 
         }
 
         public bool AutomaticMode
@@ -183,14 +183,14 @@ namespace SolnoTia
         {
             get
             {
-                return cf;
+                return _parametersByGroup;
             }
             set
             {
-                if (object.Equals(cf,value)){
+                if (object.Equals(_parametersByGroup,value)){
                     return;
                 }
-                cf = value;
+                _parametersByGroup = value;
                 OnPropertyChanged("ParametersByGroup");
             }
         }
@@ -199,15 +199,15 @@ namespace SolnoTia
         {
             get
             {
-                return cg;
+                return _parameterInfoList;
             }
             set
             {
-                if(object.Equals(cg,value))
+                if(object.Equals(_parameterInfoList,value))
                 {
                     return;
                 }
-                cg = value;
+                _parameterInfoList = value;
                 OnPropertyChanged("ParameterInfoList");
             }
         }
@@ -216,15 +216,15 @@ namespace SolnoTia
         {
             get
             {
-                return ch;
+                return _adapterList;
             }
             set
             {
-                if (object.Equals(ch, value))
+                if (object.Equals(_adapterList, value))
                 {
                     return;
                 }
-                ch = value;
+                _adapterList = value;
                 OnPropertyChanged("AdapterList");
             }
         }
@@ -267,15 +267,15 @@ namespace SolnoTia
         {
             get
             {
-                return ci;
+                return _daliBusItems;
             }
             set
             {
-                if (object.Equals(ci, value))
+                if (object.Equals(_daliBusItems, value))
                 {
                     return;
                 }
-                ci = value;
+                _daliBusItems = value;
                 OnPropertyChanged("DaliBusItems");
             }
         }
@@ -458,8 +458,7 @@ namespace SolnoTia
                     double min = mtk.ModelToVM(GetUInt16Value("ch2Tc", true));
 
                     // Inverse of the getter: 0.5 with limits of 2700 K and 6500 K gives 4600 K.
-                    double nv = (max - min) * value + min;
-                    this.CurrentColourKelvins = nv;
+                    this.CurrentColourKelvins = (max - min) * value + min;
                 }
                 OnPropertyChanged("CurrentColourSlider");
             }
@@ -555,7 +554,7 @@ namespace SolnoTia
                 // command then applies it, and the direct level command follows so the light shows
                 // the new colour at the current level.
                 _dali.SetDTR16(_currentColour);
-                _dali.SendExtendedCommand(_deviceAddress, 8, 231, true);
+                _dali.SendExtendedCommand(_deviceAddress, 8, DaliLibrary.Constants.SET_TEMPORARY_COLOUR_TEMPERATURE, true);
                 _dali.DirectControl(_deviceAddress, _lightLevel);
                 Close();
             }

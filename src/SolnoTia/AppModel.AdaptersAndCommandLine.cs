@@ -332,9 +332,9 @@ namespace SolnoTia
         {
             // Sets the 24-bit search address one byte per command, high byte first. For example
             // 0x123456 sends 0x12, 0x34, then 0x56.
-            _dali.SendCommand(177, (byte)(address >> 16 & 0xFF), false, 16);
-            _dali.SendCommand(179, (byte)(address >> 8 & 0xFF), false, 16);
-            _dali.SendCommand(181, (byte)(address & 0xFF), false, 16);
+            _dali.SendCommand(DaliLibrary.Constants.SEARCHADDRH, (byte)(address >> 16 & 0xFF), false, 16);
+            _dali.SendCommand(DaliLibrary.Constants.SEARCHADDRM, (byte)(address >> 8 & 0xFF), false, 16);
+            _dali.SendCommand(DaliLibrary.Constants.SEARCHADDRL, (byte)(address & 0xFF), false, 16);
         }
 
         /// <summary>
@@ -361,9 +361,9 @@ namespace SolnoTia
                     // thread blocks for this time if it is the caller.
                     for (int i = 0; i < 10; i++)
                     {
-                        _dali.SendCommand(_deviceAddress, 6, false, 16);
+                        _dali.SendCommand(_deviceAddress, DaliLibrary.Constants.RECALL_MIN_LEVEL, false, 16);
                         Thread.Sleep(500);
-                        _dali.SendCommand(_deviceAddress, 5, false, 16);
+                        _dali.SendCommand(_deviceAddress, DaliLibrary.Constants.RECALL_MAX_LEVEL, false, 16);
                         Thread.Sleep(500);
                     }
                     
@@ -409,7 +409,7 @@ namespace SolnoTia
                     // option has none, which is an illegal argument.
                     if (index + 1 >= args.Length)
                     {
-                        return 1;
+                        return DaliLibrary.ERROR_ILLEGAL_ARGUMENT;
                     }
                     port = args[index + 1];
                     index += 2;
@@ -424,7 +424,7 @@ namespace SolnoTia
                     }
                     catch
                     {
-                        return 1;
+                        return DaliLibrary.ERROR_ILLEGAL_ARGUMENT;
                     }
                     index += 2;
                 }
@@ -447,7 +447,7 @@ namespace SolnoTia
                 }
                 else
                 {
-                    return 1;
+                    return DaliLibrary.ERROR_ILLEGAL_ARGUMENT;
                 }
             }
 
@@ -472,7 +472,7 @@ namespace SolnoTia
             Console.WriteLine("Address: " + s);
 
             int error = LoadConfiguration(filename);
-            if (error != 0)
+            if (error != DaliLibrary.ERROR_SUCCESS)
             {
                 return error;
             }
@@ -487,40 +487,40 @@ namespace SolnoTia
                 //connect
                 if (!Connect(port))
                 {
-                    return 7;
+                    return DaliLibrary.ERROR_PORT_NOT_AVAILABLE;
                 }
 
                 try
                 {
 	                // The device must answer the query with 255 before anything is written. Any
 	                // other answer ends the run with code 9.
-	                if (_dali.SendQuery(address, 145, 16) != 255)
+	                if (_dali.SendQuery(address, DaliLibrary.Constants.QUERY_CONTROL_GEAR_PRESENT, 16) != 255)
 	                {
 	                	Close();
-	                	return 9;
+	                	return DaliLibrary.ERROR_UNKNOWN;
 	                }
                 }
                 catch (DaliLibrary.NoResponseException)
                 {
                 	Close();
-                    return 5;
+                    return DaliLibrary.ERROR_NO_RESPONSE;
                 }
                 catch (DaliLibrary.MultipleResponseException)
                 {
                 	Close();
-                    return 4;
+                    return DaliLibrary.ERROR_MULTIPLE_RESPONSE;
                 }
                 catch
                 {
                 	Close();
-                	return 9;
+                	return DaliLibrary.ERROR_UNKNOWN;
                 }
                 
                 //compare GTIN
                 if (!CompareGTIN(address))
                 {
                     Close();
-                    return 6;
+                    return DaliLibrary.ERROR_DEVICE_NOT_COMPATIBLE;
                 }
                 
                 //upload
@@ -533,13 +533,13 @@ namespace SolnoTia
                     if (!VerifyConfiguration())
                     {
                     	Close();
-                        return 8;
+                        return DaliLibrary.ERROR_VERIFY_FAILED;
                     }
                 }
                 else
                 {
                 	Close();
-                    return 9;
+                    return DaliLibrary.ERROR_UNKNOWN;
                 }
 
                 Close();
@@ -559,12 +559,12 @@ namespace SolnoTia
                     }
                     else
                     {
-                        return 7;
+                        return DaliLibrary.ERROR_PORT_NOT_AVAILABLE;
                     }
                 }
                 catch (Exception)
                 {
-                    return 9;
+                    return DaliLibrary.ERROR_UNKNOWN;
                 }
                 finally
                 {
@@ -574,7 +574,7 @@ namespace SolnoTia
 
             Console.WriteLine("Ready.");
 
-            return 0;
+            return DaliLibrary.ERROR_SUCCESS;
         }
 
         public static void EnableDebug()
