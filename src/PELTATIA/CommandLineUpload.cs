@@ -265,7 +265,7 @@ namespace PELTATIA
         DriverMode? GetDaliDriverMode(DisplayableDaliBusItem dbItem, ICompatibleDaliPort port)
         {
             var modeManager = new DaliDriverModeManager(parser, parameterMapLoader, txInfoStore, driverModeFinder, port.Open, port.Close);
-            DriverMode? mode = modeManager.GetDaliDriverMode(dbItem, manage_port: false, mode_read_started: su);
+            DriverMode? mode = modeManager.GetDaliDriverMode(dbItem, manage_port: false, mode_read_started: OnModeReadStarted);
             if (mode is null)
             {
                 console.WriteLine("Driver mode read failed", ConsoleSeverity.warning);
@@ -297,10 +297,10 @@ namespace PELTATIA
             {
                 try
                 {
-                    var temp = CheckCGSuitablyPresent(adr, port);
-                    if (!temp.Item1)
+                    var presence = CheckCGSuitablyPresent(adr, port);
+                    if (!presence.Item1)
                     {
-                        return temp.Item2;
+                        return presence.Item2;
                     }
 
                     long gtin_read, serial_read;
@@ -317,9 +317,9 @@ namespace PELTATIA
             }
 
             //Check that all gtins & serials are the same
-            foreach (var dris in scannedDriverIDs)
+            foreach (var driverID in scannedDriverIDs)
             {
-                if (scannedDriverIDs[0].gtin != dris.gtin || scannedDriverIDs[0].sn != dris.sn)
+                if (scannedDriverIDs[0].gtin != driverID.gtin || scannedDriverIDs[0].sn != driverID.sn)
                 {
                     port?.Close();
                     return ProgramReturnCodes.ERROR_DEVICE_NOT_COMPATIBLE;
@@ -424,13 +424,13 @@ namespace PELTATIA
                 var daliNetwork = new DaliNetwork(new DaliPortHelper(port), null, null);
                 DaliDriverScanner scanner = new DaliDriverScanner(assignShortAddressesInScan, new DaliDriverFinder(productDescriptionProvider), 
                     daliNetwork, this.IsExtended);
-                var daliBusdbItems = scanner.ScanDrivers();
+                var daliBusDbItems = scanner.ScanDrivers();
                 // The rescan replaces dispDbItem with a freshly scanned item, because the item
                 // built from the command-line addresses may no longer match the driver after the
                 // mode switch. It matches on the config GTIN and the serial read before the
                 // switch; a driver reporting a different GTIN after switching is not found and the
                 // upload stops.
-                dispDbItem = daliBusdbItems.Where(a => a.gtin == gtin && a.serial == dispDbItem.serial).FirstOrDefault();
+                dispDbItem = daliBusDbItems.Where(a => a.gtin == gtin && a.serial == dispDbItem.serial).FirstOrDefault();
                 if (dispDbItem is null)
                 {
                     _logger.Error("Did not find driver in scan after mode switch");
@@ -447,9 +447,9 @@ namespace PELTATIA
             //post upload delay (param from file)
             if (ok)
             {
-                var dalay = productDescription.TransferSettings?.Upload?.Timing?.DelayBeforeVerify;
-                if (dalay != null)
-                    Thread.Sleep((int)dalay);
+                var delay = productDescription.TransferSettings?.Upload?.Timing?.DelayBeforeVerify;
+                if (delay != null)
+                    Thread.Sleep((int)delay);
 
                 console.WriteLine("Verifying...");
 
@@ -533,10 +533,10 @@ namespace PELTATIA
             else if (portName == "USB")
             {
                 var usbports = portWatcher.getPorts().OfType<PortUSBDali>();
-                int num = usbports.Count();
-                if (num > 0)
+                int usbPortCount = usbports.Count();
+                if (usbPortCount > 0)
                 {
-                    if (num > 1)
+                    if (usbPortCount > 1)
                         console.WriteLine("Multiple USB dali adapters found, selecting first one.");
                     port = usbports.First();
                 }
@@ -579,11 +579,11 @@ namespace PELTATIA
             // Normal access.
             if (dbItem.productDescription.MultiModeBootstrapInfo != null)
             {
-                (bool isAllAdrssed, ParameterAccessibility paramAccess) = DaliParameterAccessibilitySolver.GetDaliDriverAccessibility(dbItem);
+                (bool isAllAddressed, ParameterAccessibility paramAccess) = DaliParameterAccessibilitySolver.GetDaliDriverAccessibility(dbItem);
                 access = paramAccess;
                 // When the solver reports all-addressed for a dual-channel driver the upload is
                 // refused rather than risk writing one channel only.
-                if (isAllAdrssed)
+                if (isAllAddressed)
                 {
                     _logger.Error("Dualchannel driver with one unaddressed entry is not supported");
                     return (false, null);
@@ -709,7 +709,7 @@ namespace PELTATIA
             return (ProgramReturnCodes.SUCCESS, productDescription.Name, gtin, sw_version, configMainConfig);
         }
 
-        private void su()
+        private void OnModeReadStarted()
         {
             console.WriteLine("Reading driver mode...", ConsoleSeverity.info);
         }
