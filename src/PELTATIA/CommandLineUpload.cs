@@ -485,7 +485,7 @@ namespace PELTATIA
                 // Any answer other than 255 is treated as failure. No answer and multiple answers
                 // are reported as their own codes so the caller can tell an empty or colliding
                 // address from a wrong reply.
-                if (endpoint.SendQuery(145, 16) != 255)
+                if (endpoint.SendQuery(DaliCommandConstants.QUERY_CONTROL_GEAR_PRESENT, 16) != 255)
                 {
                     port?.Close();
                     return (false, ProgramReturnCodes.ERROR_UNKNOWN);
