@@ -103,21 +103,21 @@ namespace PELTATIA
             // Cancelling returns before any device is touched or any file is opened.
             if (saveFileDialog.ShowDialog().GetValueOrDefault() != true)
             {
-                Status("Canceled memory dump", "#ffffffff");
+                Status("Canceled memory dump", White);
                 return;
             }
-            Status("Starting memory dump", "#ffffffff");
+            Status("Starting memory dump", White);
 
             if (NFCAdapterSelected)
             {
                 IPortNFC adapter_raw = SelectedPort as IPortNFC;
 
-                Status("Reading NFC buffer...", "#ffffffff");
+                Status("Reading NFC buffer...", White);
 
                 // connect
                 if (!Connect())
                 {
-                    Status("NFC read failed", "#ffff0000");
+                    Status("NFC read failed", Red);
                     return;
                 }
 
@@ -128,7 +128,7 @@ namespace PELTATIA
                 if (tags.Count != 1)
                 {
                     Close();
-                    Status("Wrong number of tags available", "#ffffffff");
+                    Status("Wrong number of tags available", White);
                     return;
                 }
                 // Dumps the tag's original buffer as a flat byte array.
@@ -136,11 +136,11 @@ namespace PELTATIA
                 Close();
 
                 // NFC read complete
-                Status("Read complete", "#ffffffff");
+                Status("Read complete", White);
 
                 string jsonString = driver_config_common.src.DriverInterfaces.DALI.SpecialSerialization.ToFriendlyJson(bytes);
                 File.WriteAllText(saveFileDialog.FileName, jsonString);
-                Status("Read NFC buffer dumped to file " + saveFileDialog.FileName, "#ffffffff");
+                Status("Read NFC buffer dumped to file " + saveFileDialog.FileName, White);
                 return;
             }
             else
@@ -149,7 +149,7 @@ namespace PELTATIA
                 DisplayableDaliBusItem dbItem = DaliBusItems[AddressSelectedIndex];
 
                 // Non-NFC operation, dump memory banks of bus item to JSON
-                Status("Reading configuration of " + dbItem.DisplayName + "...", "#ffffffff");
+                Status("Reading configuration of " + dbItem.DisplayName + "...", White);
 
                 // Memory banks keyed by gear number, one entry per endpoint.
                 Dictionary<uint, List<DaliMemoryBank>> ret = new();
@@ -165,7 +165,7 @@ namespace PELTATIA
                     if (memory is null)
                     {
                         Close();
-                        Status($"Reading configuration failed for address {address}, file not written to", "#ffff0000");
+                        Status($"Reading configuration failed for address {address}, file not written to", Red);
                         return;
                     }
                     // An endpoint without a gear number is stored under key 0. Dictionary.Add
@@ -176,10 +176,10 @@ namespace PELTATIA
 
                 Close();
 
-                Status("Read complete", "#ffffffff");
+                Status("Read complete", White);
                 string jsonString = driver_config_common.src.DriverInterfaces.DALI.SpecialSerialization.ToFriendlyJson(ret);
                 File.WriteAllText(saveFileDialog.FileName, jsonString);
-                Status("Memory of " + dbItem.DisplayName + " dumped to file " + saveFileDialog.FileName, "#ffffffff");
+                Status("Memory of " + dbItem.DisplayName + " dumped to file " + saveFileDialog.FileName, White);
                 return;
             }
         });
@@ -193,7 +193,7 @@ namespace PELTATIA
                 // Repeats the canExecute check so that a non-NFC port does nothing.
                 if (SelectedPort is IPortNFC portAsNFC)
                 {
-                    Status("Erasing NFC EEPROM", "#ffffffff");
+                    Status("Erasing NFC EEPROM", White);
 
                     // Connected is set before the port opens and cleared in finally, so it is
                     // reset on every exit path.
@@ -208,7 +208,7 @@ namespace PELTATIA
                         if (tags.Count != 1)
                         {
                             // zero tags or more than one
-                            Status("Wrong number of tags available", "#ffffffff");
+                            Status("Wrong number of tags available", White);
                             return;
                         }
 
@@ -217,7 +217,7 @@ namespace PELTATIA
 
                         if (old_buffer == null)
                         {
-                            Status("Couldn't read NFC buffer", "#ffffffff");
+                            Status("Couldn't read NFC buffer", White);
                             return;
                         }
                         else
@@ -235,17 +235,17 @@ namespace PELTATIA
 
                             if (!updateOK)
                             {
-                                Status("NFC erase failed", "#ffffffff");
+                                Status("NFC erase failed", White);
                                 return;
                             }
 
-                            Status("Succesfully erased NFC EEPROM", "#ffffffff");
+                            Status("Succesfully erased NFC EEPROM", White);
                             return;
                         }
                     }
                     catch (Exception e)
                     {
-                        Status("Error occured: " + e.Message + "", "#ffffffff");
+                        Status("Error occured: " + e.Message + "", White);
                         return;
                     }
                     finally

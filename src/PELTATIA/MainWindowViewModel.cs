@@ -141,10 +141,10 @@ namespace PELTATIA {
         private void UpdateSmartDataPollingToConsole(bool state) {
             if (state) {
                 Status("Polling smart data values - Disable polling to enable other operations",
-                    "#ffffffff");
+                    White);
             } else {
                 Status(
-                    "Smart data polling disabled", "#ffffffff");
+                    "Smart data polling disabled", White);
             }
         }
 
@@ -212,12 +212,12 @@ namespace PELTATIA {
 
                         ActiveSmartDataViewModel.DiscardEdits();
                         logger.Debug("EditedSmartData popup chose to discard edits");
-                        Status("Smart Data changes discarded", "#ffffffff");
+                        Status("Smart Data changes discarded", White);
                         break;
                     case EditedSmartDataActionView.ResultType.WriteLater:
 
                         logger.Debug("EditedSmartData popup chose to write changes later");
-                        Status("Smart Data saved to be written later", "#ffffffff");
+                        Status("Smart Data saved to be written later", White);
                         // This check runs after the status text is already set, so a disallowed
                         // WriteLater still shows the "saved" message before it throws.
                         if (!can_be_written_later) {
@@ -267,7 +267,7 @@ namespace PELTATIA {
             }
 
 
-            Status("Writing Smart Data changes...", "#ffffffff");
+            Status("Writing Smart Data changes...", White);
             bool retval = true;
             // First we keep a copy of the config in the state before we apply new values, then we try to write
             // the configuration to the driver. When writing to the driver succeeds we get rid of the previous version
@@ -352,12 +352,12 @@ namespace PELTATIA {
                
                 Status(
                     error_message,
-                    "#ffff0000");
+                    Red);
 
 
             } else {
                 Status("Smart Data written successfully",
-                    "#ff00ff00");
+                    Green);
                 
                 ActiveSmartDataViewModel.ConfirmEditsCopied();
 
