@@ -115,8 +115,7 @@ namespace PELTATIA
                         var desc = descriptionProvider.GetDeviceInfo(driver.Item1.gtin, driver.Item1.swVersion);
                         if (desc != null)
                         {
-                            DisplayableDaliBusItem add = new DisplayableDaliBusItem(new DaliDriverArrayEntry[] { driver }, desc);
-                            rItems.Add(add);
+                            rItems.Add(new DisplayableDaliBusItem(new DaliDriverArrayEntry[] { driver }, desc));
                         }
                         else
                         {
@@ -132,8 +131,7 @@ namespace PELTATIA
                     var desc = descriptionProvider.GetDeviceInfo(driver.gtin, driver.swVersion);
                     if (desc != null)
                     {
-                        DisplayableDaliBusItem add = new DisplayableDaliBusItem(drivers, desc);
-                        rItems.Add(add);
+                        rItems.Add(new DisplayableDaliBusItem(drivers, desc));
                     }
                     else
                     {
@@ -150,13 +148,11 @@ namespace PELTATIA
                 DaliBusItemType driverMode = merged.ElementAt(0).Item2.ReadSupportsTunableWhite() == true ? DaliBusItemType.lastAddressableEndpointType : DaliBusItemType.Addressed;
                 foreach (var driver in merged)
                 {
-                    DaliBusItem ep = driver.Item1;
                     // This changes the type on the entries passed in, so the caller's list sees
                     // the new mode as well.
-                    ep.type = driverMode;
+                    driver.Item1.type = driverMode;
                 }
-                var bu = new DisplayableDaliBusItem(merged, null);
-                rItems.Add(bu);
+                rItems.Add(new DisplayableDaliBusItem(merged, null));
             }
         }
         private readonly IProductDescriptionProvider descriptionProvider;
