@@ -311,7 +311,7 @@ namespace PELTATIA
         /// <summary>
         /// Created once on first read and cached afterwards.
         /// </summary>
-        public common_wpf.ViewModels.TopBarViewModel TopBarVM => cached_TopBarVM ??= new common_wpf.ViewModels.TopBarViewModel((ICommand)CreateDelegateCommand(OnAboutWindowPressed, canExecute: null));
+        public common_wpf.ViewModels.TopBarViewModel TopBarVM => cached_TopBarVM ??= new common_wpf.ViewModels.TopBarViewModel(CreateDelegateCommand(OnAboutWindowPressed, canExecute: null));
 
         public List<IViewModel>? RealTimeControls { get; set; }
 
