@@ -29,8 +29,8 @@ namespace PELTATIA
             if (converter == null) return clamper.Clamp(to_clamp);
             // The range is held in model units, so the view value is converted down first, clamped
             // there, and converted back up for display.
-            long ModelClamped = converter.VMToModel(to_clamp);
-            return converter.ModelToVM(Convert.ToInt64(clamper.Clamp((long?)ModelClamped)));
+            long modelValue = converter.VMToModel(to_clamp);
+            return converter.ModelToVM(Convert.ToInt64(clamper.Clamp((long?)modelValue)));
         }
     }
 
@@ -53,8 +53,8 @@ namespace PELTATIA
 
             // The clamp happens on the whole-number model value, so the returned double is
             // whatever the converter maps that model value back to.
-            long ModelClamped = converter.VMToModelLong(to_clamp);
-            return converter.ModelToVMDouble(Convert.ToInt64(clamper.Clamp((long?)ModelClamped)));
+            long modelValue = converter.VMToModelLong(to_clamp);
+            return converter.ModelToVMDouble(Convert.ToInt64(clamper.Clamp((long?)modelValue)));
         }
     }
 }
