@@ -120,10 +120,10 @@ namespace PELTATIA
         private bool allow_zero;
         private readonly IInstanceConfig config;
 
-        public LightLevelToPercentage(bool v, IInstanceConfig config_)
+        public LightLevelToPercentage(bool allow_zero_, IInstanceConfig config_)
         {
             config = config_;
-            allow_zero = v;
+            allow_zero = allow_zero_;
         }
 
         public double ModelToVMDouble(long inValue)
