@@ -143,7 +143,7 @@ namespace PELTATIA
 
             // The about window is built and shown through the dispatcher rather than on the thread
             // that invokes this action.
-            Action hpnAction = new Action(() => {
+            Action aboutAction = new Action(() => {
                 AboutWindowCreator windowCreator = new AboutWindowCreator(appNames_.AppName, Assembly.GetExecutingAssembly());
                 dispatcher.Dispatch(new Action(() =>
                 {
@@ -169,7 +169,7 @@ namespace PELTATIA
                 bufferWriteOptimizer,
                 daliCurrentDriverOutputStatusProvider,
                 configToHistogramMapper,
-                hpnAction,
+                aboutAction,
                 driverModeFinder,
                 availableModeCalculator,
                 appVersion

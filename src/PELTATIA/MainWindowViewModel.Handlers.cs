@@ -58,7 +58,7 @@ namespace PELTATIA
         private readonly BufferWriteOptimizer bufferWriteOptimizer;
         private readonly IDaliCurrentDriverOutputStatusProvider outputStatusProvider;
         private readonly IConfigToHistogramMapper configToHistogramMapper;
-        private readonly Action hpnAction;
+        private readonly Action aboutAction;
         private readonly DriverModeFinder driverModeFinder;
         private readonly AvailableModeCalculator availableModeCalculator;
         private readonly IProductDescriptionProvider productDescriptionProvider;
@@ -91,7 +91,7 @@ namespace PELTATIA
             BufferWriteOptimizer bufferWriteOptimizer,
             IDaliCurrentDriverOutputStatusProvider daliCurrentDriverOutputStatusProvider,
             IConfigToHistogramMapper configToHistogramMapper,
-            Action hpnAction,
+            Action aboutAction,
             DriverModeFinder driverModeFinder,
             AvailableModeCalculator availableModeCalculator,
             string appVersion)
@@ -107,7 +107,7 @@ namespace PELTATIA
             this.bufferWriteOptimizer = bufferWriteOptimizer;
             outputStatusProvider = daliCurrentDriverOutputStatusProvider;
             this.configToHistogramMapper = configToHistogramMapper;
-            this.hpnAction = hpnAction;
+            this.aboutAction = aboutAction;
             this.driverModeFinder = driverModeFinder;
             this.availableModeCalculator = availableModeCalculator;
 
@@ -836,7 +836,7 @@ namespace PELTATIA
 
         private void OnAboutWindowPressed()
         {
-            hpnAction();
+            aboutAction();
         }
         #endregion
 
