@@ -93,15 +93,15 @@ namespace FenviNor.UIConverters
 			public IsCheckedCalculator(IInstanceConfig config_, CommonParameterInfoParser overrideValueParser)
 			{
 				this.config = config_;
-				this.orv_parser = overrideValueParser;
+				this.ovr_parser = overrideValueParser;
 			}
 
 			private readonly IInstanceConfig config;
-			private readonly CommonParameterInfoParser orv_parser;
+			private readonly CommonParameterInfoParser ovr_parser;
 
 			public bool GetCheckboxState(Parameter parameter)
 			{
-				long? overrideValue = this.orv_parser.GetOverrideValue(parameter.Id);
+				long? overrideValue = this.ovr_parser.GetOverrideValue(parameter.Id);
 
 				return this.GetCheckboxState(overrideValue.HasValue, parameter.Id, overrideValue);
 			}
