@@ -51,15 +51,15 @@ namespace FenviNor
 						{
 							var kelvin = new MiredToKelvin();
 
-							ushort coolvm = ep.QueryColourValue(130);
-							ushort warmvm = ep.QueryColourValue(128);
-							ushort startvm = ep.QueryColourValue(2);
+							ushort cool_mired = ep.QueryColourValue(130);
+							ushort warm_mired = ep.QueryColourValue(128);
+							ushort start_mired = ep.QueryColourValue(2);
 
 							// Convert.ToUInt32 throws on a negative result, and the outer catch
 							// then returns null for the whole read.
-							colour_temperature_cool = Convert.ToUInt32(kelvin.ModelToVM(coolvm));
-							colour_temperature_warm = Convert.ToUInt32(kelvin.ModelToVM(warmvm));
-							colour_temperature_start_temperature = Convert.ToUInt32(kelvin.ModelToVM(startvm));
+							colour_temperature_cool = Convert.ToUInt32(kelvin.ModelToVM(cool_mired));
+							colour_temperature_warm = Convert.ToUInt32(kelvin.ModelToVM(warm_mired));
+							colour_temperature_start_temperature = Convert.ToUInt32(kelvin.ModelToVM(start_mired));
 
 							colourTemperatureEnabled = true;
 						}
