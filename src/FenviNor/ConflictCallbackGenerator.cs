@@ -56,7 +56,7 @@ namespace FenviNor
 
                 case "systemFailureLevel":
                 case "powerOnLevel":
-                    return new ConflictCallbacks(isDaliLevelValid, null);
+                    return new ConflictCallbacks(isDaliLevelInvalid, null);
 
                 case "internal_thermal_prot_derating_temp":
                     // A missing thermal config counts as the rule being off.
@@ -129,7 +129,7 @@ namespace FenviNor
         /// A value of 0 is always accepted, because zero disables the level; otherwise it must lie
         /// within minLevel..maxLevel.
         /// </summary>
-        private bool isDaliLevelValid(int value)
+        private bool isDaliLevelInvalid(int value)
         {
             if (value == 0) {
                 return false;
