@@ -43,8 +43,8 @@ namespace FenviNor
 
             //Use helper class that handles dependency resolution
             ParameterEnabledHierarchyParser hierarchy_parser = new ParameterEnabledHierarchyParser();
-            // The hierarchy maps each parameter to a flag; the scalar controls below are enabled
-            // when it is false, the switch table when it is true.
+            // The hierarchy maps each parameter to its enabled state; the scalar controls below
+            // take it negated (as disabled), the switch table as it is.
             var hierarchy = hierarchy_parser.ParseHierarchy(parameters, (parameter) =>
             {
                 return checkboxStateCalculator.GetCheckboxState(parameter);
@@ -66,12 +66,12 @@ namespace FenviNor
                     var control = CreateBaseControl(parameter);
 
                     var integerCreator = new IntegerControlModelCreator(config);
-                    // Note the negation: a true hierarchy entry disables this control.
-                    bool controlEnabled = !hierarchy[parameter];
+                    // Note the negation: a false hierarchy entry disables this control.
+                    bool controlDisabled = !hierarchy[parameter];
                     var overrideValue = commonParameterParser.GetOverrideValue(parameter.Id);
                     var defaultValue = commonParameterParser.GetDefaultValue(parameter.Id);
                     var cache_value = new CacheValueParser(config);
-                    var controlModel = integerCreator.Create(overrideValue, cache_value, clamper, control, parameter, callback, controlEnabled, (cm, obj) =>
+                    var controlModel = integerCreator.Create(overrideValue, cache_value, clamper, control, parameter, callback, controlDisabled, (cm, obj) =>
                     {
                         parameterUpdated(cm, parameter.Id, obj);
                     });
@@ -84,12 +84,12 @@ namespace FenviNor
                 {
                     var control = CreateBaseControl(parameter);
 
-                    bool controlEnabled = !hierarchy[parameter];
+                    bool controlDisabled = !hierarchy[parameter];
                     var checkboxCreator = new CheckboxControlModelCreator(config, checkboxStateCalculator);
                     var overrideValue = commonParameterParser.GetOverrideValue(parameter.Id);
                     var defaultBool = commonParameterParser.GetDefaultValue(parameter.Id);
                     var cacheValueParser = new CacheValueParser(config);
-                    var controlModel = checkboxCreator.Create(overrideValue, defaultBool, cacheValueParser, control, parameter, controlEnabled, (cm, obj) =>
+                    var controlModel = checkboxCreator.Create(overrideValue, defaultBool, cacheValueParser, control, parameter, controlDisabled, (cm, obj) =>
                     {
                         parameterUpdated(cm, parameter.Id, obj);
                     });
@@ -100,7 +100,7 @@ namespace FenviNor
                 {
                     var control = CreateBaseControl(parameter);
                     var doubleControlModelCreator = new DoubleControlModelCreator(config);
-                    bool controlEnabled = !hierarchy[parameter];
+                    bool controlDisabled = !hierarchy[parameter];
                     var cacheValueParser = new CacheValueParser(config);
                     // Item1 and Item2 of the factory result are passed in swapped order to Create;
                     // keep that order if the tuple changes. AllowZero defaults to false when
