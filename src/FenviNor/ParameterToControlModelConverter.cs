@@ -108,14 +108,14 @@ namespace FenviNor
                     var typeConverter = doubleParameterConverterFactory.BuildDoubleParameterConverter(parameter.Converter, parameter.AllowZero ?? false);
                     var overrideValue = commonParameterParser.GetOverrideValue(parameter.Id);
                     var defaultDouble = commonParameterParser.GetDefaultValue(parameter.Id);
-                    var controlModel = doubleControlModelCreator.Create(overrideValue, defaultDouble, cacheValueParser, clamper, control, parameter, typeConverter.Item2, typeConverter.Item1, callback, controlEnabled, (cm, obj) =>
+                    var controlModel = doubleControlModelCreator.Create(overrideValue, defaultDouble, cacheValueParser, clamper, control, parameter, typeConverter.Item2, typeConverter.Item1, callback, controlDisabled, (cm, obj) =>
                     {
                         parameterUpdated(cm, parameter.Id, obj);
                     });
                     ParameterClamperInfo clamperInfo = new ParameterClamperInfo(() => clamperCreator.CreateClamper(parameter), GetDependentClampIds(parameter), commonParameterParser.GetOverrideValue(parameter.Id));
                     control_models.Add((parameter.Id, controlModel, clamperInfo, 0));
                 }
-                else if (conv_.CanConvertTodropdownControlModel(parameter.Type))
+                else if (conv_.CanConvertToDropdownControlModel(parameter.Type))
                 {
                     var tooltip = ReflectTooltip(parameter);
                     // The stored value is compared with option values as a long; if no option

@@ -23,7 +23,7 @@ namespace FenviNor
             return type == "boolean";
         }
 
-        public bool CanConvertTodropdownControlModel(string type)
+        public bool CanConvertToDropdownControlModel(string type)
         {
             return type == "dropdown";
         }
