@@ -21,7 +21,7 @@ namespace FenviNor.Visualization.Histograms
 
         /// <summary>
         /// Returns one image per parameter, in the same order. Each config entry must exist for
-        /// that mode and instance and implement IDynamicVariables, or the lookup or cast throws.
+        /// that mode and instance, or the lookup throws.
         /// </summary>
         public List<ImageSource> GetHistograms(Dictionary<DriverMode, Dictionary<GroupInstance, IInstanceConfig>> config, List<(DriverMode mode, GroupInstance instance, StatisticsParameter histogramData)> parameters)
         {
@@ -31,7 +31,7 @@ namespace FenviNor.Visualization.Histograms
             {
                 var mode = parameter.mode;
                 var instance = parameter.instance;
-                double getConfigValue(string id) => Convert.ToDouble(((IDynamicVariables)(config[mode][instance])).GetValue(id, true));
+                double getConfigValue(string id) => Convert.ToDouble(config[mode][instance].GetValue(id, true));
 
                 var statisticsParameter = parameter.histogramData;
                 var counts = new List<double>();
@@ -43,7 +43,7 @@ namespace FenviNor.Visualization.Histograms
                 // N+1 edges for N counts are plain bins, e.g. edges {0,10,20} with two counts.
                 if (statisticsParameter.Edges.Length == counts.Count + 1)
                 {
-                    results.Add((ImageSource)histogramRenderer.Render(statisticsParameter.Edges, counts.ToArray(), statisticsParameter.XLabel));
+                    results.Add(histogramRenderer.Render(statisticsParameter.Edges, counts.ToArray(), statisticsParameter.XLabel));
                 }
                 else if (statisticsParameter.Edges.Length == counts.Count - 1)
                 {
@@ -51,11 +51,11 @@ namespace FenviNor.Visualization.Histograms
                     if(statisticsParameter.ExtraBin is not null)
                     {
                         var extraCount = getConfigValue(statisticsParameter.ExtraBin.Id);
-                        results.Add((ImageSource)histogramRenderer.RenderWithAutoOverflowAndExtra(statisticsParameter.Edges, counts.ToArray(), statisticsParameter.ExtraBin.Label, extraCount, statisticsParameter.XLabel));
+                        results.Add(histogramRenderer.RenderWithAutoOverflowAndExtra(statisticsParameter.Edges, counts.ToArray(), statisticsParameter.ExtraBin.Label, extraCount, statisticsParameter.XLabel));
                     }
                     else
                     {
-                        results.Add((ImageSource)histogramRenderer.RenderWithAutoOverflow(statisticsParameter.Edges, counts.ToArray(), statisticsParameter.XLabel));
+                        results.Add(histogramRenderer.RenderWithAutoOverflow(statisticsParameter.Edges, counts.ToArray(), statisticsParameter.XLabel));
                     }
                 }
                 else
