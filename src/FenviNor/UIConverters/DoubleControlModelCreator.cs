@@ -83,7 +83,7 @@ namespace FenviNor.UIConverters
 			if (converter == null)
 			{
 				// Pass-through values are checked for conflicts as raw doubles.
-				return !conflictCallback.double_has_conflict.Invoke((double)currentValues.DoubleValue.Value);
+				return !conflictCallback.double_has_conflict.Invoke(currentValues.DoubleValue.Value);
 			}
 			else
 			{
@@ -148,7 +148,7 @@ namespace FenviNor.UIConverters
 			}
 			else
 			{
-				return (double)internal_value.DoubleValue.Value;
+				return internal_value.DoubleValue.Value;
 			}
 		}
 
