@@ -41,7 +41,7 @@ namespace FenviNor.Views
                     }
                     else
                     {
-                        foundChild = (T)child;
+                        foundChild = childType;
                     }
                     break;
                 }
