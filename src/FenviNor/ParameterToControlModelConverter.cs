@@ -223,9 +223,9 @@ namespace FenviNor
 
                 // Every table parameter maps to the same shared model, told apart only by its
                 // InTableIndex.
-                foreach (var item2 in table_params)
+                foreach (var table_param in table_params)
                 {
-                    control_models.Add((item2.Id, tableModel, clamperInfo, item2.TableParameterSettings.InTableIndex));
+                    control_models.Add((table_param.Id, tableModel, clamperInfo, table_param.TableParameterSettings.InTableIndex));
                 }
             }
 

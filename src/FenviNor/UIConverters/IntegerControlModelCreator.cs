@@ -73,7 +73,7 @@ namespace FenviNor.UIConverters
             // stands for "no value".
             bool allows_null_value = parameter.Mask != null;
 
-            I_IntegerClamper clamper2 = new ConvertingIntegerClamper(clamper, converter);
+            I_IntegerClamper convertingClamper = new ConvertingIntegerClamper(clamper, converter);
 
             // converter == null is passed as is_passthrough, so the converter is never used in the
             // passthrough callback.
@@ -82,7 +82,7 @@ namespace FenviNor.UIConverters
             logger.Trace("Creating Integer CM for label {} based on parameter ID {} with value {}, UI value '{}', enabled: {}, valid: {}, allows null: {}",
                 base_cm.Label, parameter.Id, internal_value, ui_value, enabled, valid, allows_null_value);
 
-            return new IntegerControlModel(base_cm, ui_value, clamper2, valid, enabled, allows_null_value, updated, parameter.Length, parameter.Maxdigit);
+            return new IntegerControlModel(base_cm, ui_value, convertingClamper, valid, enabled, allows_null_value, updated, parameter.Length, parameter.Maxdigit);
         }
 
         /// <summary>
