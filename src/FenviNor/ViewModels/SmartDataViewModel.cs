@@ -28,7 +28,7 @@ namespace FenviNor.ViewModels
         // which entries to show
         [AlsoNotifyFor(nameof(smartDataList), nameof(SelectedSmartDataRow),
                        nameof(ResetValueButtonEnabled), nameof(ResetCommand))]
-        public List<(SmartDataEntryCell editable_and_report, Action onReset, string param_id)> internal_smartDataList
+        public List<(SmartDataEntryCell editable_and_report, Action onReset, string group_id)> internal_smartDataList
         {
             // Always replaced as a whole, never changed in place, so the setter raises
             // notifications for the dependent properties.
@@ -127,7 +127,7 @@ namespace FenviNor.ViewModels
         /// </summary>
         private bool UpdateEntry(string param_id, DriverMode mode, GroupInstance instance, string group_id, SmartDataEntry new_entry)
         {
-            var newInternalSmartDataList = new List<(SmartDataEntryCell editable_and_report, Action onReset, string param_id)>(internal_smartDataList);
+            var newInternalSmartDataList = new List<(SmartDataEntryCell editable_and_report, Action onReset, string group_id)>(internal_smartDataList);
             for (int i = 0; i < newInternalSmartDataList.Count; i++)
             {
                 var data_point = newInternalSmartDataList[i];
@@ -140,7 +140,7 @@ namespace FenviNor.ViewModels
                     newInternalSmartDataList[i] = (new SmartDataEntryCell(new_entry,
                                                                           args => UpdateEditedEntries(param_id, mode, instance, group_id, args.Item1, args.Item2)),
                                                    data_point.onReset,
-                                                   data_point.param_id);
+                                                   data_point.group_id);
                     // Assigning the copied list, rather than editing the old one, is what raises
                     // the change notifications.
                     internal_smartDataList = newInternalSmartDataList;
