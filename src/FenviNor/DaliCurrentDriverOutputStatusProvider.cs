@@ -1,3 +1,4 @@
+using driver_config_common.src.Driver.IO;
 using driver_config_common.src.DriverInterfaces.DALI;
 using PELTATIA;
 using NLog;
@@ -21,16 +22,16 @@ namespace FenviNor
 			{
 				if (connect())
 				{
-					bool HasCommunicationInhibitExtendedCommand;
+					bool linearDimmingCurve;
 					try
 					{
-						// Bit 0 of the reply sets the communication-inhibit flag; no reply means
+						// Bit 0 of the reply sets the linear dimming curve flag; no reply means
 						// the command is absent.
-						HasCommunicationInhibitExtendedCommand = (ep.SendExtendedQuery(6, 238) & 0b00000001) == 0b00000001;
+						linearDimmingCurve = (ep.SendExtendedQuery(6, 238) & 0b00000001) == 0b00000001;
 					}
 					catch (DaliPortHelper.NoResponseException)
 					{
-						HasCommunicationInhibitExtendedCommand = false;
+						linearDimmingCurve = false;
 					}
 
 					uint? colour_temperature_cool = null;
@@ -44,7 +45,7 @@ namespace FenviNor
 						// early.
 						ep.SendExtendedQuery(8, 255);
 
-						byte colour_type_features = ep.SendExtendedQuery(8, 249);
+						byte colour_type_features = ep.SendExtendedQuery(8, DaliCommandConstants.QUERY_COLOUR_TYPE_FEATURES);
 
 						// Bit 1 of the colour type features selects tunable-white handling.
 						if (IsTunableWhite(colour_type_features))
@@ -76,10 +77,10 @@ namespace FenviNor
 					// May fill lightOutputFailureMsg; it stays null when no failure bit is set.
 					byte output_level = GetCurrentDALIOutputInfo(ep, colourTemperatureEnabled, ref lightOutputFailureMsg);
 
-					var diag_1 = ep.SendQuery((byte)0xA2, (byte)16);
-					var diag_0 = ep.SendQuery((byte)0xA1, (byte)16);
+					var min_level = ep.SendQuery(DaliCommandConstants.QUERY_MIN_LEVEL, (byte)16);
+					var max_level = ep.SendQuery(DaliCommandConstants.QUERY_MAX_LEVEL, (byte)16);
 
-					return new RealTimeControlSettings(HasCommunicationInhibitExtendedCommand, output_level, lightOutputFailureMsg, diag_1, diag_0, colourTemperatureEnabled, colour_temperature_cool, colour_temperature_warm, colour_temperature_start_temperature);
+					return new RealTimeControlSettings(linearDimmingCurve, output_level, lightOutputFailureMsg, min_level, max_level, colourTemperatureEnabled, colour_temperature_cool, colour_temperature_warm, colour_temperature_start_temperature);
 				}
 				else
 				{
