@@ -34,8 +34,8 @@ namespace FenviNor
 						linearDimmingCurve = false;
 					}
 
-					uint? colour_temperature_cool = null;
 					uint? colour_temperature_warm = null;
+					uint? colour_temperature_cool = null;
 					uint? colour_temperature_start_temperature = null;
 
 					bool colourTemperatureEnabled = false;
@@ -52,14 +52,14 @@ namespace FenviNor
 						{
 							var kelvin = new MiredToKelvin();
 
-							ushort cool_mired = ep.QueryColourValue(130);
-							ushort warm_mired = ep.QueryColourValue(128);
+							ushort warm_mired = ep.QueryColourValue(130);
+							ushort cool_mired = ep.QueryColourValue(128);
 							ushort start_mired = ep.QueryColourValue(2);
 
 							// Convert.ToUInt32 throws on a negative result, and the outer catch
 							// then returns null for the whole read.
-							colour_temperature_cool = Convert.ToUInt32(kelvin.ModelToVM(cool_mired));
 							colour_temperature_warm = Convert.ToUInt32(kelvin.ModelToVM(warm_mired));
+							colour_temperature_cool = Convert.ToUInt32(kelvin.ModelToVM(cool_mired));
 							colour_temperature_start_temperature = Convert.ToUInt32(kelvin.ModelToVM(start_mired));
 
 							colourTemperatureEnabled = true;
@@ -80,7 +80,7 @@ namespace FenviNor
 					var min_level = ep.SendQuery(DaliCommandConstants.QUERY_MIN_LEVEL, (byte)16);
 					var max_level = ep.SendQuery(DaliCommandConstants.QUERY_MAX_LEVEL, (byte)16);
 
-					return new RealTimeControlSettings(linearDimmingCurve, output_level, lightOutputFailureMsg, min_level, max_level, colourTemperatureEnabled, colour_temperature_cool, colour_temperature_warm, colour_temperature_start_temperature);
+					return new RealTimeControlSettings(linearDimmingCurve, output_level, lightOutputFailureMsg, min_level, max_level, colourTemperatureEnabled, colour_temperature_warm, colour_temperature_cool, colour_temperature_start_temperature);
 				}
 				else
 				{
