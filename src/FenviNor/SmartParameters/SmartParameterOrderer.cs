@@ -17,7 +17,7 @@ namespace FenviNor.SmartParameters
         /// <summary>
         /// Places smart data parameters first, then sorts them by DALI bank and then by address.
         /// </summary>
-        public IEnumerable<(string Mode, string tab, object config, ISmartParameter smartParameter)> OrderSmartParameters(IEnumerable<(string Mode, string tab, object config, ISmartParameter smartParameter)> spEntries)
+        public IEnumerable<(string groupName, string name, object value, ISmartParameter smartParameter)> OrderSmartParameters(IEnumerable<(string groupName, string name, object value, ISmartParameter smartParameter)> spEntries)
         {
             // OrderByDescending on a bool puts true first, so AutoSmartDataParameter entries lead.
             return spEntries.OrderByDescending(a => a.smartParameter is AutoSmartDataParameter)
