@@ -31,7 +31,7 @@ namespace FenviNor.ViewModels
         public ParameterGroupDescriptionViewModel ParameterGroupDescription { get; }
         public bool ParameterGroupDescriptionVisible => ParameterGroupDescription != null;
 
-        public ParameterGroupModel(string groupname, uint rowcount, List<(string label, IControlModel control_model, uint colspan)> controlModels, ParameterGroupDescriptionViewModel imageVM, string tool_tip, System.Windows.Input.ICommand open_info_window)
+        public ParameterGroupModel(string groupname, uint rowcount, List<(string parameter_id, IControlModel control_model, uint table_index)> controlModels, ParameterGroupDescriptionViewModel imageVM, string tool_tip, System.Windows.Input.ICommand open_info_window)
         {
             name = groupname;
             RowCount = rowcount;
