@@ -70,8 +70,8 @@ namespace FenviNor
                     bool controlDisabled = !hierarchy[parameter];
                     var overrideValue = commonParameterParser.GetOverrideValue(parameter.Id);
                     var defaultValue = commonParameterParser.GetDefaultValue(parameter.Id);
-                    var cache_value = new CacheValueParser(config);
-                    var controlModel = integerCreator.Create(overrideValue, cache_value, clamper, control, parameter, callback, controlDisabled, (cm, obj) =>
+                    var cacheValueParser = new CacheValueParser(config);
+                    var controlModel = integerCreator.Create(overrideValue, cacheValueParser, clamper, control, parameter, callback, controlDisabled, (cm, obj) =>
                     {
                         parameterUpdated(cm, parameter.Id, obj);
                     });
