@@ -125,20 +125,20 @@ namespace FenviNor.Visualization.Histograms
             {
                 double binLeft = binEdges[i];
                 double binRight = binEdges[i + 1];
-                double binLabel = (binLeft + binRight) / 2;
+                double binLabelPosition = (binLeft + binRight) / 2;
 
                 double count = counts[i];
                 bars.Add(new ScottPlot.Plottable.Bar
                 {
                     Value = count,
-                    Position = binLabel,
+                    Position = binLabelPosition,
                     Thickness = binRight - binLeft,
                     Label = count.ToString(),
                     FillColor = BarColourBlue,
                     LineWidth = 1
                 });
                 // For example, edges 0 and 10 give a tick at 5 labelled "0-10".
-                ticks.Add((binLabel, string.Format("{0}-{1}", binLeft, binRight)));
+                ticks.Add((binLabelPosition, string.Format("{0}-{1}", binLeft, binRight)));
             }
 
             return ticks;
