@@ -26,9 +26,7 @@ namespace FenviNor.UIConverters
 			}
 
 			// A missing AllowZero is treated as false.
-			var clamper = new UIValueClamper(parameter.AllowZero ?? false, min_value, max_value);
-
-			return clamper;
+			return new UIValueClamper(parameter.AllowZero ?? false, min_value, max_value);
 		}
 
 		private long? GetMaxValue(Parameter parameterData)
