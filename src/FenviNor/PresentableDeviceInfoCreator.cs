@@ -41,23 +41,23 @@ namespace FenviNor
                             continue;
                         }
 
-                        DeviceInfo deviceInfo2 = new DeviceInfo();
-                        deviceInfo2.gtin = gtin;
-                        deviceInfo2.version = new DriverSoftwareVersion(productDescription.SoftwareVersion);
+                        DeviceInfo versionedDeviceInfo = new DeviceInfo();
+                        versionedDeviceInfo.gtin = gtin;
+                        versionedDeviceInfo.version = new DriverSoftwareVersion(productDescription.SoftwareVersion);
 
                         // The count includes candidates without a version. When more than one
                         // candidate shares a GTIN, the product revision is appended to tell them
                         // apart, e.g. "Name (B)".
                         if (productDescriptions.Where(x => x.CreateCandidate).Count() > 1)
                         {
-                            deviceInfo2.DisplayName = productDescription.Name + " (" + productDescription.ProductRevision + ")";
+                            versionedDeviceInfo.DisplayName = productDescription.Name + " (" + productDescription.ProductRevision + ")";
                         }
                         else
                         {
-                            deviceInfo2.DisplayName = productDescription.Name;
+                            versionedDeviceInfo.DisplayName = productDescription.Name;
                         }
                         
-                        deviceInfos.Add(deviceInfo2);
+                        deviceInfos.Add(versionedDeviceInfo);
                     }
                 }
             }
