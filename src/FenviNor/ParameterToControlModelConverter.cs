@@ -43,8 +43,8 @@ namespace FenviNor
 
             //Use helper class that handles dependency resolution
             ParameterEnabledHierarchyParser hierarchy_parser = new ParameterEnabledHierarchyParser();
-            // The hierarchy maps each parameter to a flag; the scalar controls below are enabled
-            // when it is false, the switch table when it is true.
+            // The hierarchy maps each parameter to its enabled state; the scalar controls below
+            // take it negated (as disabled), the switch table as it is.
             var hierarchy = hierarchy_parser.ParseHierarchy(parameters, (parameter) =>
             {
                 return checkboxStateCalculator.GetCheckboxState(parameter);
@@ -66,12 +66,12 @@ namespace FenviNor
                     var control = CreateBaseControl(parameter);
 
                     var integerCreator = new IntegerControlModelCreator(config);
-                    // Note the negation: a true hierarchy entry disables this control.
-                    bool controlEnabled = !hierarchy[parameter];
+                    // Note the negation: a false hierarchy entry disables this control.
+                    bool controlDisabled = !hierarchy[parameter];
                     var overrideValue = commonParameterParser.GetOverrideValue(parameter.Id);
                     var defaultValue = commonParameterParser.GetDefaultValue(parameter.Id);
-                    var cache_value = new CacheValueParser(config);
-                    var controlModel = integerCreator.Create(overrideValue, cache_value, clamper, control, parameter, callback, controlEnabled, (cm, obj) =>
+                    var cacheValueParser = new CacheValueParser(config);
+                    var controlModel = integerCreator.Create(overrideValue, cacheValueParser, clamper, control, parameter, callback, controlDisabled, (cm, obj) =>
                     {
                         parameterUpdated(cm, parameter.Id, obj);
                     });
@@ -84,12 +84,12 @@ namespace FenviNor
                 {
                     var control = CreateBaseControl(parameter);
 
-                    bool controlEnabled = !hierarchy[parameter];
+                    bool controlDisabled = !hierarchy[parameter];
                     var checkboxCreator = new CheckboxControlModelCreator(config, checkboxStateCalculator);
                     var overrideValue = commonParameterParser.GetOverrideValue(parameter.Id);
                     var defaultBool = commonParameterParser.GetDefaultValue(parameter.Id);
                     var cacheValueParser = new CacheValueParser(config);
-                    var controlModel = checkboxCreator.Create(overrideValue, defaultBool, cacheValueParser, control, parameter, controlEnabled, (cm, obj) =>
+                    var controlModel = checkboxCreator.Create(overrideValue, defaultBool, cacheValueParser, control, parameter, controlDisabled, (cm, obj) =>
                     {
                         parameterUpdated(cm, parameter.Id, obj);
                     });
@@ -100,7 +100,7 @@ namespace FenviNor
                 {
                     var control = CreateBaseControl(parameter);
                     var doubleControlModelCreator = new DoubleControlModelCreator(config);
-                    bool controlEnabled = !hierarchy[parameter];
+                    bool controlDisabled = !hierarchy[parameter];
                     var cacheValueParser = new CacheValueParser(config);
                     // Item1 and Item2 of the factory result are passed in swapped order to Create;
                     // keep that order if the tuple changes. AllowZero defaults to false when
@@ -108,14 +108,14 @@ namespace FenviNor
                     var typeConverter = doubleParameterConverterFactory.BuildDoubleParameterConverter(parameter.Converter, parameter.AllowZero ?? false);
                     var overrideValue = commonParameterParser.GetOverrideValue(parameter.Id);
                     var defaultDouble = commonParameterParser.GetDefaultValue(parameter.Id);
-                    var controlModel = doubleControlModelCreator.Create(overrideValue, defaultDouble, cacheValueParser, clamper, control, parameter, typeConverter.Item2, typeConverter.Item1, callback, controlEnabled, (cm, obj) =>
+                    var controlModel = doubleControlModelCreator.Create(overrideValue, defaultDouble, cacheValueParser, clamper, control, parameter, typeConverter.Item2, typeConverter.Item1, callback, controlDisabled, (cm, obj) =>
                     {
                         parameterUpdated(cm, parameter.Id, obj);
                     });
                     ParameterClamperInfo clamperInfo = new ParameterClamperInfo(() => clamperCreator.CreateClamper(parameter), GetDependentClampIds(parameter), commonParameterParser.GetOverrideValue(parameter.Id));
                     control_models.Add((parameter.Id, controlModel, clamperInfo, 0));
                 }
-                else if (conv_.CanConvertTodropdownControlModel(parameter.Type))
+                else if (conv_.CanConvertToDropdownControlModel(parameter.Type))
                 {
                     var tooltip = ReflectTooltip(parameter);
                     // The stored value is compared with option values as a long; if no option
@@ -223,9 +223,9 @@ namespace FenviNor
 
                 // Every table parameter maps to the same shared model, told apart only by its
                 // InTableIndex.
-                foreach (var item2 in table_params)
+                foreach (var table_param in table_params)
                 {
-                    control_models.Add((item2.Id, tableModel, clamperInfo, item2.TableParameterSettings.InTableIndex));
+                    control_models.Add((table_param.Id, tableModel, clamperInfo, table_param.TableParameterSettings.InTableIndex));
                 }
             }
 
