@@ -33,7 +33,7 @@ namespace driver_config_common
         public string LogFilesPath { get; }
         public Version AppVersion { get; }
 
-        // the tag files of the NFC reader stand-in that --enable-file-nfc selects
+        // the tag files of the file-backed NFC reader that --enable-file-nfc selects
         public static string NFCFileDoubleFolder { get; } = Path.Combine(AppContext.BaseDirectory, "NFCFileDouble");
     }
 }

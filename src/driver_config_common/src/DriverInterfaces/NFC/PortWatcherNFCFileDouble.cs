@@ -6,7 +6,7 @@ using driver_config_common.src.Ports.USB;
 namespace driver_config_common.src.DriverInterfaces.NFC
 {
     /// <summary>
-    /// Stands in for the USB watcher when no reader is at hand (--enable-file-nfc): one NFC port
+    /// Used instead of the USB watcher when no reader is at hand (--enable-file-nfc): one NFC port
     /// whose tags are the files of FileNames.NFCFileDoubleFolder.
     /// </summary>
     public class PortWatcherNFCFileDouble : IPortWatcher
