@@ -31,14 +31,14 @@ namespace Elvotra
         {
             // Only Input and Test groups whose key is in groupNames contribute. An empty
             // groupNames loads nothing.
-            foreach (var group in featureGroups
+            foreach (var variable in featureGroups
                          .Where(fg => fg.Value.Type == FeatureGroup.GroupType.Input ||
                                       fg.Value.Type == FeatureGroup.GroupType.Test)
                          .Where(fg => groupNames.Contains(fg.Key))
-                         .SelectMany(fg => (Dictionary<string, object>)fg.Value.TestConfigurations.A))
+                         .SelectMany(fg => fg.Value.TestConfigurations.A))
             {
                 // Pairs are written in enumeration order, one SetValue call per entry.
-                config.SetValue(group.Key, group.Value, false);
+                config.SetValue(variable.Key, variable.Value, false);
             }
         }
     }

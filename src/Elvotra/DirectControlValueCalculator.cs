@@ -16,8 +16,7 @@ namespace Elvotra
             }
             else
             {
-                var rs = DimValueToPercentage(inValue, linearDimmingCurve);
-                return (false, rs);
+                return (false, DimValueToPercentage(inValue, linearDimmingCurve));
             }
         }
 

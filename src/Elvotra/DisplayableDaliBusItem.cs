@@ -200,8 +200,7 @@ namespace Elvotra
                 }
                 else if (endPoints.Count == 1)
                 {
-                    (byte, uint?, IDaliEndpoint) shortAddress = endPoints[0];
-                    displayAddress = shortAddress.Item1.ToString();
+                    displayAddress = endPoints[0].Item1.ToString();
                 }
                 else
                 {

@@ -29,9 +29,8 @@ namespace Elvotra
 			if (e.Key == Key.Return)
 			{
 				TextBox tBox = (TextBox)sender;
-				DependencyProperty prop = TextBox.TextProperty;
 
-				BindingExpression binding = BindingOperations.GetBindingExpression(tBox, prop);
+				BindingExpression binding = BindingOperations.GetBindingExpression(tBox, TextBox.TextProperty);
 				binding.UpdateSource();
 			}
 		}
