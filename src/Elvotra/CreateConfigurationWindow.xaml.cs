@@ -84,7 +84,7 @@ public partial class CreateConfigurationWindow : ICreateConfigurationWindow, INo
     }
 
     /// <summary>
-    /// Key names are appended and the buffer is never cleared. Typing L, A, N, B, E, V, E, L builds
+    /// Key names are appended and the buffer is never cleared. Typing E, L, V, O, T, R, A builds
     /// "ELVOTRA". Checks only start once six characters have been collected.
     /// </summary>
     private void Window_KeyDown(object sender, System.Windows.Input.KeyEventArgs e)
