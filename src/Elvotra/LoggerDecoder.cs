@@ -173,10 +173,10 @@ namespace Elvotra
 
 				// Scene and group commands carry their number in the low nibble, so only the high
 				// nibble is looked up; e.g. 0x13 shows Go to scene 4.
-				byte opcodeCopy = (byte)(opcode & 0b11110000);
-				if (commandsMap.ContainsKey(opcodeCopy))
+				byte opcodeHighNibble = (byte)(opcode & 0b11110000);
+				if (commandsMap.ContainsKey(opcodeHighNibble))
 				{
-					return commandTo + ": " + commandsMap[opcodeCopy]();
+					return commandTo + ": " + commandsMap[opcodeHighNibble]();
 				}
 
 				var commandsMap2 = new Dictionary<byte, CapturedDelegate>
