@@ -6,6 +6,7 @@ using driver_config_common.src.DriverInterfaces.DALI;
 using System.Collections.ObjectModel;
 using driver_config_common.src.MVVM;
 using driver_config_common;
+using static driver_config_common.src.Driver.IO.DaliCommandConstants;
 
 namespace Elvotra
 {
@@ -172,10 +173,10 @@ namespace Elvotra
 
 				// Scene and group commands carry their number in the low nibble, so only the high
 				// nibble is looked up; e.g. 0x13 shows Go to scene 4.
-				byte opcodeCopy = (byte)(opcode & 0b11110000);
-				if (commandsMap.ContainsKey(opcodeCopy))
+				byte opcodeHighNibble = (byte)(opcode & 0b11110000);
+				if (commandsMap.ContainsKey(opcodeHighNibble))
 				{
-					return commandTo + ": " + commandsMap[opcodeCopy]();
+					return commandTo + ": " + commandsMap[opcodeHighNibble]();
 				}
 
 				var commandsMap2 = new Dictionary<byte, CapturedDelegate>
@@ -197,40 +198,40 @@ namespace Elvotra
 					{0b00100010, () => { return "Save persistent variables"; }},
 					{0b00100011, () => { return String.Format("Set operating mode (DTR0 = {0})", memory.DTR0); }},
 					{0b00100100, () => { return String.Format("Reset memory bank (DTR0 = {0})", memory.DTR0); }},
-					{0b00100101, () => { return String.Format("Identify device"); }},
-					{0b00101010, () => { return String.Format("Set max level (DTR0 = {0})", memory.DTR0); }},
-					{0b00101011, () => { return String.Format("Set min level (DTR0 = {0})", memory.DTR0); }},
-					{0b00101100, () => { return String.Format("Set system failure level (DTR0 = {0})", memory.DTR0); }},
-					{0b00101101, () => { return String.Format("Set power on level (DTR0 = {0})", memory.DTR0); }},
+					{IDENTIFY_DEVICE, () => { return String.Format("Identify device"); }},
+					{SET_MAX_LEVEL, () => { return String.Format("Set max level (DTR0 = {0})", memory.DTR0); }},
+					{SET_MIN_LEVEL, () => { return String.Format("Set min level (DTR0 = {0})", memory.DTR0); }},
+					{SET_SYSTEM_FAILURE_LEVEL, () => { return String.Format("Set system failure level (DTR0 = {0})", memory.DTR0); }},
+					{SET_POWER_ON_LEVEL, () => { return String.Format("Set power on level (DTR0 = {0})", memory.DTR0); }},
 					{0b00101110, () => { return String.Format("Set fade time (DTR0 = {0})", memory.DTR0); }},
 					{0b00101111, () => { return String.Format("Set fade rate (DTR0 = {0})", memory.DTR0); }},
 
 					{0b00110000, () => { return String.Format("Set extended fade time (DTR0 = {0})", memory.DTR0); }},
-					{0b10000000, () => { return String.Format("Set short address (DTR0 = {0})", memory.DTR0); }},
-					{0b10000001, () => { return "Enable write memory"; }},
+					{SET_SHORT_ADDRESS, () => { return String.Format("Set short address (DTR0 = {0})", memory.DTR0); }},
+					{ENABLE_WRITE_MEMORY, () => { return "Enable write memory"; }},
 
-					{0b10010000, () => { return "Query status"; }},
-					{0b10010001, () => { return "Query control gear present"; }},
+					{QUERY_STATUS, () => { return "Query status"; }},
+					{QUERY_CONTROL_GEAR_PRESENT, () => { return "Query control gear present"; }},
 					{0b10010010, () => { return "Query lamp failure"; }},
 					{0b10010011, () => { return "Query lamp power on"; }},
 					{0b10010100, () => { return "Query limit error"; }},
 					{0b10010101, () => { return "Query reset state"; }},
-					{0b10010110, () => { return "Query missing short address"; }},
+					{QUERY_MISSING_SHORT_ADDRESS, () => { return "Query missing short address"; }},
 					{0b10010111, () => { return "Query version number"; }},
-					{0b10011000, () => { return "Query DTR0"; }},
+					{QUERY_CONTENT_DTR0, () => { return "Query DTR0"; }},
 					{0b10011001, () => { return "Query device type"; }},
-					{0b10011010, () => { return "Query physical minimum"; }},
+					{QUERY_PHYSICAL_MINIMUM, () => { return "Query physical minimum"; }},
 					{0b10011011, () => { return "Query power failure"; }},
-					{0b10011100, () => { return "Query DTR1"; }},
+					{QUERY_CONTENT_DTR1, () => { return "Query DTR1"; }},
 					{0b10011101, () => { return "Query DTR2"; }},
 					{0b10011110, () => { return "Query operating mode"; }},
 					{0b10011111, () => { return "Query light source type"; }},
 
-					{0b10100000, () => { return "Query actual level"; }},
-					{0b10100001, () => { return "Query max level"; }},
-					{0b10100010, () => { return "Query min level"; }},
-					{0b10100011, () => { return "Query power on level"; }},
-					{0b10100100, () => { return "Query system failure level"; }},
+					{QUERY_ACTUAL_LEVEL, () => { return "Query actual level"; }},
+					{QUERY_MAX_LEVEL, () => { return "Query max level"; }},
+					{QUERY_MIN_LEVEL, () => { return "Query min level"; }},
+					{QUERY_POWER_ON_LEVEL, () => { return "Query power on level"; }},
+					{QUERY_SYSTEM_FAILURE_LEVEL, () => { return "Query system failure level"; }},
 					{0b10100101, () => { return "Query fade time/rate"; }},
 					{0b10100110, () => { return "Query manufacturer specific mode"; }},
 					{0b10100111, () => { return "Query next device type"; }},
@@ -242,7 +243,7 @@ namespace Elvotra
 					{0b11000010, () => { return "Query random address H"; }},
 					{0b11000011, () => { return "Query random address M"; }},
 					{0b11000100, () => { return "Query random address L"; }},
-					{0b11000101, () => { return String.Format("Read memory [0x{0}:0x{1}]", memory.DTR1_string, memory.DTR0_string); }},
+					{READ_MEMORY_LOCATION, () => { return String.Format("Read memory [0x{0}:0x{1}]", memory.DTR1_string, memory.DTR0_string); }},
 
 					{0b11111111, () => { return "Query extended version number"; }},
 				};
@@ -270,12 +271,12 @@ namespace Elvotra
 				{
 					{0b11100000, () => { return String.Format("Set temporary x-coordinate: {0}", dtr16value); }},
 					{0b11100001, () => { return String.Format("Set temporary y-coordinate: {0}", dtr16value); }},
-					{0b11100010, () => { return "Activate"; }},
+					{ACTIVATE, () => { return "Activate"; }},
 					{0b11100011, () => { return "x-coordinate step up"; }},
 					{0b11100100, () => { return "x-coordinate step down"; }},
 					{0b11100101, () => { return "y-coordinate step up"; }},
 					{0b11100110, () => { return "y-coordinate step down"; }},
-					{0b11100111, () => { return String.Format("Set temporary colour temperature: {0}K", conv.ModelToVM(dtr16value)); }},
+					{SET_TEMPORARY_COLOUR_TEMPERATURE, () => { return String.Format("Set temporary colour temperature: {0}K", conv.ModelToVM(dtr16value)); }},
 					{0b11101000, () => { return "Colour temperature step cooler"; }},
 					{0b11101001, () => { return "Colour temperature step warmer"; }},
 					{0b11101010, () => { return String.Format("Set temporary primary {0} dimlevel = {1}", memory.DTR2, dtr16value); }},
@@ -293,8 +294,8 @@ namespace Elvotra
 					{0b11110110, () => { return "Start auto calibration"; }},
 					{0b11110111, () => { return String.Format("Query gear features/status ({0})", memory.DTR0); }},
 					{0b11111000, () => { return String.Format("Query colour status ({0})", memory.DTR0); }},
-					{0b11111001, () => { return String.Format("Query colour type features ({0})", memory.DTR0); }},
-					{0b11111010, () => { return String.Format("Query colour value ({0})", memory.DTR0); }},
+					{QUERY_COLOUR_TYPE_FEATURES, () => { return String.Format("Query colour type features ({0})", memory.DTR0); }},
+					{QUERY_COLOUR_VALUE, () => { return String.Format("Query colour value ({0})", memory.DTR0); }},
 					{0b11111011, () => { return "Query RGBWAF control"; }},
 					{0b11111100, () => { return String.Format("Query assigned colour ({0})", memory.DTR0); }},
 					{0b11111101, () => { return "(reserved)"; }},
@@ -321,23 +322,23 @@ namespace Elvotra
 			{
 				var commandsMap = new Dictionary<byte, OpCodeDelegate>
 				{
-					{0b10100001, (byte op) => { return "Terminate"; }},
-					{0b10100011, parseDTR0 },
-					{0b10100101, (byte op) => { return String.Format("Initialize {0}", op); }},
-					{0b10100111, (byte op) => { return "Randomize"; }},
-					{0b10101001, (byte op) => { return "Compare"; }},
-					{0b10101011, (byte op) => { return "Withdraw"; }},
+					{TERMINATE, (byte op) => { return "Terminate"; }},
+					{DTR0, parseDTR0 },
+					{INITIALISE, (byte op) => { return String.Format("Initialize {0}", op); }},
+					{RANDOMISE, (byte op) => { return "Randomize"; }},
+					{COMPARE, (byte op) => { return "Compare"; }},
+					{WITHDRAW, (byte op) => { return "Withdraw"; }},
 					{0b10101101, (byte op) => { return "Ping"; }},
-					{0b10110001, (byte op) => { return String.Format("Search addrh={0}", op); }},
-					{0b10110011, (byte op) => { return String.Format("Search addrm={0}", op); }},
-					{0b10110101, (byte op) => { return String.Format("Search addrl={0}", op); }},
-					{0b10110111, (byte op) => { return String.Format("Program SA={0}", op); }},
+					{SEARCHADDRH, (byte op) => { return String.Format("Search addrh={0}", op); }},
+					{SEARCHADDRM, (byte op) => { return String.Format("Search addrm={0}", op); }},
+					{SEARCHADDRL, (byte op) => { return String.Format("Search addrl={0}", op); }},
+					{PROGRAM_SHORT_ADDRESS, (byte op) => { return String.Format("Program SA={0}", op); }},
 					{0b10111001, (byte op) => { return String.Format("Verify SA={0}", op); }},
 					{0b10111011, (byte op) => { return "Query SA"; }},
-					{0b11000001, parseDeviceType},
-					{0b11000011, parseDTR1},
+					{ENABLE_DEVICE_TYPE, parseDeviceType},
+					{DTR1, parseDTR1},
 					{0b11000101, parseDTR2},
-					{0b11000111, (byte op) => { return String.Format("Write memory [0x{0}:0x{1}] = {2}", memory.DTR1_string, memory.DTR0_string, op); }},
+					{WRITE_MEMORY_LOCATION, (byte op) => { return String.Format("Write memory [0x{0}:0x{1}] = {2}", memory.DTR1_string, memory.DTR0_string, op); }},
 					{0b11001001, (byte op) => { return String.Format("Write memory [0x{0}:0x{1}] = {2} (noreply)", memory.DTR1_string, memory.DTR0_string, op); }},
 				};
 
